@@ -1,0 +1,770 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+
+namespace COTLMultiplayerExpansion
+{
+    public static partial class Patches
+    {
+        /// <summary>
+        /// Forces every active player out of states that block play after a room change got stuck,
+        /// regroups extras around the lamb and puts them back in camera; each player is handled in
+        /// its own try so one failure does not stop the rest.
+        /// </summary>
+        private static void RecoverPlayersAfterStuckTransition(string reason)
+        {
+            // Global pause, time scale and colliders are reset first, so the per-player fixes
+            // below run in a live simulation; a failure here is only logged and the per-player
+            // pass still runs.
+            try { UnityEngine.Time.timeScale = 1f; SimulationManager.UnPause(); PlayerFarming.SetCollidersActive(true, false); } catch (Exception ex) { Plugin.Log.LogWarning((object)("[MP] Transition recovery global reset failed: " + ex.Message)); }
+            PlayerFarming lamb = FindCanonicalLamb();
+            if ((object)PlayerFarming.players != null)
+            {
+                foreach (PlayerFarming p in PlayerFarming.players)
+                {
+                    if ((UnityEngine.Object)p == (UnityEngine.Object)null || (UnityEngine.Object)p.gameObject == (UnityEngine.Object)null || !p.gameObject.activeInHierarchy) continue;
+                    try
+                    {
+                        if ((UnityEngine.Object)p.state != (UnityEngine.Object)null)
+                        {
+                            p.state.LockStateChanges = false;
+                            StateMachine.State s = p.state.CURRENT_STATE;
+                            // A player whose downed state looks genuine is left alone; only
+                            // InActive, Dead or CustomAnimation on a non-legit downed player is
+                            // forced back to Idle so input resumes.
+                            if (!IsLikelyLegitDownedState(p) && (s == StateMachine.State.InActive || s == StateMachine.State.Dead || s == StateMachine.State.CustomAnimation)) p.state.CURRENT_STATE = StateMachine.State.Idle;
+                        }
+                        // The lamb is the anchor and is never moved; extra players with playerID 1
+                        // or more are placed at the lamb's position plus their slot offset, the
+                        // index clamped into 1..Length-1.
+                        if ((UnityEngine.Object)lamb != (UnityEngine.Object)null && (UnityEngine.Object)p != (UnityEngine.Object)lamb && p.playerID >= 1)
+                        {
+                            int so = UnityEngine.Mathf.Clamp(p.playerID, 1, SpawnOffsets.Length - 1);
+                            p.transform.position = lamb.transform.position + SpawnOffsets[so];
+                        }
+                        if (!p.isLamb) EnsureExtraSpawnStateUnlocked(p, "TransitionRecovery:" + reason);
+                        if ((UnityEngine.Object)GameManager.GetInstance() != (UnityEngine.Object)null && !GameManager.GetInstance().CameraContains(p.CameraBone)) GameManager.GetInstance().AddToCamera(p.CameraBone, 0.1f);
+                    }
+                    catch (Exception ex)
+                    {
+                        Plugin.Log.LogWarning((object)string.Format("[MP] Transition player recovery failed for playerID={0}: {1}", (object)p.playerID, (object)ex.Message));
+                    }
+                }
+            }
+            AggressiveControllerOwnershipHeartbeat("TransitionRecovery:" + reason);
+            TryQueueDungeonRoomStabilize("TransitionRecovery:" + reason);
+            Plugin.Log.LogWarning((object)("[MP] Transition watchdog recovered gameplay after: " + reason));
+        }
+
+        /// <summary>
+        /// Broad reset of every active player: cancels scripted movement, zeroes physics velocity,
+        /// clears state locks and optionally regroups around the lamb. restored counts only players
+        /// whose steps all finished without throwing.
+        /// </summary>
+        internal static void EmergencyStabilizeGroup(string reason, bool regroup)
+        {
+            // Bumping the token makes any pending watchdog for the current transition see a stale
+            // token, so it will not fire a second recovery after this one.
+            _roomTransitionWatchdogToken++;
+            TransitionVotePlayerState.RestoreAll();
+            try { UnityEngine.Time.timeScale = 1f; SimulationManager.UnPause(); PlayerFarming.SetCollidersActive(true, false); } catch { }
+            PlayerFarming lamb = FindCanonicalLamb();
+            if ((object)PlayerFarming.players == null) return;
+            int restored = 0;
+            foreach (PlayerFarming p in PlayerFarming.players)
+            {
+                if ((UnityEngine.Object)p == (UnityEngine.Object)null || (UnityEngine.Object)p.gameObject == (UnityEngine.Object)null || !p.gameObject.activeInHierarchy) continue;
+                try
+                {
+                    p.AbortGoTo(false);
+                    p.GoToAndStopping = false;
+                    var rb = p.GetComponent<UnityEngine.Rigidbody2D>();
+                    if ((UnityEngine.Object)rb != (UnityEngine.Object)null) { rb.velocity = UnityEngine.Vector2.zero; rb.angularVelocity = 0f; }
+                    if ((UnityEngine.Object)p.state != (UnityEngine.Object)null)
+                    {
+                        p.state.LockStateChanges = false;
+                        // Unlike transition recovery, every state other than a genuine downed one
+                        // is reset to Idle here, including mid-action states.
+                        if (!IsLikelyLegitDownedState(p)) p.state.CURRENT_STATE = StateMachine.State.Idle;
+                    }
+                    // Regrouping skips genuinely downed players so a body is not moved away from
+                    // where it can be revived.
+                    if (regroup && (UnityEngine.Object)lamb != (UnityEngine.Object)null && (UnityEngine.Object)p != (UnityEngine.Object)lamb && !IsLikelyLegitDownedState(p))
+                    {
+                        int so = UnityEngine.Mathf.Clamp(p.playerID, 1, SpawnOffsets.Length - 1);
+                        p.transform.position = lamb.transform.position + SpawnOffsets[so];
+                    }
+                    // The lamb is added with weight 1 and extras with 0.1, so the camera stays
+                    // mostly framed on the lamb.
+                    if ((UnityEngine.Object)GameManager.GetInstance() != (UnityEngine.Object)null && (UnityEngine.Object)p.CameraBone != (UnityEngine.Object)null && !GameManager.GetInstance().CameraContains(p.CameraBone)) GameManager.GetInstance().AddToCamera(p.CameraBone, p.isLamb ? 1f : 0.1f);
+                    FixAlivePlayerVisual(p);
+                    EnsureFaithAmmoVisible(p);
+                    restored++;
+                }
+                catch (Exception ex) { Plugin.Log.LogWarning((object)string.Format("[Emergency] Could not fully restore P{0}: {1}", (object)(p.playerID + 1), (object)ex.Message)); }
+            }
+            AggressiveControllerOwnershipHeartbeat("Emergency:" + reason);
+            Plugin.Log.LogWarning((object)string.Format("[Emergency] Stabilized {0} active player(s) ({1})", (object)restored, (object)reason));
+        }
+
+        /// <summary>
+        /// Waits up to 6 real seconds, polling every 0.05 s, for expectedTotal players to exist
+        /// before placing them; after the timeout it proceeds with however many are present.
+        /// </summary>
+        private static IEnumerator DeferredPositionAllPlayers(Vector3 pos, bool increment, int expectedTotal)
+        {
+            float waited = 0f;
+            while (PlayerFarming.playersCount < expectedTotal && waited < 6f)
+            { yield return new WaitForSecondsRealtime(0.05f); waited += 0.05f; }
+            Plugin.Log.LogInfo((object)string.Format("DeferredPositionAllPlayers: proceeding with {0} players after {1:F1}s", (object)PlayerFarming.playersCount, (object)waited));
+            // The deferred flag is cleared before positioning so the positioning call itself is
+            // not deferred again.
+            _positioningDeferred = false;
+            PlayerFarming.PositionAllPlayers(pos, increment);
+        }
+
+        private static void LogDungeonRoomTypeIfChanged()
+        {
+            try
+            {
+                if (!GameManager.IsDungeon(PlayerFarming.Location)) return;
+                if ((UnityEngine.Object)MMBiomeGeneration.BiomeGenerator.Instance == (UnityEngine.Object)null) return;
+                if ((object)MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return;
+                string path = MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom.GameObjectPath ?? "null";
+                // Logs only when the room path changes, so repeated per-frame calls in the same
+                // room stay silent; a null path is logged as "null".
+                if (!string.Equals(path, _lastLoggedDungeonRoomPath, StringComparison.Ordinal))
+                {
+                    _lastLoggedDungeonRoomPath = path;
+                    string tag = "other";
+                    if (path.IndexOf("Reward Room Tarot.prefab", StringComparison.OrdinalIgnoreCase) >= 0) tag = "clauneck_tarot_room";
+                    else if (path.IndexOf("Special Free Tarot Cards.prefab", StringComparison.OrdinalIgnoreCase) >= 0) tag = "cards_only_tarot_room";
+                    else if (path.IndexOf("Entrance Room Dungeon", StringComparison.OrdinalIgnoreCase) >= 0) tag = "dungeon_entrance_room";
+                    Plugin.Log.LogInfo((object)("[MP] Dungeon room loaded: tag=" + tag + " path='" + path + "'"));
+                }
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogWarning((object)("[MP] Failed room-type log: " + ex.Message));
+            }
+        }
+
+        private static string GetCurrentDungeonRoomPathSafe()
+        {
+            try
+            {
+                if (!GameManager.IsDungeon(PlayerFarming.Location)) return null;
+                if ((UnityEngine.Object)MMBiomeGeneration.BiomeGenerator.Instance == (UnityEngine.Object)null) return null;
+                if ((object)MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return null;
+                return MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom.GameObjectPath;
+            }
+            catch { return null; }
+        }
+
+        private static bool IsCurrentDungeonEntranceRoom()
+        {
+            string path = GetCurrentDungeonRoomPathSafe();
+            return !string.IsNullOrEmpty(path) && path.IndexOf("Entrance Room Dungeon", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>
+        /// Returns int.MinValue as the "no room" sentinel for callers; otherwise the room object's
+        /// hash code serves as a per-room identity.
+        /// </summary>
+        private static int GetCurrentDungeonRoomInstanceIdSafe()
+        {
+            try
+            {
+                if (!GameManager.IsDungeon(PlayerFarming.Location)) return int.MinValue;
+                if ((UnityEngine.Object)MMBiomeGeneration.BiomeGenerator.Instance == (UnityEngine.Object)null) return int.MinValue;
+                if ((object)MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return int.MinValue;
+                return MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom.GetHashCode();
+            }
+            catch { return int.MinValue; }
+        }
+
+        private static void QueueInitialWeaponAutoEquip(int roomId)
+        {
+            // Only one fallback runs at a time, and each room ID is armed at most once, so
+            // re-entering the check from the same room does nothing.
+            if (roomId == int.MinValue || (UnityEngine.Object)CoopManager.Instance == (UnityEngine.Object)null || _initialWeaponAutoEquipRunning || _initialWeaponAutoEquipRoomId == roomId) return;
+            _initialWeaponAutoEquipRoomId = roomId;
+            _initialWeaponAutoEquipRunning = true;
+            CoopManager.Instance.StartCoroutine(InitialWeaponAutoEquipRoutine(roomId));
+            Plugin.Log.LogInfo((object)"[MP] Armed initial-room weapon/curse fallback for  8 seconds");
+        }
+
+        private static IEnumerator InitialWeaponAutoEquipRoutine(int roomId)
+        {
+            int autoEquipped = 0;
+            try
+            {
+                // Players get 8 real seconds to pick from the podiums themselves before anything
+                // is auto-equipped.
+                yield return new WaitForSecondsRealtime(8f);
+                // Up to 21 passes at 0.5 s, about 10 more seconds; stops early once every desired
+                // extra slot has a player and nobody lacks a weapon or curse.
+                for (int i = 0; i < 21; i++)
+                {
+                    // Leaving co-op, the entrance room, or this room instance ends the routine
+                    // without opening doors.
+                    if (!CoopManager.CoopActive || !IsCurrentDungeonEntranceRoom() || GetCurrentDungeonRoomInstanceIdSafe() != roomId) yield break;
+                    autoEquipped += AutoEquipMissingInitialEquipment();
+                    bool requiredReady = true;
+                    foreach (int slot in _desiredExtraSlots) if ((UnityEngine.Object)FindActivePlayerBySlot(slot) == (UnityEngine.Object)null) { requiredReady = false; break; }
+                    if (requiredReady && !HasActivePlayerWithoutInitialEquipment()) break;
+                    yield return new WaitForSecondsRealtime(0.5f);
+                }
+                if (autoEquipped > 0)
+                {
+                    TryOpenInitialWeaponRoomDoors();
+                    Plugin.Log.LogWarning((object)string.Format("[MP] Initial-room fallback auto-equipped {0} missing weapon/curse item(s)", (object)autoEquipped));
+                }
+            }
+            finally { _initialWeaponAutoEquipRunning = false; }
+        }
+
+        private static bool HasActivePlayerWithoutInitialEquipment()
+        {
+            if ((object)PlayerFarming.players == null) return false;
+            foreach (PlayerFarming p in PlayerFarming.players)
+                if ((UnityEngine.Object)p != (UnityEngine.Object)null && (UnityEngine.Object)p.gameObject != (UnityEngine.Object)null && p.gameObject.activeInHierarchy && ((int)p.currentWeapon == 9999 || (int)p.currentCurse == 9999)) return true;
+            return false;
+        }
+
+        private static int AutoEquipMissingInitialEquipment()
+        {
+            if ((object)PlayerFarming.players == null) return 0;
+            int equipped = 0;
+            foreach (PlayerFarming p in PlayerFarming.players)
+            {
+                if ((UnityEngine.Object)p == (UnityEngine.Object)null || (UnityEngine.Object)p.gameObject == (UnityEngine.Object)null || !p.gameObject.activeInHierarchy) continue;
+                if ((int)p.currentWeapon == 9999 && (UnityEngine.Object)p.playerWeapon != (UnityEngine.Object)null)
+                {
+                    try
+                    {
+                        Interaction_WeaponSelectionPodium podium = FindInitialPodiumForPlayer(p, true);
+                        // With no usable podium, the default EquipmentType is equipped so the
+                        // player is never left without a weapon.
+                        EquipmentType wanted = default(EquipmentType);
+                        int level = GetInitialPodiumEquipmentLevel(podium);
+                        if ((UnityEngine.Object)podium != (UnityEngine.Object)null && (int)podium.TypeOfWeapon != 9999) wanted = podium.TypeOfWeapon;
+                        p.AbortGoTo(false);
+                        p.playerWeapon.SetWeapon(wanted, level);
+                        // The podium is released after equipping so it stops highlighting and no
+                        // longer holds the player's interaction.
+                        ReleaseInitialPodium(p, podium);
+                        equipped++;
+                        LogInitialAutoEquip(p, wanted, level, "weapon");
+                    }
+                    catch (Exception ex) { Plugin.Log.LogWarning((object)string.Format("[MP] Initial weapon auto-equip failed for playerID={0}: {1}", (object)p.playerID, (object)ex.Message)); }
+                }
+                if ((int)p.currentCurse == 9999 && (UnityEngine.Object)p.playerSpells != (UnityEngine.Object)null)
+                {
+                    try
+                    {
+                        Interaction_WeaponSelectionPodium podium = FindInitialPodiumForPlayer(p, false);
+                        // Curses, unlike weapons, are only given when a matching podium with a
+                        // real item exists.
+                        if ((UnityEngine.Object)podium != (UnityEngine.Object)null && (int)podium.TypeOfWeapon != 9999)
+                        {
+                            int level = GetInitialPodiumEquipmentLevel(podium);
+                            p.AbortGoTo(false);
+                            p.playerSpells.SetSpell(podium.TypeOfWeapon, level);
+                            ReleaseInitialPodium(p, podium);
+                            equipped++;
+                            LogInitialAutoEquip(p, podium.TypeOfWeapon, level, "curse");
+                        }
+                    }
+                    catch (Exception ex) { Plugin.Log.LogWarning((object)string.Format("[MP] Initial curse auto-equip failed for playerID={0}: {1}", (object)p.playerID, (object)ex.Message)); }
+                }
+                // Every active non-downed player is unlocked and set to Idle on each pass, even
+                // when nothing was equipped.
+                if ((UnityEngine.Object)p.state != (UnityEngine.Object)null && !IsLikelyLegitDownedState(p))
+                {
+                    p.state.LockStateChanges = false;
+                    p.state.CURRENT_STATE = StateMachine.State.Idle;
+                }
+            }
+            return equipped;
+        }
+
+        private static Interaction_WeaponSelectionPodium FindInitialPodiumForPlayer(PlayerFarming player, bool wantWeapon)
+        {
+            List<Interaction_WeaponSelectionPodium> clones;
+            // Players with ID 2 or more first use their own cloned podiums; everyone else falls
+            // through to the shared list.
+            if ((UnityEngine.Object)player != (UnityEngine.Object)null && !player.isLamb && player.playerID >= 2 && _podiumClones.TryGetValue(player.playerID, out clones))
+            {
+                foreach (Interaction_WeaponSelectionPodium podium in clones)
+                {
+                    if ((UnityEngine.Object)podium == (UnityEngine.Object)null) continue;
+                    bool isWeapon = podium.Type == Interaction_WeaponSelectionPodium.Types.Weapon;
+                    if (isWeapon == wantWeapon) return podium;
+                }
+            }
+            Interaction_WeaponSelectionPodium fallback = null;
+            foreach (Interaction_WeaponSelectionPodium podium in Interaction_WeaponSelectionPodium.Podiums)
+            {
+                if ((UnityEngine.Object)podium == (UnityEngine.Object)null) continue;
+                bool isWeapon = podium.Type == Interaction_WeaponSelectionPodium.Types.Weapon;
+                if (isWeapon != wantWeapon) continue;
+                // The first matching podium is remembered so that, if all are taken, one is still
+                // returned.
+                if ((UnityEngine.Object)fallback == (UnityEngine.Object)null) fallback = podium;
+                if (!podium.WeaponTaken) return podium;
+            }
+            return fallback;
+        }
+
+        private static int GetInitialPodiumEquipmentLevel(Interaction_WeaponSelectionPodium podium)
+        {
+            // The default level is StartingEquipmentLevel + 1, never below 1; a positive level
+            // read from the podium field overrides it.
+            int level = UnityEngine.Mathf.Max(1, DataManager.StartingEquipmentLevel + 1);
+            try
+            {
+                object value = ((UnityEngine.Object)podium == (UnityEngine.Object)null) ? null : _podiumWeaponLevelField?.GetValue(podium);
+                if (value is int podiumLevel && podiumLevel > 0) level = podiumLevel;
+            }
+            catch { }
+            return level;
+        }
+
+        private static void ReleaseInitialPodium(PlayerFarming player, Interaction_WeaponSelectionPodium podium)
+        {
+            if ((UnityEngine.Object)podium == (UnityEngine.Object)null) return;
+            podium.EndIndicateHighlighted(player);
+            podium.SetWeaponInactive();
+            if ((UnityEngine.Object)player.interactor != (UnityEngine.Object)null && (UnityEngine.Object)player.interactor.CurrentInteraction == (UnityEngine.Object)podium) player.interactor.CurrentInteraction = null;
+        }
+
+        private static void LogInitialAutoEquip(PlayerFarming player, EquipmentType equipment, int level, string kind)
+        {
+            // The lamb is always shown as P1; extras are shown as playerID + 1.
+            int pn = player.isLamb ? 1 : (player.playerID + 1);
+            Plugin.Log.LogWarning((object)string.Format("[MP] Auto-equipped {0} {1} level {2} for P{3} after initial-room timeout", (object)kind, (object)equipment, (object)level, (object)pn));
+        }
+
+        private static void TryOpenInitialWeaponRoomDoors()
+        {
+            foreach (Interaction_WeaponSelectionPodium podium in Interaction_WeaponSelectionPodium.Podiums)
+            {
+                if ((UnityEngine.Object)podium == (UnityEngine.Object)null) continue;
+                try { _podiumTryToOpenDoorsMethod?.Invoke(podium, null); }
+                catch (Exception ex) { Plugin.Log.LogWarning((object)("[MP] Initial weapon door refresh failed: " + ex.Message)); }
+                // Only the first non-null podium is asked to open the doors; one call is enough
+                // for the room.
+                break;
+            }
+        }
+
+        private static void StabilizeGoatRoomEntryState(string reason)
+        {
+            if ((object)PlayerFarming.players == null)
+            {
+                return;
+            }
+            PlayerFarming host = PlayerFarming.Instance;
+            if ((UnityEngine.Object)host == (UnityEngine.Object)null || (UnityEngine.Object)host.gameObject == (UnityEngine.Object)null || !host.gameObject.activeInHierarchy)
+            {
+                return;
+            }
+            foreach (PlayerFarming player in PlayerFarming.players)
+            {
+                if ((UnityEngine.Object)player == (UnityEngine.Object)null || player.isLamb || (UnityEngine.Object)player.gameObject == (UnityEngine.Object)null || !player.gameObject.activeInHierarchy)
+                {
+                    continue;
+                }
+                UnityEngine.Vector3 delta = player.transform.position - host.transform.position;
+                float distance = delta.magnitude;
+                bool inEntranceRoom = IsCurrentDungeonEntranceRoom();
+                bool cutsceneFlow = IsReviveOrCutsceneFlowActive();
+                if (inEntranceRoom)
+                {
+                    if (IsFalseKnockedOutState(player))
+                    {
+                        EnsurePlayerAwakeAfterRespawn(player, "RoomEntry:" + reason + ".EntranceFalseDowned");
+                        EnsureExtraSpawnStateUnlocked(player, "RoomEntry:" + reason + ".EntranceFalseDowned");
+                    }
+                }
+                else
+                {
+                    // Despite the name, this is true once the grace window has ended;
+                    // distance-based repositioning is held off until then, while stuck or
+                    // false-downed players can still be moved during it.
+                    bool roomGraceActive = UnityEngine.Time.unscaledTime >= _roomEntryDistanceRepositionGraceUntil;
+                    bool offOnMessFarming = distance > 6f || UnityEngine.Mathf.Abs(delta.x) > 7.5f || delta.y < -2.25f;
+                    // The first offOnMessFarming value is always overwritten here; only this
+                    // expression counts. Inside the else branch inEntranceRoom is false, so only
+                    // the tighter thresholds (7.5 distance, 8.75 horizontal, or more than 4.75
+                    // below while over 5.5 away) apply.
+                    offOnMessFarming = roomGraceActive && (!inEntranceRoom
+                        ? (distance > 7.5f || UnityEngine.Mathf.Abs(delta.x) > 8.75f || (delta.y < -4.75f && distance > 5.5f))
+                        : (distance > 10.5f || UnityEngine.Mathf.Abs(delta.x) > 12f || delta.y < -4.5f));
+                    bool stuckNotLockedInPlace = false;
+                    if (!cutsceneFlow)
+                    {
+                        try
+                        {
+                            if ((UnityEngine.Object)player.state != (UnityEngine.Object)null)
+                            {
+                                StateMachine.State curState = player.state.CURRENT_STATE;
+                                stuckNotLockedInPlace = player.state.LockStateChanges
+                                    || curState == StateMachine.State.InActive
+                                    || curState == StateMachine.State.Dead
+                                    || curState == StateMachine.State.CustomAnimation
+                                    || curState == StateMachine.State.Teleporting;
+                            }
+                        }
+                        catch
+                        {
+                            // ignored
+                        }
+                    }
+                    bool falseDowned = IsFalseKnockedOutState(player);
+                    bool transitionFalseDowned = distance > 10.5f || UnityEngine.Mathf.Abs(delta.x) > 12f || (delta.y < -6f && distance > 6.5f);
+                    // Either the player is within range, or some other signal (stuck state, false
+                    // downed, or a far transition-style gap beyond 10.5 distance or 12
+                    // horizontally) justifies a move; combined with the next condition, a move
+                    // always needs at least one trigger.
+                    bool outsideCameraRepositionAllowed = !offOnMessFarming || stuckNotLockedInPlace || falseDowned || transitionFalseDowned;
+                    bool shouldReposition = outsideCameraRepositionAllowed
+                        && (offOnMessFarming || stuckNotLockedInPlace || falseDowned);
+                    if (shouldReposition)
+                    {
+                        int offsetIndex = player.playerID;
+                        // playerID is clamped into 1..Length-1 so index 0, kept for the lamb, is
+                        // never used, and IDs beyond the table reuse the last offset.
+                        if (offsetIndex < 1 || offsetIndex >= SpawnOffsets.Length)
+                        {
+                            offsetIndex = UnityEngine.Mathf.Clamp(offsetIndex, 1, SpawnOffsets.Length - 1);
+                        }
+                        // A teammate-based placement is tried first; the host offset, kept inside
+                        // the room bounds, is only the fallback.
+                        if (!MovePlayerToSafeDungeonTeammate(null, player, "room entry recovery"))
+                        {
+                            UnityEngine.Vector3 target = KeepRoomEntryPositionInside(host.transform.position, host.transform.position + SpawnOffsets[offsetIndex]);
+                            player.transform.position = target;
+                        }
+                        EnsurePlayerAwakeAfterRespawn(player, "RoomEntry:" + reason);
+                        EnsureExtraSpawnStateUnlocked(player, "RoomEntry:" + reason);
+                        Plugin.Log.LogWarning((object)string.Format("[MP] Room stabilize repositioned playerID={0} (dist={1:0.00}, stuck={2}, falseDowned={3})", (object)player.playerID, (object)distance, (object)stuckNotLockedInPlace, (object)falseDowned));
+                    }
+                }
+            }
+        }
+
+        private static void TryQueueDungeonRoomStabilize(string reason)
+        {
+            if (!CoopManager.CoopActive || (UnityEngine.Object)CoopManager.Instance == (UnityEngine.Object)null || !GameManager.IsDungeon(PlayerFarming.Location))
+            {
+                return;
+            }
+            // Checks are throttled to one per 0.25 real seconds.
+            if (UnityEngine.Time.unscaledTime < _nextDungeonRoomStabilizeCheckAt)
+            {
+                return;
+            }
+            _nextDungeonRoomStabilizeCheckAt = UnityEngine.Time.unscaledTime + 0.25f;
+            int roomId = GetCurrentDungeonRoomInstanceIdSafe();
+            if (roomId == int.MinValue || roomId == _lastStabilizedDungeonRoomId || _dungeonRoomStabilizeRunning)
+            {
+                return;
+            }
+            // The entrance room gets the equip fallback and the stuck-P2 guard instead of the
+            // stabilize routine, plus a longer 2.5 s grace before distance-based moves.
+            if (IsCurrentDungeonEntranceRoom())
+            {
+                QueueInitialWeaponAutoEquip(roomId);
+                if (!_p2EntranceGuardRunning)
+                {
+                    CoopManager.Instance.StartCoroutine(EnsureP2DungeonEntranceNotStuckRoutine());
+                }
+                _lastStabilizedDungeonRoomId = roomId;
+                _roomEntryDistanceRepositionGraceUntil = UnityEngine.Time.unscaledTime + 2.5f;
+                return;
+            }
+            // Other rooms get a 0.65 s grace; the room ID is recorded before the coroutine starts,
+            // so the same room is never queued twice.
+            _roomEntryDistanceRepositionGraceUntil = UnityEngine.Time.unscaledTime + 0.65f;
+            _lastStabilizedDungeonRoomId = roomId;
+            CoopManager.Instance.StartCoroutine(DungeonRoomTransitionStabilizeRoutine(roomId, reason));
+        }
+
+        private static IEnumerator DungeonRoomTransitionStabilizeRoutine(int roomId, string reason)
+        {
+            if (_dungeonRoomStabilizeRunning)
+            {
+                yield break;
+            }
+            _dungeonRoomStabilizeRunning = true;
+            try
+            {
+                yield return new WaitForSeconds(DelayedReviveRespawnPollInterval);
+                // 18 polls; only the first five reposition players, and respawn attempts run on
+                // ticks 0, 2, 6 and 12, with the respawn cooldown cleared so each attempt is
+                // allowed.
+                for (int i = 0; i < 18; i++)
+                {
+                    if ((UnityEngine.Object)CoopManager.Instance == (UnityEngine.Object)null || !CoopManager.CoopActive || !GameManager.IsDungeon(PlayerFarming.Location))
+                    {
+                        yield break;
+                    }
+                    int currentRoomId = GetCurrentDungeonRoomInstanceIdSafe();
+                    // An unreadable room ID does not stop the loop; only a confirmed different
+                    // room does.
+                    if (currentRoomId != int.MinValue && currentRoomId != roomId)
+                    {
+                        yield break;
+                    }
+                    ClearFalseKnockedOutStatesForAll("RoomStabilize:" + reason);
+                    EnsureAllExtraPlayersUnlocked("RoomStabilize:" + reason);
+                    if (i <= 4)
+                    {
+                        StabilizeGoatRoomEntryState(string.Format("{0}.tick{1}", reason, i));
+                    }
+                    if (i == 0 || i == 2 || i == 6 || i == 12)
+                    {
+                        AggressiveControllerOwnershipHeartbeat("RoomStabilize:" + reason);
+                        _nextAutoRespawnAttemptAt = 0f;
+                        TryAutoRespawnMissingExtraSlots(string.Format("RoomStabilize:{0}.tick{1}", reason, i));
+                    }
+                    yield return new WaitForSeconds(DelayedReviveRespawnPollInterval);
+                }
+            }
+            finally
+            {
+                _dungeonRoomStabilizeRunning = false;
+            }
+        }
+
+        private static void ForceRefreshFaithAmmoUI(FaithAmmo faithAmmo, string reason)
+        {
+            if ((UnityEngine.Object)faithAmmo == (UnityEngine.Object)null)
+            {
+                return;
+            }
+            try
+            {
+                if (_faithAmmoUpdateBar != (MethodInfo)null)
+                {
+                    _faithAmmoUpdateBar.Invoke(faithAmmo, null);
+                }
+                else
+                {
+                    // Setting Ammo to itself is used to run the setter's redraw when the bar
+                    // update method is missing or throws.
+                    faithAmmo.Ammo = faithAmmo.Ammo;
+                }
+            }
+            catch
+            {
+                try
+                {
+                    faithAmmo.Ammo = faithAmmo.Ammo;
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log.LogWarning((object)("[MP] faithAmmo UI refresh failed (" + reason + "): " + ex.Message));
+                }
+            }
+        }
+
+        private static void SyncFaithAmmoForOwner(PlayerFarming owner, HUD_Hearts hearts, string reason, bool forceReinit)
+        {
+            if ((UnityEngine.Object)owner == (UnityEngine.Object)null || (UnityEngine.Object)hearts == (UnityEngine.Object)null || (UnityEngine.Object)hearts.faithAmmo == (UnityEngine.Object)null)
+            {
+                return;
+            }
+            FaithAmmo faithAmmo = hearts.faithAmmo;
+            bool changed = false;
+            // All four links (hearts to owner, owner to hearts, ammo to owner, spells to ammo) are
+            // repaired, and any change forces a re-init of the ammo display.
+            if ((UnityEngine.Object)hearts.playerFarming != (UnityEngine.Object)owner)
+            {
+                hearts.playerFarming = owner;
+                changed = true;
+            }
+            if ((UnityEngine.Object)owner.hudHearts != (UnityEngine.Object)hearts)
+            {
+                owner.hudHearts = hearts;
+                changed = true;
+            }
+            if ((UnityEngine.Object)faithAmmo.playerFarming != (UnityEngine.Object)owner)
+            {
+                faithAmmo.playerFarming = owner;
+                changed = true;
+            }
+            if ((UnityEngine.Object)owner.playerSpells != (UnityEngine.Object)null && (UnityEngine.Object)owner.playerSpells.faithAmmo != (UnityEngine.Object)faithAmmo)
+            {
+                owner.playerSpells.faithAmmo = faithAmmo;
+                changed = true;
+                Plugin.Log.LogInfo((object)string.Format("[MP] Synced playerSpells.faithAmmo -> HUD faithAmmo for playerID={0} ({1})", (object)owner.playerID, (object)reason));
+            }
+            if (!forceReinit && !changed)
+            {
+                return;
+            }
+            try
+            {
+                faithAmmo.Init(owner);
+                faithAmmo.Ammo = faithAmmo.Ammo;
+                ForceRefreshFaithAmmoUI(faithAmmo, reason);
+                Plugin.Log.LogInfo((object)string.Format("[MP] Rebound faithAmmo for playerID={0} ({1})", (object)owner.playerID, (object)reason));
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogWarning((object)string.Format("[MP] faithAmmo sync failed playerID={0} ({1}): {2}", (object)owner.playerID, (object)reason, (object)ex.Message));
+            }
+        }
+
+        private static IEnumerator ReassignHudHeartsNextFrame(PlayerFarming p, HUD_Hearts hearts)
+        {
+            // The first frame wait lets other setup code finish assigning the HUD before it is
+            // re-bound; the second comes before the ammo re-init.
+            yield return null;
+            if ((UnityEngine.Object)p != (UnityEngine.Object)null && (UnityEngine.Object)hearts != (UnityEngine.Object)null)
+            {
+                if ((UnityEngine.Object)hearts.playerFarming != (UnityEngine.Object)p)
+                {
+                    hearts.playerFarming = p;
+                }
+                if ((UnityEngine.Object)p.hudHearts != (UnityEngine.Object)hearts)
+                {
+                    p.hudHearts = hearts;
+                    Plugin.Log.LogInfo((object)string.Format("[MP] Re-assigned hudHearts for playerID={0} after frame delay", (object)p.playerID));
+                }
+            }
+            yield return null;
+            SyncFaithAmmoForOwner(p, hearts, "ReassignHudHeartsNextFrame", true);
+        }
+
+        public static bool HUDHearts_SetWeapon_Prefix(HUD_Hearts __instance, EquipmentType weapon, int level, PlayerFarming playerfarming)
+        {
+            if ((UnityEngine.Object)playerfarming == (UnityEngine.Object)null)
+            {
+                // Returning false skips the original SetWeapon when there is no player, no HUD, or
+                // the current weapon field is null.
+                return false;
+            }
+            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            {
+                return false;
+            }
+            // A HUD bound to a different player is passed on to the original method unchanged.
+            if ((UnityEngine.Object)__instance.playerFarming != (UnityEngine.Object)null && (UnityEngine.Object)__instance.playerFarming != (UnityEngine.Object)playerfarming)
+            {
+                return true;
+            }
+            FieldInfo field = typeof(HUD_Hearts).GetField("currentWeapon", BindingFlags.Instance | BindingFlags.Public);
+            if (field == (FieldInfo)null)
+            {
+                return true;
+            }
+            object value = field.GetValue(__instance);
+            if (value == null)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        public static bool HUDHearts_SetCurse_Prefix(HUD_Hearts __instance, EquipmentType curse, int level, PlayerFarming playerfarming)
+        {
+            if ((UnityEngine.Object)playerfarming == (UnityEngine.Object)null)
+            {
+                return false;
+            }
+            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            {
+                return false;
+            }
+            if ((UnityEngine.Object)__instance.playerFarming != (UnityEngine.Object)null && (UnityEngine.Object)__instance.playerFarming != (UnityEngine.Object)playerfarming)
+            {
+                return true;
+            }
+            FieldInfo field = typeof(HUD_Hearts).GetField("currentCurse", BindingFlags.Instance | BindingFlags.Public);
+            if (field == (FieldInfo)null)
+            {
+                return true;
+            }
+            object value = field.GetValue(__instance);
+            if (value == null)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        private static bool IsCanonicalHudHearts(HUD_Hearts hearts)
+        {
+            if ((UnityEngine.Object)hearts == (UnityEngine.Object)null)
+            {
+                return false;
+            }
+            PlayerFarming owner = hearts.playerFarming;
+            if ((UnityEngine.Object)owner == (UnityEngine.Object)null || (UnityEngine.Object)owner.gameObject == (UnityEngine.Object)null)
+            {
+                return false;
+            }
+            // A HUD whose owner has no hudHearts set yet is still counted as the owner's real HUD.
+            if ((UnityEngine.Object)owner.hudHearts == (UnityEngine.Object)null)
+            {
+                return true;
+            }
+            return (UnityEngine.Object)owner.hudHearts == (UnityEngine.Object)hearts;
+        }
+
+        private static bool ShouldSuppressHudHeartEffects(HUD_Heart heart)
+        {
+            if ((UnityEngine.Object)heart == (UnityEngine.Object)null)
+            {
+                return false;
+            }
+            HUD_Hearts owner = null;
+            try
+            {
+                owner = heart.GetComponentInParent<HUD_Hearts>(true);
+            }
+            catch
+            {
+                owner = null;
+            }
+            if ((UnityEngine.Object)owner == (UnityEngine.Object)null)
+            {
+                return false;
+            }
+            if (IsCanonicalHudHearts(owner))
+            {
+                return false;
+            }
+            int heartId = heart.GetInstanceID();
+            // Each heart instance is logged only once; repeated suppressions stay silent.
+            if (_suppressedHeartEffectLogs.Add(heartId))
+            {
+                int ownerPlayerId = (UnityEngine.Object)owner.playerFarming != (UnityEngine.Object)null ? owner.playerFarming.playerID : -1;
+                Plugin.Log.LogWarning((object)string.Format("[MP] Suppressing stale heart effect for ownerID={0}, heartInstance={1}", (object)ownerPlayerId, (object)heartId));
+            }
+            return true;
+        }
+
+        public static void HUDHeart_SetSprite_Prefix(HUD_Heart __instance, ref bool DoEffects)
+        {
+            if (DoEffects && ShouldSuppressHudHeartEffects(__instance))
+            {
+                DoEffects = false;
+            }
+        }
+
+        public static void HUDHeart_Activate_Prefix(HUD_Heart __instance, ref bool DoEffects)
+        {
+            if (DoEffects && ShouldSuppressHudHeartEffects(__instance))
+            {
+                DoEffects = false;
+            }
+        }
+    }
+}
