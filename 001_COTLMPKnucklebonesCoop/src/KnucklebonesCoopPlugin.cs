@@ -315,9 +315,8 @@ namespace COTLMPKnucklebonesCoop
                 if (_emergencyTick != null) _emergencyTick.Invoke(null, null);
                 var podiumOwners = _podiumOwnersField == null ? null : _podiumOwnersField.GetValue(null) as System.Collections.IDictionary;
                 if (podiumOwners != null) podiumOwners.Clear();
-                // The value is boxed as an int 0, so it must match an int field type or SetValue
-                // throws, which the catch then absorbs.
-                if (_faithAmmoDumpedField != null) _faithAmmoDumpedField.SetValue(null, 0);
+                // Re-arms the core's one-time faith-ammo dump; the field is a bool.
+                if (_faithAmmoDumpedField != null) _faithAmmoDumpedField.SetValue(null, false);
             }
             catch { }
             // Logs only on the first call, because this prefix can run often.

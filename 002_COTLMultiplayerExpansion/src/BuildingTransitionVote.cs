@@ -18,7 +18,7 @@ namespace COTLMultiplayerExpansion
     /// </summary>
     internal sealed class BuildingTransitionVote : MonoBehaviour
     {
-        private const float BaseCountdownSeconds = 10f;
+        internal const float BaseCountdownSeconds = 10f;
         /// <summary>
         /// These members are private on EnterBuilding, so they are reached by reflection. Any of
         /// them may be null. Every use checks for null and falls back to not blocking, not
@@ -71,11 +71,11 @@ namespace COTLMultiplayerExpansion
         private readonly Dictionary<int, float> _nextArrivalEjectionLogAt = new Dictionary<int, float>();
 
         private Canvas _canvas;
-        private TextMeshProUGUI _titleText;
-        private TextMeshProUGUI _statusText;
-        private TextMeshProUGUI _timerText;
-        private RectTransform _progressFill;
-        private Button _denyButton;
+        internal TextMeshProUGUI _titleText;
+        internal TextMeshProUGUI _statusText;
+        internal TextMeshProUGUI _timerText;
+        internal RectTransform _progressFill;
+        internal Button _denyButton;
 
         internal static bool HasActiveVote
         {
@@ -162,7 +162,7 @@ namespace COTLMultiplayerExpansion
         /// <summary>
         /// Returns null when CoopManager has no instance yet. Callers treat null as "do not block".
         /// </summary>
-        private static BuildingTransitionVote EnsureRunner()
+        internal static BuildingTransitionVote EnsureRunner()
         {
             if (_instance != null)
                 return _instance;
@@ -759,7 +759,7 @@ namespace COTLMultiplayerExpansion
         /// Waits up to 0.6 s for the transition to start, then up to 12 s for it to end, so players
         /// are shown again even if no transition plays.
         /// </summary>
-        private IEnumerator RestoreHiddenPlayersAfterTransition()
+        internal IEnumerator RestoreHiddenPlayersAfterTransition()
         {
             float transitionStartDeadline = Time.unscaledTime + 0.6f;
             while (!MMTransition.IsPlaying && Time.unscaledTime < transitionStartDeadline)
@@ -802,7 +802,7 @@ namespace COTLMultiplayerExpansion
             return 1f + 0.5f * (enteredCount - 1);
         }
 
-        private static int CountActiveVotes(HashSet<int> votes)
+        internal static int CountActiveVotes(HashSet<int> votes)
         {
             int count = 0;
             List<PlayerFarming> players = GetActivePlayers();
@@ -814,7 +814,7 @@ namespace COTLMultiplayerExpansion
             return count;
         }
 
-        private static int CountActivePlayers()
+        internal static int CountActivePlayers()
         {
             return GetActivePlayers().Count;
         }
@@ -823,7 +823,7 @@ namespace COTLMultiplayerExpansion
         /// Only players in slots 0..7 that are active in the hierarchy count, one per slot. The
         /// first player found in a slot wins.
         /// </summary>
-        private static List<PlayerFarming> GetActivePlayers()
+        internal static List<PlayerFarming> GetActivePlayers()
         {
             List<PlayerFarming> result = new List<PlayerFarming>();
             HashSet<int> seenSlots = new HashSet<int>();
@@ -843,7 +843,7 @@ namespace COTLMultiplayerExpansion
             return result;
         }
 
-        private static PlayerFarming ResolvePlayer(Collider2D collision)
+        internal static PlayerFarming ResolvePlayer(Collider2D collision)
         {
             if (collision == null)
                 return null;
@@ -979,7 +979,7 @@ namespace COTLMultiplayerExpansion
             catch { }
         }
 
-        private void CreateVoteUI()
+        internal void CreateVoteUI()
         {
             DestroyVoteUI();
 
@@ -1124,7 +1124,7 @@ namespace COTLMultiplayerExpansion
             return text;
         }
 
-        private void DestroyVoteUI()
+        internal void DestroyVoteUI()
         {
             if (_canvas != null && _canvas.gameObject != null)
                 UnityEngine.Object.Destroy(_canvas.gameObject);
@@ -1136,7 +1136,7 @@ namespace COTLMultiplayerExpansion
             _denyButton = null;
         }
 
-        private static PlayerFarming FindPlayerBySlot(int slot)
+        internal static PlayerFarming FindPlayerBySlot(int slot)
         {
             List<PlayerFarming> players = GetActivePlayers();
             for (int i = 0; i < players.Count; i++)
@@ -1173,7 +1173,7 @@ namespace COTLMultiplayerExpansion
             return "TEMPLE ENTRY";
         }
 
-        private static string GetInnermostMessage(Exception exception)
+        internal static string GetInnermostMessage(Exception exception)
         {
             Exception current = exception;
             while (current != null && current.InnerException != null)

@@ -97,7 +97,7 @@ namespace COTLMultiplayerExpansion
         }
         public static bool Kitchen_CookAll_Guard_Prefix(Interaction_Kitchen __instance)
         {
-            object owner = CoopMenuOverlaySession.ResolveOwnerForInteraction(__instance);
+            PlayerFarming owner = CoopMenuOverlaySession.ResolveOwnerForInteraction(__instance);
             // Returning false skips the original cook, so a second kitchen cannot start a timing
             // minigame while one is already claimed.
             if (!CoopMenuOverlaySession.TryClaimTimingActivity(owner, "cooking minigame"))

@@ -855,4 +855,22 @@ namespace COTLMultiplayerExpansion
             return false;
         }
     }
+
+    internal static class CustomSpineCompatibility
+    {
+        /// <summary>
+        /// A custom skin swaps its own skeleton data into the player's skeleton, so the skeleton no
+        /// longer holds the data of the game's own skeleton asset. Its colours belong to the skin
+        /// and the slot tint must leave them alone.
+        /// </summary>
+        public static bool ShouldPreserveCustomSpineColor(PlayerFarming player)
+        {
+            if (player == null || player.Spine == null || player.Spine.skeleton == null || player.Spine.skeletonDataAsset == null)
+            {
+                return false;
+            }
+
+            return player.Spine.skeleton.Data != player.Spine.skeletonDataAsset.GetSkeletonData(true);
+        }
+    }
 }

@@ -734,6 +734,66 @@ public static partial class Patches
         }
     }
 
+    internal static Texture2D LoadPNG(string path)
+    {
+        // LoadImage resizes the texture to the image's own size.
+        Texture2D texture = new Texture2D(2, 2);
+        return ImageConversion.LoadImage(texture, File.ReadAllBytes(path)) ? texture : null;
+    }
+
+    /// <summary>
+    /// Draws the digits of <paramref name="text"/> in white from the 5x7 glyphs of _digitBitmaps,
+    /// scaled by the largest whole factor that fits and centred; every other pixel stays
+    /// transparent.
+    /// </summary>
+    private static Texture2D BuildNumberTexture(string text, int width, int height)
+    {
+        const int GlyphWidth = 5;
+        const int GlyphHeight = 7;
+        Texture2D texture = new Texture2D(width, height);
+        // A new Color array is all zero, which is transparent.
+        Color[] pixels = new Color[width * height];
+        // Glyphs are one column apart.
+        int columns = Mathf.Max(1, text.Length * (GlyphWidth + 1) - 1);
+        int scale = Mathf.Max(1, Mathf.Min(width / columns, height / GlyphHeight));
+        int left = (width - columns * scale) / 2;
+        // Texture rows count up from the bottom, while glyph rows are listed from the top.
+        int top = (height - GlyphHeight * scale) / 2 + GlyphHeight * scale - 1;
+        for (int i = 0; i < text.Length; i++)
+        {
+            if (!_digitBitmaps.TryGetValue(text[i], out int[] rows))
+            {
+                continue;
+            }
+            for (int row = 0; row < GlyphHeight; row++)
+            {
+                for (int col = 0; col < GlyphWidth; col++)
+                {
+                    if ((rows[row] & (1 << (GlyphWidth - 1 - col))) == 0)
+                    {
+                        continue;
+                    }
+                    for (int dy = 0; dy < scale; dy++)
+                    {
+                        for (int dx = 0; dx < scale; dx++)
+                        {
+                            int x = left + (i * (GlyphWidth + 1) + col) * scale + dx;
+                            int y = top - row * scale - dy;
+                            // A texture smaller than one glyph clips it.
+                            if (x >= 0 && x < width && y >= 0 && y < height)
+                            {
+                                pixels[y * width + x] = Color.white;
+                            }
+                        }
+                    }
+                }
+            }
+        }
+        texture.SetPixels(pixels);
+        texture.Apply();
+        return texture;
+    }
+
     private static SpriteRenderer FindHaloSR(PlayerFarming player, int slot)
     {
         // Only a found renderer is cached. A null result is looked up again on the next call, and

@@ -4,17 +4,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.Emit;
 using BepInEx;
-using COTLCoopSupport;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.UI;
 using Spine;
-using MarkLight;
 using MMRoomGeneration;
 using Lamb.UI;
 using Lamb.UI.DeathScreen;
-using Lamb.UI.CultRenaming;
 using Lamb.UI.PauseMenu;
 using TMPro;
 using DG.Tweening;
@@ -861,6 +858,63 @@ namespace COTLMultiplayerExpansion
             }
 
             return false;
+        }
+
+        private static bool GetBoolField(System.Reflection.FieldInfo field, object target)
+        {
+            // A missing field or target, a non-bool value or a failed read all count as false.
+            try
+            {
+                return field != null && target != null && field.GetValue(target) is bool value && value;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Clears the altar's stale lock and frees the players held at the exit. With no altar
+        /// (F10 outside the altar's scene) only the players are freed.
+        /// </summary>
+        private static void RecoverTempleAltarExitState(Interaction_TempleAltar altar, string reason)
+        {
+            if (altar != null)
+            {
+                _templeAltarActivatedField?.SetValue(altar, false);
+                _templeAltarActivatingField?.SetValue(altar, false);
+                _templeAltarInteractedField?.SetValue(altar, false);
+                _templeAltarCoopPlayerFrozenField?.SetValue(altar, false);
+                // The altar turns its collider off while in use; a stale lock would leave it off.
+                if (_templeAltarColliderField?.GetValue(altar) is Collider2D altarCollider)
+                {
+                    altarCollider.enabled = true;
+                }
+                _templeAltarForceRitualField?.SetValue(altar, false);
+            }
+            // Every player is freed below, so no separate release of the extra players stays
+            // queued.
+            _templeExtraReleaseQueued = false;
+
+            if (PlayerFarming.players != null)
+            {
+                foreach (PlayerFarming player in PlayerFarming.players)
+                {
+                    if (player == null || player.state == null)
+                    {
+                        continue;
+                    }
+
+                    player.state.LockStateChanges = false;
+                    if (player.state.CURRENT_STATE == StateMachine.State.InActive)
+                    {
+                        player.state.CURRENT_STATE = StateMachine.State.Idle;
+                    }
+                    player.GoToAndStopping = false;
+                }
+            }
+
+            Plugin.Log.LogWarning("[Temple] Recovered the temple exit (" + reason + ").");
         }
 
         private static bool IsTempleConversationOrLetterboxActive()

@@ -49,6 +49,57 @@ namespace COTLMultiplayerExpansion
             }
         }
 
+        private static string GetCurrentSpineAnimationName(PlayerFarming player)
+        {
+            TrackEntry current = player.Spine != null && player.Spine.AnimationState != null ? player.Spine.AnimationState.GetCurrent(0) : null;
+            return current != null && current.Animation != null ? current.Animation.Name : null;
+        }
+
+        /// <summary>
+        /// Re-syncs an extra player's own heart HUD with its health, at most every 0.5 s of real
+        /// time per slot and only when its HP or total HP changed since the last sync.
+        /// </summary>
+        private static void ForceRefreshExtraHealthHud(PlayerFarming player)
+        {
+            HUD_Hearts hearts = player.hudHearts;
+            // A HUD bound to another player is not this player's to refresh.
+            if (hearts == null || hearts.playerFarming != player || player.health == null)
+            {
+                return;
+            }
+
+            int slot = player.playerID;
+            if (_nextExtraHudHealthRefreshAt.TryGetValue(slot, out float nextRefreshAt) && Time.unscaledTime < nextRefreshAt)
+            {
+                return;
+            }
+            _nextExtraHudHealthRefreshAt[slot] = Time.unscaledTime + 0.5f;
+
+            int signature = Mathf.RoundToInt(player.health.HP * 100f) * 100003 + Mathf.RoundToInt(player.health.totalHP * 100f);
+            if (_lastExtraHudHealthSignature.TryGetValue(slot, out int lastSignature) && lastSignature == signature)
+            {
+                return;
+            }
+            _lastExtraHudHealthSignature[slot] = signature;
+
+            try
+            {
+                // Dropping the HUD's health events and its created loop makes UpdateHearts build
+                // the hearts again from this player's health.
+                _hudHeartsClearHealthEvents?.Invoke(hearts, null);
+                _hudHeartsCreatedLoopField?.SetValue(hearts, false);
+                _hudHeartsUpdateHearts?.Invoke(hearts, null);
+                if (_loggedExtraHudHealthRecovery.Add(slot))
+                {
+                    Plugin.Log.LogInfo($"[MP] Re-synced the heart HUD of P{slot + 1} with its health (HP={player.health.HP:0.00}/{player.health.totalHP:0.00}).");
+                }
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogWarning($"[MP] Heart HUD refresh failed for P{slot + 1}: {ex.Message}");
+            }
+        }
+
         /// <summary>
         /// Releases a player stuck in scripted movement for 10 seconds of unscaled time.
         /// </summary>
@@ -877,6 +928,25 @@ namespace COTLMultiplayerExpansion
         {
             EndTwoPlayerListScope();
             return FishingBounds_Finalizer(__exception);
+        }
+
+        /// <summary>
+        /// Fishing code indexes its two-player arrays past their end when more players are around;
+        /// those out-of-range exceptions are swallowed, any other is passed on.
+        /// </summary>
+        public static Exception FishingBounds_Finalizer(Exception __exception)
+        {
+            if (!(__exception is IndexOutOfRangeException) && !(__exception is ArgumentOutOfRangeException))
+            {
+                return __exception;
+            }
+
+            if (!_loggedFishingBoundsSuppressed)
+            {
+                _loggedFishingBoundsSuppressed = true;
+                Plugin.Log.LogWarning("[MP] Suppressed fishing out-of-range exception: " + __exception.Message);
+            }
+            return null;
         }
 
         public static void TempleAltarTwoPlayerScope_Prefix()

@@ -17,6 +17,14 @@ namespace COTLMultiplayerExpansion
             return GetClearRubblePlayerIndex(PlayerFarming.players, player);
         }
 
+        private static int GetClearRubblePlayerIndex(List<PlayerFarming> players, PlayerFarming player)
+        {
+            if (players == null || player == null)
+                return -1;
+
+            return players.IndexOf(player);
+        }
+
         private static Interaction_PlayerClearRubble ResolveClearRubbleFromStateMachine(object stateMachine)
         {
             return ResolveCoroutineOwner(stateMachine) as Interaction_PlayerClearRubble;
@@ -65,6 +73,35 @@ namespace COTLMultiplayerExpansion
             catch
             {
             }
+        }
+
+        /// <summary>
+        /// Finalizer on the MoveNext of the clear-rubble coroutine. Once the routine ends
+        /// (MoveNext returns false) or throws, its player's input slot and activation are cleared
+        /// and the player is freed from ClearingRubble; the exception never reaches the game.
+        /// </summary>
+        public static System.Exception ClearRubbleRoutine_Finalizer(System.Exception __exception, object __instance, bool __result)
+        {
+            // A throw leaves __result false, so this only skips a routine that is still running.
+            if (__result)
+                return null;
+
+            var rubble = ResolveClearRubbleFromStateMachine(__instance);
+            var player = ResolveClearRubblePlayerFromStateMachine(__instance);
+            if (rubble != null && player != null)
+            {
+                int index = GetPlayerListIndex(player);
+                if (_clearRubbleButtonDownField?.GetValue(rubble) is bool[] buttonDown && index >= 0 && index < buttonDown.Length)
+                    buttonDown[index] = false;
+
+                (_clearRubbleActivatingPlayersField?.GetValue(rubble) as List<PlayerFarming>)?.Remove(player);
+            }
+
+            RecoverClearRubblePlayer(player);
+            if (__exception != null)
+                Plugin.Log.LogWarning("[MP] Suppressed clear-rubble routine exception: " + __exception.GetType().Name + ": " + __exception.Message);
+
+            return null;
         }
 
         private static void RecoverPlayerWorkPlayer(PlayerFarming player)
@@ -425,18 +462,50 @@ namespace COTLMultiplayerExpansion
 
         public static void WeaponPodium_SetWeapon_Postfix(Interaction_WeaponSelectionPodium __instance)
         {
-            // Intentionally left empty.
+            // The first podium given a weapon this run is the source; the clones set their own
+            // weapons and must not build a second generation.
+            if (_spawnedExtraWeaponPodiums || __instance == null || TryGetPodiumOwnerSlot(__instance, out _))
+                return;
+
+            _spawnedExtraWeaponPodiums = StartExtraPodiumBuild(__instance, "Weapon");
         }
 
         public static void WeaponPodium_SetCurse_Postfix(Interaction_WeaponSelectionPodium __instance)
         {
-            // Intentionally left empty.
+            if (_spawnedExtraSpellPodiums || __instance == null || TryGetPodiumOwnerSlot(__instance, out _))
+                return;
+
+            _spawnedExtraSpellPodiums = StartExtraPodiumBuild(__instance, "Curse");
+        }
+
+        private static bool StartExtraPodiumBuild(Interaction_WeaponSelectionPodium sourcePodium, string podLabel)
+        {
+            var extraSlots = GetActiveExtraSlotsForPodiums();
+            // Saved extra slots respawn after the entrance podiums are set, so until they are
+            // back the saved count names the slots (2 up to 2 + count).
+            if (extraSlots.Count < _podiumExtraCount)
+            {
+                extraSlots.Clear();
+                for (int slot = 2; slot < 2 + _podiumExtraCount; slot++)
+                    extraSlots.Add(slot);
+            }
+
+            // With no extra players yet the run keeps its chance to build on a later call.
+            if (extraSlots.Count == 0)
+                return false;
+
+            SpawnExtraPodiumsOfType(
+                sourcePodium,
+                extraSlots,
+                AccessTools.Field(typeof(Interaction_WeaponSelectionPodium), "isCoop"),
+                podLabel);
+            return true;
         }
 
         private static List<int> GetActiveExtraSlotsForPodiums()
         {
             const int MinExtraSlot = 2;
-            const int MaxSlotsExclusive = 2;
+            const int MaxSlotsExclusive = 8;
 
             var slots = new List<int>();
             foreach (var p in PlayerFarming.players)

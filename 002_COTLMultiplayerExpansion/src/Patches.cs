@@ -4,7 +4,6 @@ using BepInEx.Logging;
 using DG.Tweening;
 using HarmonyLib;
 using I2.Loc;
-using COTLMultiplayerExpansion.Menus.DifficultyMenu;
 using Lamb.UI;
 using Lamb.UI.FollowerInteractionWheel;
 using Lamb.UI.KitchenMenu;
@@ -172,6 +171,91 @@ public static partial class Patches
     private static readonly MethodInfo _coopAssignConfirmSpawnButtonPressMethod;
     private static int _safeBiomeClearPatchCountLog;
     private static readonly Dictionary<char, int[]> _digitBitmaps = new Dictionary<char, int[]>();
+
+    static Patches()
+    {
+        // One entry per slot, cloned lazily by HUD_Update.
+        _playerWidgets = new Image[8];
+        _playerArrows = new RectTransform[8];
+
+        // Index 0 is the Lamb at the entry itself; the others form a ring of radius 1.5 around
+        // it. Every offset stays inside the 2.1 units within which a player counts as placed, so
+        // the room-entry guard does not move a placed player again.
+        SpawnOffsets = new[]
+        {
+            Vector3.zero,
+            new Vector3(-1.5f, 0f, 0f),
+            new Vector3(1.5f, 0f, 0f),
+            new Vector3(0f, -1.5f, 0f),
+            new Vector3(-1.05f, -1.05f, 0f),
+            new Vector3(1.05f, -1.05f, 0f),
+            new Vector3(-1.05f, 1.05f, 0f),
+            new Vector3(1.05f, 1.05f, 0f)
+        };
+        // Newly spawned players stand a little wider around the Lamb; index 0 is never used.
+        InitialSpawnOffsets = new[]
+        {
+            Vector3.zero,
+            new Vector3(-2f, 0f, 0f),
+            new Vector3(2f, 0f, 0f),
+            new Vector3(0f, -2f, 0f),
+            new Vector3(-1.4f, -1.4f, 0f),
+            new Vector3(1.4f, -1.4f, 0f),
+            new Vector3(-1.4f, 1.4f, 0f),
+            new Vector3(1.4f, 1.4f, 0f)
+        };
+        // Only the length is read: it bounds the player slots the teleporter handles.
+        _teleporterOffsets = new Vector3[8];
+
+        _playerControllerInvincibleTimerField = AccessTools.Field(typeof(PlayerController), "invincibleTimer");
+        _playerControllerUntouchableTimerField = AccessTools.Field(typeof(PlayerController), "untouchableTimer");
+        _playerControllerImmuneToProjectilesTimerField = AccessTools.Field(typeof(PlayerController), "immuneToProjectilesTimer");
+        _playerControllerUntouchableTimerFlashField = AccessTools.Field(typeof(PlayerController), "untouchableTimerFlash");
+        _teleporterStencilField = AccessTools.Field(typeof(Interaction_BaseTeleporter), "PlayerStencilRT");
+        _clearRubbleButtonDownField = AccessTools.Field(typeof(Interaction_PlayerClearRubble), "buttonDown");
+        _clearRubbleActivatingPlayersField = AccessTools.Field(typeof(Interaction_PlayerClearRubble), "activatingPlayers");
+        _interactionPlayerFarmingField = AccessTools.Field(typeof(Interaction), "playerFarming");
+        _dlcShrinePlayerAnimsSetField = AccessTools.Field(typeof(Interaction_DLCShrine), "playerAnimsSet");
+        _templeAltarActivatedField = AccessTools.Field(typeof(Interaction_TempleAltar), "Activated");
+        _templeAltarActivatingField = AccessTools.Field(typeof(Interaction_TempleAltar), "Activating");
+        _templeAltarCoopPlayerFrozenField = AccessTools.Field(typeof(Interaction_TempleAltar), "CoopPlayerFrozen");
+        _templeAltarInteractedField = AccessTools.Field(typeof(Interaction_TempleAltar), "Interacted");
+        _templeAltarPerformedSermonField = AccessTools.Field(typeof(Interaction_TempleAltar), "performedSermon");
+        _templeAltarColliderField = AccessTools.Field(typeof(Interaction_TempleAltar), "Collider");
+        _templeAltarForceRitualField = AccessTools.Field(typeof(Interaction_TempleAltar), "forceRitual");
+        _templeAltarCurrentRitualField = AccessTools.Field(typeof(Interaction_TempleAltar), "CurrentRitual");
+        RepairIsRepairingField = AccessTools.Field(typeof(Interaction_RepairStructure), "isRepairing");
+        _twinPodiumField = AccessTools.Field(typeof(Interaction_WeaponSelectionPodium), "TwinPodium");
+        _podiumWeaponLevelField = AccessTools.Field(typeof(Interaction_WeaponSelectionPodium), "WeaponLevel");
+        _podiumIncreaseWeaponLevelField = AccessTools.Field(typeof(Interaction_WeaponSelectionPodium), "increaseWeaponLevel");
+        _podiumTryToOpenDoorsMethod = AccessTools.Method(typeof(Interaction_WeaponSelectionPodium), "TryToOpenDoors");
+        _hudHeartsClearHealthEvents = AccessTools.Method(typeof(HUD_Hearts), "ClearHealthEvents");
+        _hudHeartsUpdateHearts = AccessTools.Method(typeof(HUD_Hearts), "UpdateHearts");
+        _hudHeartsCreatedLoopField = AccessTools.Field(typeof(HUD_Hearts), "createdLoop");
+        _faithAmmoUpdateBar = AccessTools.Method(typeof(FaithAmmo), "UpdateBar");
+        _coopIndicatorAnimateOnDamagedField = AccessTools.Field(typeof(CoopIndicatorIcon), "animateOnDamaged");
+        _coopAssignPreventSpawnBufferTimeField = AccessTools.Field(typeof(UICoopAssignController), "preventSpawnBufferTime");
+        _coopAssignCheckInputsForSpawnButtonMethod = AccessTools.Method(typeof(UICoopAssignController), "CheckInputsForSpawnButton");
+        _coopAssignConfirmSpawnButtonPressMethod = AccessTools.Method(typeof(UICoopAssignController), "ConfirmSpawnButtonPress");
+
+        // Halo art for the extra slots, loaded from beside the plugin assembly.
+        for (int slot = 2; slot < 8; slot++)
+        {
+            _haloSpriteNames[slot] = $"halo_p{slot + 1}.png";
+        }
+
+        // 5x7 glyphs, top row first; bit 4 is the leftmost column.
+        _digitBitmaps['0'] = new[] { 0b01110, 0b10001, 0b10011, 0b10101, 0b11001, 0b10001, 0b01110 };
+        _digitBitmaps['1'] = new[] { 0b00100, 0b01100, 0b00100, 0b00100, 0b00100, 0b00100, 0b01110 };
+        _digitBitmaps['2'] = new[] { 0b01110, 0b10001, 0b00001, 0b00010, 0b00100, 0b01000, 0b11111 };
+        _digitBitmaps['3'] = new[] { 0b11110, 0b00001, 0b00001, 0b01110, 0b00001, 0b00001, 0b11110 };
+        _digitBitmaps['4'] = new[] { 0b00010, 0b00110, 0b01010, 0b10010, 0b11111, 0b00010, 0b00010 };
+        _digitBitmaps['5'] = new[] { 0b11111, 0b10000, 0b11110, 0b00001, 0b00001, 0b10001, 0b01110 };
+        _digitBitmaps['6'] = new[] { 0b00110, 0b01000, 0b10000, 0b11110, 0b10001, 0b10001, 0b01110 };
+        _digitBitmaps['7'] = new[] { 0b11111, 0b00001, 0b00010, 0b00100, 0b01000, 0b01000, 0b01000 };
+        _digitBitmaps['8'] = new[] { 0b01110, 0b10001, 0b10001, 0b01110, 0b10001, 0b10001, 0b01110 };
+        _digitBitmaps['9'] = new[] { 0b01110, 0b10001, 0b10001, 0b01111, 0b00001, 0b00010, 0b01100 };
+    }
 
     public static void PauseMenu_Start_Difficulty_Postfix(UIPauseMenuController __instance)
     {
@@ -804,5 +888,28 @@ public static partial class Patches
     public static void RepairMinigameSimple_Initialise_Postfix(UIRebuildBedMinigameOverlayController __instance)
     {
         CoopMenuOverlaySession.Attach(__instance, CoopMenuOverlaySession.ResolveOwner(null), 0.34f, 0.025f, true, "repair minigame");
+    }
+
+    /// <summary>
+    /// The camera's own zoom limits, carried from the LateUpdate prefix to its postfix so they
+    /// can be put back after the frame.
+    /// </summary>
+    public struct TownCameraZoomState
+    {
+        public bool Applied;
+        public float MinZoom;
+        public float MaxZoom;
+        public float ZoomLimiter;
+        public bool EnforceConversationGroupZoom;
+        public float ConversationGroupZoom;
+    }
+
+    /// <summary>
+    /// What BeginTwoPlayerListScope removed, so EndTwoPlayerListScope can put it back.
+    /// </summary>
+    private struct PlayerListScopeState
+    {
+        public int SavedPlayersCount;
+        public List<PlayerFarming> HiddenPlayers;
     }
 }

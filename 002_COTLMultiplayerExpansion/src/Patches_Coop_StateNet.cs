@@ -151,7 +151,7 @@ public static partial class Patches
             isTooFar = true;
         }
 
-        widget.gameObject.SetActive(false);
+        widget.gameObject.SetActive(isTooFar);
 
         if (isTooFar)
         {

@@ -1,14 +1,191 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Logging;
 using HarmonyLib;
 using Lamb.UI;
+using Lamb.UI.FollowerInteractionWheel;
+using Lamb.UI.PauseMenu;
+using MMBiomeGeneration;
 using MMTools;
+using Rewired;
 using src.UINavigator;
 using UnityEngine;
 using State = StateMachine.State;
 
 namespace COTLMultiplayerExpansion
 {
+    [BepInPlugin("com.cotlmp.multiplayerexpansion", "COTLMP Multiplayer Expansion", "1.0.0")]
+    public sealed class Plugin : BaseUnityPlugin
+    {
+        internal static ManualLogSource Log;
+
+        // One entry per slot, P1..P8: the hues of the Knucklebones turn panel.
+        internal static readonly Color[] IndicatorColors = {
+            new Color(0.95f, 0.22f, 0.22f), new Color(0.62f, 0.35f, 0.95f), new Color(1f, 0.58f, 0.12f), new Color(0.35f, 0.68f, 1f),
+            new Color(0.25f, 0.92f, 0.38f), new Color(1f, 0.84f, 0.18f), new Color(0.15f, 0.9f, 1f), new Color(1f, 0.35f, 0.74f)
+        };
+
+        // A skeleton tint multiplies the art, so the same hues are lightened halfway to white to
+        // keep the goats readable; P1 stays white and keeps the game's own look.
+        internal static readonly Color[] GoatColors = {
+            Color.white, new Color(0.81f, 0.68f, 0.98f), new Color(1f, 0.79f, 0.56f), new Color(0.68f, 0.84f, 1f),
+            new Color(0.63f, 0.96f, 0.69f), new Color(1f, 0.92f, 0.59f), new Color(0.58f, 0.95f, 1f), new Color(1f, 0.68f, 0.87f)
+        };
+
+        private int _hooks;
+
+        private void Awake()
+        {
+            Log = Logger;
+            var harmony = new Harmony("com.cotlmp.multiplayerexpansion");
+            // Rewired must be widened to 8 players before its player manager initialises.
+            Patches.RegisterRewiredPlayerExpansionPatch(harmony);
+
+            Type[] stateArg = { typeof(StateMachine) };
+            Hook(harmony, AccessTools.Method(typeof(UIPauseMenuController), "Start"), "UIPauseMenuController.Start", postfix: nameof(Patches.PauseMenu_Start_Difficulty_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(MMConversation), "Update"), "MMConversation.Update", prefix: nameof(Patches.MMConversation_Update_InputRecovery_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(MMConversation), "Play"), "MMConversation.Play", nameof(Patches.MMConversation_Play_Prefix), nameof(Patches.MMConversation_Play_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(MMConversation), "DoClose", new[] { typeof(bool), typeof(Action), typeof(bool) }), "MMConversation.DoClose", nameof(Patches.MMConversation_DoClose_Prefix), nameof(Patches.MMConversation_DoClose_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(MMConversation), "ClearConversation"), "MMConversation.ClearConversation", postfix: nameof(Patches.MMConversation_ClearConversation_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(GameManager), "OnConversationNew"), "GameManager.OnConversationNew", prefix: nameof(Patches.GameManager_ConversationPresentation_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(GameManager), "OnConversationNext"), "GameManager.OnConversationNext", prefix: nameof(Patches.GameManager_ConversationPresentation_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(GameManager), "CameraSetTargetZoom", new[] { typeof(float) }), "GameManager.CameraSetTargetZoom", prefix: nameof(Patches.GameManager_CameraSetTargetZoom_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(BiomeConstants), "DepthOfFieldTween"), "BiomeConstants.DepthOfFieldTween", prefix: nameof(Patches.BiomeConstants_DepthOfFieldTween_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "FreezeOtherPlayersForConversation"), "CoopManager.FreezeOtherPlayersForConversation", prefix: nameof(Patches.CoopManager_ConversationFreeze_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Health), "InitHP"), "Health.InitHP", postfix: nameof(Patches.EnemyHealth_InitHP_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(EnemyGroupsChance), "InitEnemies"), "EnemyGroupsChance.InitEnemies", prefix: nameof(Patches.EnemyGroupsChance_InitEnemies_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(EnemyRoundsRandom), "GetEnemyRound"), "EnemyRoundsRandom.GetEnemyRound", postfix: nameof(Patches.EnemyRoundsRandom_GetEnemyRound_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(CameraFollowTarget), "LateUpdate"), "CameraFollowTarget.LateUpdate", nameof(Patches.CameraFollowTarget_LateUpdate_Prefix), nameof(Patches.CameraFollowTarget_LateUpdate_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_FollowerInteraction), "OnInteract", stateArg), "Interaction_FollowerInteraction.OnInteract", prefix: nameof(Patches.CoopContextInteraction_Capture_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_CookingFire), "OnInteract", stateArg), "Interaction_CookingFire.OnInteract", prefix: nameof(Patches.CoopContextInteraction_Capture_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_Kitchen), "ShowMenu"), "Interaction_Kitchen.ShowMenu", prefix: nameof(Patches.Kitchen_ShowMenu_Capture_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(UIFollowerInteractionWheelOverlayController), "Show", new[] { typeof(Follower), typeof(PlayerFarming) }), "UIFollowerInteractionWheelOverlayController.Show", postfix: nameof(Patches.FollowerWheel_Show_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(UIManager), "ShowCookingFireMenu"), "UIManager.ShowCookingFireMenu", postfix: nameof(Patches.CookingFireMenu_Show_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(UIManager), "ShowKitchenMenu"), "UIManager.ShowKitchenMenu", postfix: nameof(Patches.KitchenMenu_Show_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(UICookingMinigameOverlayController), "Initialise", new[] { typeof(Structure), typeof(Interaction) }), "UICookingMinigameOverlayController.Initialise", postfix: nameof(Patches.CookingMinigame_Initialise_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(UIRebuildBedMinigameOverlayController), "Initialise", new[] { typeof(Structure), typeof(Interaction) }), "UIRebuildBedMinigameOverlayController.Initialise(Structure, Interaction)", postfix: nameof(Patches.RepairMinigame_Initialise_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(UIRebuildBedMinigameOverlayController), "Initialise", new[] { typeof(Structure) }), "UIRebuildBedMinigameOverlayController.Initialise(Structure)", postfix: nameof(Patches.RepairMinigameSimple_Initialise_Postfix));
+
+            Hook(harmony, AccessTools.Method(typeof(UICookingMinigameOverlayController), "Update"), "UICookingMinigameOverlayController.Update", transpiler: nameof(Patches.PersonalMinigameInput_Transpiler));
+            Hook(harmony, AccessTools.Method(typeof(UIRebuildBedMinigameOverlayController), "Update"), "UIRebuildBedMinigameOverlayController.Update", transpiler: nameof(Patches.PersonalMinigameInput_Transpiler));
+            // CookAll's walker reads PlayerFarming.Instance in callbacks the compiler places in
+            // the kitchen's nested closure and iterator types.
+            int before = _hooks;
+            FieldInfo mainPlayer = AccessTools.Field(typeof(PlayerFarming), "Instance");
+            var kitchenTypes = new List<Type>(typeof(Interaction_Kitchen).GetNestedTypes(AccessTools.all)) { typeof(Interaction_Kitchen) };
+            foreach (Type type in kitchenTypes)
+                foreach (MethodInfo method in AccessTools.GetDeclaredMethods(type))
+                    if (!method.IsStatic && ReadsStaticField(method, mainPlayer))
+                        Hook(harmony, method, type.Name + "." + method.Name, transpiler: nameof(Patches.KitchenOwner_Transpiler));
+            if (_hooks == before) Log.LogWarning("[MP] Hook target Interaction_Kitchen callbacks reading PlayerFarming.Instance were not found; skipped.");
+            Hook(harmony, AccessTools.Method(typeof(Interaction_Kitchen), "CookAll"), "Interaction_Kitchen.CookAll", prefix: nameof(Patches.Kitchen_CookAll_Guard_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_RepairStructure), "OnInteract", stateArg), "Interaction_RepairStructure.OnInteract", nameof(Patches.Repair_OnInteract_Guard_Prefix), nameof(Patches.Repair_OnInteract_Claim_Postfix));
+            Hook(harmony, AccessTools.PropertyGetter(typeof(UIManager), "MenusBlocked"), "UIManager.MenusBlocked", postfix: nameof(Patches.UIManager_MenusBlocked_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction), "OnHoldToInteractStarted"), "Interaction.OnHoldToInteractStarted", prefix: nameof(Patches.IndependentHoldAction_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction), "OnInteract", stateArg), "Interaction.OnInteract", postfix: nameof(Patches.Interaction_OnInteract_OwnerRecovery_Postfix));
+            Hook(harmony, AccessTools.PropertyGetter(typeof(Interaction), "CanMultiplePlayersInteract"), "Interaction.CanMultiplePlayersInteract", postfix: nameof(Patches.Interaction_CanMultiplePlayersInteract_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_PlayerBuild), "OnInteract", stateArg), "Interaction_PlayerBuild.OnInteract", prefix: nameof(Patches.PlayerBuild_OnInteract_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(MMControlPrompt), "AssignPrompt"), "MMControlPrompt.AssignPrompt", finalizer: nameof(Patches.MMControlPrompt_AssignPrompt_Finalizer));
+            Hook(harmony, AccessTools.Method(typeof(Structure), "ProgressCompleted"), "Structure.ProgressCompleted", postfix: nameof(Patches.Structure_ProgressCompleted_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "Awake"), "CoopManager.Awake", postfix: nameof(Patches.CoopManager_Awake));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "AddPlayerFromMenu"), "CoopManager.AddPlayerFromMenu", prefix: nameof(Patches.AddPlayerFromMenu));
+            Hook(harmony, AccessTools.Method(typeof(UIPauseMenuController), "OnCoopButtonPressed"), "UIPauseMenuController.OnCoopButtonPressed", prefix: nameof(Patches.OnCoopButtonPressed));
+            Hook(harmony, AccessTools.Method(typeof(UIPauseMenuController), "RefreshCoopText"), "UIPauseMenuController.RefreshCoopText", postfix: nameof(Patches.RefreshCoopText));
+
+            Hook(harmony, AccessTools.Method(typeof(UICoopAssignController), "ConfirmSpawnButtonPress"), "UICoopAssignController.ConfirmSpawnButtonPress", prefix: nameof(Patches.ConfirmSpawnButtonPress));
+            Hook(harmony, AccessTools.Method(typeof(UICoopAssignController), "OnEnable"), "UICoopAssignController.OnEnable", prefix: nameof(Patches.CoopAssign_OnEnable_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(UIManager), "ShowPauseMenu", new[] { typeof(PlayerFarming) }), "UIManager.ShowPauseMenu", prefix: nameof(Patches.UIManager_ShowPauseMenu_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(UIManager), "ShowDetailsMenu", new[] { typeof(PlayerFarming) }), "UIManager.ShowDetailsMenu", prefix: nameof(Patches.UIManager_ShowDetailsMenu_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(UICoopAssignController), "UpdateDisplayedConnectedGamepads"), "UICoopAssignController.UpdateDisplayedConnectedGamepads", prefix: nameof(Patches.CoopAssign_UpdateDisplayedConnectedGamepads_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(UICoopAssignController), "OnShowStarted"), "UICoopAssignController.OnShowStarted", postfix: nameof(Patches.CoopAssign_OnShowStarted));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "RemovePlayerFromMenu"), "CoopManager.RemovePlayerFromMenu", prefix: nameof(Patches.RemovePlayerFromMenu));
+            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "OnEnable"), "PlayerFarming.OnEnable", prefix: nameof(Patches.PlayerFarming_OnEnable_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "SpawnCoopPlayer", new[] { typeof(int), typeof(bool), typeof(float) }), "CoopManager.SpawnCoopPlayer", postfix: nameof(Patches.SpawnCoopPlayer_Postfix));
+
+            Hook(harmony, AccessTools.Method(typeof(GameManager), "NewRun"), "GameManager.NewRun", prefix: nameof(Patches.NewRun_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "Start"), "CoopManager.Start", postfix: nameof(Patches.CoopManager_Start_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "SetSkin", new[] { typeof(bool) }), "PlayerFarming.SetSkin(bool)", postfix: nameof(Patches.SetSkin_Recolor));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "WakeAllKnockedOutPlayers"), "CoopManager.WakeAllKnockedOutPlayers", postfix: nameof(Patches.CoopManager_WakeAllKnockedOutPlayers_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "WakeAllKnockedOutPlayersWithHealth", new[] { typeof(float) }), "CoopManager.WakeAllKnockedOutPlayersWithHealth", postfix: nameof(Patches.CoopManager_WakeAllKnockedOutPlayersWithHealth_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "WakeKnockedOutPlayer", new[] { typeof(PlayerFarming), typeof(float), typeof(PlayerFarming) }), "CoopManager.WakeKnockedOutPlayer", postfix: nameof(Patches.CoopManager_WakeKnockedOutPlayer_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "ResetMainPlayerOnConversationEnd", new[] { typeof(bool), typeof(bool) }), "CoopManager.ResetMainPlayerOnConversationEnd", postfix: nameof(Patches.CoopManager_ResetMainPlayerOnConversationEnd_Postfix));
+            Hook(harmony, AccessTools.PropertyGetter(typeof(PlayerSpells), "SlowMotionSpeed"), "PlayerSpells.SlowMotionSpeed", postfix: nameof(Patches.PlayerSpells_SlowMotionSpeed_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(FollowerTask_Attention), "UndoStateAnimationChanges", new[] { typeof(Follower) }), "FollowerTask_Attention.UndoStateAnimationChanges", prefix: nameof(Patches.FollowerAttention_UndoAnimations_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(FollowerTask_Attention), "Cleanup", new[] { typeof(Follower) }), "FollowerTask_Attention.Cleanup", finalizer: nameof(Patches.FollowerAttention_Cleanup_Finalizer));
+            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "IsPlayerWithinScreenView", new[] { typeof(Vector3).MakeByRefType() }), "PlayerFarming.IsPlayerWithinScreenView", prefix: nameof(Patches.PlayerFarming_IsPlayerWithinScreenView_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "GetBlackSoul"), "PlayerFarming.GetBlackSoul", nameof(Patches.PlayerFarming_GetBlackSoul_Prefix), nameof(Patches.PlayerFarming_GetBlackSoul_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(UICultNameMenuController), "OnShowCompleted"), "UICultNameMenuController.OnShowCompleted", postfix: nameof(Patches.CultNameMenu_ShowCompleted_Postfix));
+
+            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "Update"), "PlayerFarming.Update", postfix: nameof(Patches.PlayerFarming_Update_Camera));
+            Hook(harmony, AccessTools.Method(typeof(CoopIndicatorIcon), "AnimateDamageOnIcons", new[] { typeof(PlayerFarming) }), "CoopIndicatorIcon.AnimateDamageOnIcons", prefix: nameof(Patches.CoopIndicatorIcon_AnimateDamageOnIcons_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(CoopIndicatorIcon), "SetUsername", new[] { typeof(int) }), "CoopIndicatorIcon.SetUsername", nameof(Patches.SetUsername_Prefix), nameof(Patches.SetUsername_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "RefreshPlayersCount"), "PlayerFarming.RefreshPlayersCount", postfix: nameof(Patches.RefreshPlayersCount_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_BaseTeleporter), "HandleAnimationStateEvent", new[] { typeof(Spine.TrackEntry), typeof(Spine.Event) }), "Interaction_BaseTeleporter.HandleAnimationStateEvent", prefix: nameof(Patches.TeleporterAnimEvent_Prefix), finalizer: nameof(Patches.TeleporterAnimEvent_Finalizer));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_Fishing), "Update"), "Interaction_Fishing.Update", transpiler: nameof(Patches.FishingTwoPlayerCount_Transpiler));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_Fishing), "OnInteract", stateArg), "Interaction_Fishing.OnInteract", prefix: nameof(Patches.FishingTwoPlayerScope_Prefix), finalizer: nameof(Patches.FishingTwoPlayerScope_Finalizer));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_TempleAltar), "OnInteract", stateArg), "Interaction_TempleAltar.OnInteract", prefix: nameof(Patches.TempleAltarTwoPlayerScope_Prefix), finalizer: nameof(Patches.TempleAltarTwoPlayerScope_Finalizer));
+
+            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "PositionAllPlayers", new[] { typeof(Vector3), typeof(bool) }), "PlayerFarming.PositionAllPlayers", nameof(Patches.PositionAllPlayers_Prefix), nameof(Patches.PositionAllPlayers_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Door), "OnTriggerEnter2D", new[] { typeof(Collider2D) }), "Door.OnTriggerEnter2D", prefix: nameof(Patches.Door_OnTriggerEnter2D_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(EnterBuilding), "OnTriggerEnter2D", new[] { typeof(Collider2D) }), "EnterBuilding.OnTriggerEnter2D", prefix: nameof(Patches.EnterBuilding_OnTriggerEnter2D_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(MMTransition), "Play"), "MMTransition.Play", postfix: nameof(Patches.MMTransition_Play_Postfix));
+            Hook(harmony, AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(BiomeGenerator), "ChangeRoomRoutine")), "BiomeGenerator.ChangeRoomRoutine", finalizer: nameof(Patches.BiomeChangeRoomRoutine_Finalizer));
+            Hook(harmony, AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(MMTransition), "ChangeRoomRoutine")), "MMTransition.ChangeRoomRoutine", finalizer: nameof(Patches.MMTransitionChangeRoomRoutine_Finalizer));
+
+            Hook(harmony, AccessTools.Method(typeof(HUD_Hearts), "SetWeapon", new[] { typeof(EquipmentType), typeof(int), typeof(PlayerFarming) }), "HUD_Hearts.SetWeapon", prefix: nameof(Patches.HUDHearts_SetWeapon_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(HUD_Hearts), "SetCurse", new[] { typeof(EquipmentType), typeof(int), typeof(PlayerFarming) }), "HUD_Hearts.SetCurse", prefix: nameof(Patches.HUDHearts_SetCurse_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(HUD_Heart), "SetSprite"), "HUD_Heart.SetSprite", prefix: nameof(Patches.HUDHeart_SetSprite_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(HUD_Heart), "Activate"), "HUD_Heart.Activate", prefix: nameof(Patches.HUDHeart_Activate_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_Ranchable), "FollowPlayer"), "Interaction_Ranchable.FollowPlayer", prefix: nameof(Patches.RanchFollowingCapacity_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_Ranchable), "StopFollowingPlayer"), "Interaction_Ranchable.StopFollowingPlayer", prefix: nameof(Patches.RanchFollowingCapacity_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_Ranchable), "GetLabel"), "Interaction_Ranchable.GetLabel", prefix: nameof(Patches.Ranchable_GetLabelOwner_Prefix), transpiler: nameof(Patches.Ranchable_FurnaceNullSafety_Transpiler));
+            Hook(harmony, AccessTools.Method(typeof(AnimationAdorationUI), "Hide"), "AnimationAdorationUI.Hide", transpiler: nameof(Patches.AnimationAdorationUI_Hide_Transpiler));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_DLCShrine), "OnInteract", stateArg), "Interaction_DLCShrine.OnInteract", prefix: nameof(Patches.DLCShrine_PlayerCapacity_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_DLCShrine), "Update"), "Interaction_DLCShrine.Update", prefix: nameof(Patches.DLCShrine_PlayerCapacity_Prefix));
+            Hook(harmony, AccessTools.Method(typeof(WaterInteraction), "Update"), "WaterInteraction.Update", prefix: nameof(Patches.WaterInteraction_Update_Prefix), finalizer: nameof(Patches.WaterInteraction_Finalizer));
+            Hook(harmony, AccessTools.Method(typeof(WaterInteraction), "OnTriggerExit2D", new[] { typeof(Collider2D) }), "WaterInteraction.OnTriggerExit2D", postfix: nameof(Patches.WaterInteraction_OnTriggerExit2D_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_WeaponSelectionPodium), "SetWeapon"), "Interaction_WeaponSelectionPodium.SetWeapon", postfix: nameof(Patches.WeaponPodium_SetWeapon_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_WeaponSelectionPodium), "SetCurse"), "Interaction_WeaponSelectionPodium.SetCurse", postfix: nameof(Patches.WeaponPodium_SetCurse_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_WeaponSelectionPodium), "OnEnable"), "Interaction_WeaponSelectionPodium.OnEnable", postfix: nameof(Patches.WeaponPodium_OnEnable_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(Interaction_WeaponSelectionPodium), "OnInteract", stateArg), "Interaction_WeaponSelectionPodium.OnInteract", nameof(Patches.WeaponPodium_OnInteract_Prefix), nameof(Patches.WeaponPodium_OnInteract_Postfix));
+            Hook(harmony, AccessTools.Method(typeof(HUD_Manager), "Update"), "HUD_Manager.Update", postfix: nameof(Patches.HUD_Update));
+            Hook(harmony, AccessTools.Method(typeof(CoopManager), "RefreshCoopPlayerRewired"), "CoopManager.RefreshCoopPlayerRewired", postfix: nameof(Patches.RefreshCoopPlayerRewired));
+            Hook(harmony, AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(Interaction_PlayerClearRubble), "ClearRubbleRoutine", new[] { typeof(PlayerFarming) })), "Interaction_PlayerClearRubble.ClearRubbleRoutine", finalizer: nameof(Patches.ClearRubbleRoutine_Finalizer));
+
+            // Auto-spawn when a controller is plugged in.
+            ReInput.ControllerConnectedEvent += Patches.OnControllerConnected;
+            Log.LogInfo($"[MP] Multiplayer expansion loaded; {_hooks} hooks attached.");
+        }
+
+        private void Hook(Harmony harmony, MethodBase target, string name, string prefix = null, string postfix = null, string finalizer = null, string transpiler = null)
+        {
+            if (target == null)
+            {
+                Log.LogWarning($"[MP] Hook target {name} was not found; its hooks are skipped.");
+                return;
+            }
+            harmony.Patch(target, Make(prefix), Make(postfix), Make(transpiler), Make(finalizer));
+            foreach (string hook in new[] { prefix, postfix, finalizer, transpiler })
+                if (hook != null) _hooks++;
+        }
+
+        private static HarmonyMethod Make(string hook)
+        {
+            return hook == null ? null : new HarmonyMethod(typeof(Patches), hook);
+        }
+
+        // Looks for `ldsfld field` (opcode 0x7E, then the field's token) in the method's IL.
+        private static bool ReadsStaticField(MethodInfo method, FieldInfo field)
+        {
+            byte[] il = method.GetMethodBody()?.GetILAsByteArray();
+            for (int i = 0; il != null && i + 4 < il.Length; i++)
+                if (il[i] == 0x7E && BitConverter.ToInt32(il, i + 1) == field.MetadataToken) return true;
+            return false;
+        }
+    }
+
     /// <summary>
     /// Prevents different players' in-world NPC conversations from blocking one
     /// another. The originating player keeps input authority and any companions
@@ -164,7 +341,7 @@ namespace COTLMultiplayerExpansion
                 if (IsChurchLocation() && Time.unscaledTime - _activeSince >= 20f
                     && MMConversation.isPlaying)
                 {
-                    Plugin.Log.LogWarning("[QoL] Church conversation exceeded 1 second  ; closing it to prevent a permanent temple lock.");
+                    Plugin.Log.LogWarning("[QoL] Church conversation exceeded 20 seconds; closing it to prevent a permanent temple lock.");
                     CoopEmergencyEscape.TryForceCloseConversation("church conversation watchdog");
                     EmergencyRecoverAll();
                     return;

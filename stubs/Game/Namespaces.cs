@@ -1,0 +1,46 @@
+// Stand-in for the game (Assembly-CSharp): one game type in each namespace the plugins import whose
+// other types they do not name.
+using Lamb.UI;
+using UnityEngine;
+
+namespace Map
+{
+    public class MapManager : MonoBehaviour
+    {
+    }
+}
+
+namespace MMRoomGeneration
+{
+    public class RoomGenerator : MonoBehaviour
+    {
+    }
+}
+
+namespace Lamb.UI.FollowerSelect
+{
+    public class UIFollowerSelectMenuController : UIMenuBase
+    {
+    }
+}
+
+namespace src.UI.Menus
+{
+    public class UIKnucklebonesController : UIMenuBase
+    {
+    }
+}
+
+namespace src.Extensions
+{
+    public static class TransformExtensions
+    {
+        public static void DestroyAllChildren(this Transform transform)
+        {
+            for (int i = transform.childCount - 1; i >= 0; i--)
+            {
+                Object.Destroy(transform.GetChild(i).gameObject);
+            }
+        }
+    }
+}
