@@ -68,6 +68,7 @@ public class HUD_HealthManager : MonoBehaviour
         }
         hearts.playerFarming = playerFarming;
         playerFarming.hudHearts = hearts;
+        if (playerFarming.playerSpells != null) playerFarming.playerSpells.faithAmmo = hearts.faithAmmo;
         hearts.faithAmmo.Init(playerFarming);
         hearts.coopIndicatorIcon.SetUsername(playerFarming.playerID);
     }
