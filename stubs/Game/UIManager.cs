@@ -129,9 +129,14 @@ namespace src.UINavigator
         public PlayerFarming AllowInputOnlyFromPlayer;
         private Selectable _currentSelectable;
 
+        // Moves the selection: the old button is deselected and the new one selected.
         public void NavigateToNew(Selectable selectable)
         {
+            MMButton previous = _currentSelectable as MMButton;
+            if (previous != null && previous != selectable && previous.OnDeselected != null) previous.OnDeselected();
             _currentSelectable = selectable;
+            MMButton next = selectable as MMButton;
+            if (next != null && next.OnSelected != null) next.OnSelected();
         }
 
         public void Clear()
