@@ -14,6 +14,9 @@ public class CoopManager : MonoBehaviour
     public static GameObject[] AllPlayerGameObjects = new GameObject[2];
     public static Unify.User AddtionalUser;
 
+    // The players' own skeleton asset, shared by every player.
+    private static readonly SkeletonDataAsset PlayerSkeletonAsset = new SkeletonDataAsset();
+
     public bool IsSpawningOrRemovingPlayer;
     public bool LockedAddRemoveCoopPlayer;
 
@@ -57,7 +60,9 @@ public class CoopManager : MonoBehaviour
         playerObject.AddComponent<PlayerWeapon>();
         playerObject.AddComponent<PlayerSpells>();
         playerObject.AddComponent<Interactor>();
-        CreatePart("Spine", playerObject.transform, typeof(MeshRenderer), typeof(SkeletonAnimation));
+        SkeletonAnimation spine = CreatePart("Spine", playerObject.transform, typeof(MeshRenderer), typeof(SkeletonAnimation)).GetComponent<SkeletonAnimation>();
+        spine.skeletonDataAsset = PlayerSkeletonAsset;
+        spine.skeleton = new Spine.Skeleton(PlayerSkeletonAsset.GetSkeletonData(true));
         PlayerFarming player = playerObject.AddComponent<PlayerFarming>();
         player.playerID = slot;
         player.isLamb = slot == 0;
