@@ -2,7 +2,6 @@
 // (M13), the damage flash (M26), curse-aim slow motion (M27), fervour routing (M28), the on-screen
 // test (M29), the follower-attention guards (M30) and the Lamb's stability heartbeat (M32).
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using MMTools;
@@ -16,12 +15,11 @@ namespace COTLMP.Tests
 {
     public sealed class CombatCameraTests : GameTest
     {
-        /// <summary>The co-op hub with that many players, moved into a dungeon room; one frame runs.</summary>
+        /// <summary>The co-op hub with that many players, moved into a dungeon; one frame runs.</summary>
         private static void StartDungeon(int players)
         {
             StartHub(players);
             PlayerFarming.Location = FollowerLocation.Dungeon1_1;
-            new GameObject("Room", typeof(RoomManager));
             Frames();
         }
 
@@ -134,7 +132,8 @@ namespace COTLMP.Tests
             StartDungeon(3);
             Door door = new GameObject("Door", typeof(BoxCollider2D)).AddComponent<Door>();
 
-            // P3 walks into the room door: the party vote starts and P3 waits out of sight.
+            // P3 walks into the room door (the engine's trigger message): the party vote starts and
+            // P3 waits out of sight; then the game adds P3's camera bone back.
             AccessTools.Method(typeof(Door), "OnTriggerEnter2D").Invoke(door, new object[] { Player(2).GetComponent<Collider2D>() });
             GameManager.GetInstance().AddToCamera(Player(2).CameraBone, 1f);
             Frames();
