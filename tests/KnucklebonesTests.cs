@@ -192,9 +192,9 @@ namespace COTLMP.Tests
                 Assert.Equal(StateMachine.State.Idle, Player(slot).state.CURRENT_STATE);
             });
 
-            EngineLoop.RunFor(0.6f);
+            EngineLoop.RunFor(0.5f);
             Assert.Equal(1, RecoveryPasses);
-            EngineLoop.RunFor(0.1f);
+            EngineLoop.RunFor(0.2f);
             Assert.Equal(2, RecoveryPasses);
             EngineLoop.RunFor(0.65f);
             Assert.Equal(3, RecoveryPasses);
