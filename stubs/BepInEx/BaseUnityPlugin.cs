@@ -1,8 +1,6 @@
 // Stand-in for BepInEx 5 (plugin loader): the base class of a plugin, a MonoBehaviour that the
 // chainloader adds to its manager object.
 using System.Reflection;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 
@@ -22,23 +20,9 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            if (metadata != null && Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
-            {
-                Info = info;
-            }
-            else
-            {
-                Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
-            }
-            Info.Instance = this;
             Logger = new ManualLogSource(metadata != null ? metadata.Name : GetType().Name);
-            Config = new ConfigFile();
         }
 
-        public PluginInfo Info { get; }
-
         protected ManualLogSource Logger { get; }
-
-        public ConfigFile Config { get; }
     }
 }
