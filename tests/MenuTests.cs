@@ -81,6 +81,27 @@ namespace COTLMP.Tests
         }
 
         [Fact]
+        public void M9_SecondMenuKeepsFirstOwnerHeld()
+        {
+            // The first menu is the cooking fire: closing the follower wheel frees everyone (M5).
+            Hub(4);
+            PlayerFarming p2 = Player(1), p3 = Player(2);
+            p2.state.CURRENT_STATE = StateMachine.State.Moving;
+            Spawn<Interaction_CookingFire>("Cooking Fire", Vector3.zero).OnInteract(p2.state);
+            OpenFollowerWheel(p3);
+            EngineLoop.RunFor(0.3f);
+
+            Assert.Equal(StateMachine.State.InActive, p2.state.CURRENT_STATE);
+            Assert.Equal(StateMachine.State.InActive, p3.state.CURRENT_STATE);
+            Assert.NotEqual(StateMachine.State.InActive, Player(0).state.CURRENT_STATE);
+            Assert.NotEqual(StateMachine.State.InActive, Player(3).state.CURRENT_STATE);
+
+            Object.FindObjectOfType<UICookingFireMenuController>().Hide();
+            Assert.Equal(StateMachine.State.Moving, p2.state.CURRENT_STATE);
+            Assert.Equal(StateMachine.State.InActive, p3.state.CURRENT_STATE);
+        }
+
+        [Fact]
         public void M9_OverlaysClosedOnTransition()
         {
             Hub(3);

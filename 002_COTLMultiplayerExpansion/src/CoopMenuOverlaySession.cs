@@ -858,7 +858,7 @@ namespace COTLMultiplayerExpansion
                 return;
             foreach (PlayerFarming player in PlayerFarming.players)
             {
-                if (player == null || ReferenceEquals(player, _owner) || player.state == null || player.state.CURRENT_STATE != StateMachine.State.InActive)
+                if (player == null || ReferenceEquals(player, _owner) || IsOwnerOfActiveSession(player) || player.state == null || player.state.CURRENT_STATE != StateMachine.State.InActive)
                     continue;
                 StateMachine.State fallback = StateMachine.State.Idle;
                 if (StateSnapshot.TryGetValue(player.playerID, out StateMachine.State snapshot))
