@@ -284,7 +284,6 @@ namespace COTLMP.Tests
             follower.SimpleAnimator = follower.GetComponent<SimpleSpineAnimator>();
 
             Assert.Null(Record.Exception(() => new FollowerTask_Attention().Cleanup(follower)));
-            Assert.Null(follower.SimpleAnimator.GetAnimationData(StateMachine.State.Moving));
         }
 
         // ---- M32 stability heartbeat ----

@@ -892,9 +892,6 @@ namespace COTLMultiplayerExpansion
                 }
                 _templeAltarForceRitualField?.SetValue(altar, false);
             }
-            // Every player is freed below, so no separate release of the extra players stays
-            // queued.
-            _templeExtraReleaseQueued = false;
 
             if (PlayerFarming.players != null)
             {

@@ -13,14 +13,11 @@ namespace DG.Tweening
 {
     public enum Ease
     {
-        Unset,
         OutBack
     }
 
     public abstract class Tween
     {
-        internal Ease ease = Ease.Unset;
-        internal bool isIndependentUpdate;
     }
 
     public class Tweener : Tween
@@ -43,13 +40,11 @@ namespace DG.Tweening
     {
         public static T SetEase<T>(this T t, Ease ease) where T : Tween
         {
-            t.ease = ease;
             return t;
         }
 
         public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween
         {
-            t.isIndependentUpdate = isIndependentUpdate;
             return t;
         }
     }

@@ -59,7 +59,6 @@ public class Health : MonoBehaviour
 public class GroupProbability
 {
     public GameObject GroupObject;
-    public float Probability = 1f;
 }
 
 /// <summary>

@@ -40,8 +40,6 @@ namespace Lamb.UI
     // Base of every menu: Show opens it and pauses the simulation, Hide closes it.
     public class UIMenuBase : MonoBehaviour
     {
-        public event Action OnShow;
-        public event Action OnShown;
         public event Action OnHide;
         public event Action OnHidden;
 
@@ -53,9 +51,7 @@ namespace Lamb.UI
             IsShowing = true;
             SimulationManager.Pause();
             OnShowStarted();
-            if (OnShow != null) OnShow();
             OnShowCompleted();
-            if (OnShown != null) OnShown();
         }
 
         public void Hide(bool immediate = false)

@@ -80,8 +80,6 @@ namespace Rewired
 
             public IList<Joystick> Joysticks => joysticks.AsReadOnly();
 
-            public int joystickCount => joysticks.Count;
-
             // Stand-in only: plugs in a joystick with that name (for example "vJoy Device"), assigned to
             // no player, and raises ControllerConnectedEvent.
             public Joystick ConnectJoystick(string name)

@@ -45,8 +45,6 @@ namespace Spine
         public Animation Animation { get; }
     }
 
-    // The stand-in has no animation clock: an animation queued with AddAnimation becomes the
-    // track's current one at once, as if the one before had already finished.
     public class AnimationState
     {
         private readonly Dictionary<int, TrackEntry> tracks = new Dictionary<int, TrackEntry>();
@@ -60,11 +58,6 @@ namespace Spine
             TrackEntry entry = new TrackEntry(new Animation(animationName));
             tracks[trackIndex] = entry;
             return entry;
-        }
-
-        public TrackEntry AddAnimation(int trackIndex, string animationName, bool loop, float delay)
-        {
-            return SetAnimation(trackIndex, animationName, loop);
         }
 
         public TrackEntry GetCurrent(int trackIndex)

@@ -4,29 +4,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float orthographicSize = 5f;
-        public float fieldOfView = 60f;
-
-        // The first enabled camera tagged MainCamera, otherwise the first enabled camera.
-        public static Camera main
-        {
-            get
-            {
-                Camera first = null;
-                foreach (Camera camera in FindObjectsOfType<Camera>())
-                {
-                    if (!camera.enabled)
-                    {
-                        continue;
-                    }
-                    if (camera.CompareTag("MainCamera"))
-                    {
-                        return camera;
-                    }
-                    first = first ?? camera;
-                }
-                return first;
-            }
-        }
 
         private float PixelsPerUnit => Screen.height / (2f * orthographicSize);
 

@@ -24,13 +24,8 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        private float m_Alpha = 1f;
-
         public void SetAlpha(float alpha)
         {
-            m_Alpha = alpha;
         }
-
-        public float GetAlpha() => m_Alpha;
     }
 }

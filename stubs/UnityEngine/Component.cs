@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine (engine core): Component, Behaviour and MonoBehaviour with their messages,
-// coroutines and Invoke, run by the frame loop in Engine.cs.
+// Stand-in for UnityEngine (engine core): Component, Behaviour and MonoBehaviour with their messages
+// and coroutines, run by the frame loop in Engine.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,7 +39,6 @@ namespace UnityEngine
             set => m_GameObject.tag = value;
         }
 
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
 
@@ -89,8 +88,6 @@ namespace UnityEngine
                 Engine.OnEnabledChanged(this);
             }
         }
-
-        public bool isActiveAndEnabled => !m_Destroyed && m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -101,12 +98,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
 
-        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(this, routine);
-
-        public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
-
         public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
-
-        public void Invoke(string methodName, float time) => Engine.Invoke(this, methodName, time);
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine (engine core): Coroutine and the yield instructions the frame loop understands.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -12,18 +11,14 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Routine;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal int m_ResumeFrame;
         internal float m_ResumeTime = float.NegativeInfinity;
-        internal bool m_EndOfFrame;
-        internal Coroutine m_WaitFor;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Routine = routine;
             m_Stack.Push(routine);
         }
     }
@@ -36,10 +31,6 @@ namespace UnityEngine
         {
             m_Seconds = seconds;
         }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
     }
 
     public abstract class CustomYieldInstruction : IEnumerator
@@ -86,29 +77,5 @@ namespace UnityEngine
         {
             m_WaitUntilTime = -1f;
         }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting => m_Predicate();
     }
 }

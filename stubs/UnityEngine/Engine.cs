@@ -16,7 +16,6 @@ namespace UnityEngine
         private static readonly List<KeyValuePair<Object, float>> s_PendingDestroy = new List<KeyValuePair<Object, float>>();
         private static readonly HashSet<Object> s_Destroying = new HashSet<Object>(ReferenceComparer.Instance);
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        private static readonly List<PendingInvoke> s_Invokes = new List<PendingInvoke>();
         private static readonly Dictionary<Type, Dictionary<string, MethodInfo>> s_Messages = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 
         private const BindingFlags DeclaredInstance = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -29,8 +28,6 @@ namespace UnityEngine
         {
             s_Objects.Add(go);
         }
-
-        internal static GameObject[] AllGameObjects() => s_Objects.ToArray();
 
         // A transform moved to the scene root becomes the last root object, as in Unity.
         internal static void MoveRootToEnd(GameObject go)
@@ -447,7 +444,6 @@ namespace UnityEngine
                     if (c is MonoBehaviour mb)
                     {
                         StopAllCoroutines(mb);
-                        CancelInvokes(mb);
                     }
                     c.m_Destroyed = true;
                 }
@@ -470,7 +466,6 @@ namespace UnityEngine
                 {
                     InvokeMessage(mb, "OnDestroy");
                 }
-                CancelInvokes(mb);
             }
             component.m_Destroyed = true;
             component.m_GameObject?.m_Components.Remove(component);
@@ -488,7 +483,6 @@ namespace UnityEngine
             }
             s_PendingDestroy.RemoveAll(entry => entry.Key.m_Destroyed);
             s_Coroutines.RemoveAll(c => c.m_Done || c.m_Owner.m_Destroyed);
-            s_Invokes.RemoveAll(i => i.Owner.m_Destroyed);
         }
 
         // ---- Instantiate ----
@@ -500,13 +494,6 @@ namespace UnityEngine
                 throw new ArgumentException("The Object you want to instantiate is null.");
             }
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                Object copy = (Object)s_MemberwiseClone.Invoke(original, null);
-                copy.AssignNewInstanceID();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(ReferenceComparer.Instance);
             GameObject root = CloneTree(source, map);
             foreach (KeyValuePair<Object, Object> pair in map)
@@ -551,8 +538,6 @@ namespace UnityEngine
             ApplyActivation(tree, before);
             return original is GameObject ? root : map[original];
         }
-
-        private static readonly MethodInfo s_MemberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
@@ -648,7 +633,7 @@ namespace UnityEngine
             return value;
         }
 
-        // ---- Coroutines and Invoke ----
+        // ---- Coroutines ----
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -694,7 +679,6 @@ namespace UnityEngine
                     if (c.m_Stack.Count == 0)
                     {
                         c.m_Done = true;
-                        ResumeWaitersOf(c);
                         return;
                     }
                     continue;
@@ -702,21 +686,13 @@ namespace UnityEngine
                 object yielded = top.Current;
                 c.m_ResumeFrame = Time.frameCount + 1;
                 c.m_ResumeTime = float.NegativeInfinity;
-                c.m_EndOfFrame = false;
-                c.m_WaitFor = null;
                 switch (yielded)
                 {
                     case IEnumerator nested:
                         c.m_Stack.Push(nested);
                         continue;
-                    case Coroutine other when !other.m_Done:
-                        c.m_WaitFor = other;
-                        return;
                     case WaitForSeconds wait:
                         c.m_ResumeTime = Time.time + wait.m_Seconds;
-                        return;
-                    case WaitForEndOfFrame _:
-                        c.m_EndOfFrame = true;
                         return;
                     default:
                         return;
@@ -724,20 +700,7 @@ namespace UnityEngine
             }
         }
 
-        // A coroutine waiting on another one goes on as soon as that one ends, as in Unity.
-        private static void ResumeWaitersOf(Coroutine finished)
-        {
-            foreach (Coroutine waiter in s_Coroutines.ToArray())
-            {
-                if (waiter.m_WaitFor == finished && !waiter.m_Done && !waiter.m_Owner.m_Destroyed)
-                {
-                    waiter.m_WaitFor = null;
-                    Advance(waiter);
-                }
-            }
-        }
-
-        internal static void RunCoroutines(bool endOfFrame)
+        internal static void RunCoroutines()
         {
             foreach (Coroutine c in s_Coroutines.ToArray())
             {
@@ -750,42 +713,13 @@ namespace UnityEngine
                     c.m_Done = true;
                     continue;
                 }
-                if (endOfFrame != c.m_EndOfFrame)
+                if (Time.frameCount < c.m_ResumeFrame || Time.time < c.m_ResumeTime)
                 {
                     continue;
                 }
-                if (c.m_WaitFor != null && !c.m_WaitFor.m_Done)
-                {
-                    continue;
-                }
-                if (c.m_WaitFor == null && !endOfFrame && (Time.frameCount < c.m_ResumeFrame || Time.time < c.m_ResumeTime))
-                {
-                    continue;
-                }
-                c.m_EndOfFrame = false;
-                c.m_WaitFor = null;
                 Advance(c);
             }
             s_Coroutines.RemoveAll(c => c.m_Done);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.m_Done = true;
-            }
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_Coroutines)
-            {
-                if (c.m_Owner == owner && c.m_Routine == routine)
-                {
-                    c.m_Done = true;
-                }
-            }
         }
 
         internal static void StopAllCoroutines(MonoBehaviour owner)
@@ -797,45 +731,6 @@ namespace UnityEngine
                     c.m_Done = true;
                 }
             }
-        }
-
-        internal static void Invoke(MonoBehaviour owner, string methodName, float time)
-        {
-            s_Invokes.Add(new PendingInvoke { Owner = owner, Method = methodName, Due = Time.time + time });
-        }
-
-        internal static void CancelInvokes(MonoBehaviour owner)
-        {
-            s_Invokes.RemoveAll(i => (object)i.Owner == owner);
-        }
-
-        internal static void RunInvokes()
-        {
-            foreach (PendingInvoke pending in s_Invokes.ToArray())
-            {
-                if (pending.Owner.m_Destroyed)
-                {
-                    s_Invokes.Remove(pending);
-                    continue;
-                }
-                if (pending.Due > Time.time || !s_Invokes.Remove(pending))
-                {
-                    continue;
-                }
-                if (FindMessage(pending.Owner.GetType(), pending.Method) == null)
-                {
-                    Debug.LogError("Trying to Invoke method: " + pending.Owner.GetType().Name + "." + pending.Method + " couldn't be called.");
-                    continue;
-                }
-                InvokeMessage(pending.Owner, pending.Method);
-            }
-        }
-
-        private sealed class PendingInvoke
-        {
-            public MonoBehaviour Owner;
-            public string Method;
-            public float Due;
         }
 
         // ---- The frame ----
@@ -889,10 +784,8 @@ namespace UnityEngine
                 }
             }
             SendToAll("Update");
-            RunCoroutines(false);
-            RunInvokes();
+            RunCoroutines();
             SendToAll("LateUpdate");
-            RunCoroutines(true);
             ProcessPendingDestroys();
         }
 
@@ -912,8 +805,8 @@ namespace UnityEngine
         // Unscaled seconds per frame.
         public static float FrameTime = 1f / 60f;
 
-        // One frame: clocks and keys advance, then Start, Update, coroutines and Invoke, LateUpdate,
-        // end-of-frame coroutines and the deferred destroys.
+        // One frame: clocks and keys advance, then Start, Update, coroutines, LateUpdate and the
+        // deferred destroys.
         public static void Step(int frames = 1)
         {
             for (int i = 0; i < frames; i++)
@@ -934,7 +827,7 @@ namespace UnityEngine
         }
 
         // Destroys every object at once (OnDisable/OnDestroy run) except the DontDestroyOnLoad ones,
-        // whose coroutines and invokes go on; releases every key and sets timeScale back to 1.
+        // whose coroutines go on; releases every key and sets timeScale back to 1.
         // Time keeps running.
         public static void ResetScene()
         {

@@ -76,7 +76,6 @@ namespace UnityEngine
             set => m_Tag = value ?? "Untagged";
         }
 
-        public bool CompareTag(string tag) => m_Tag == tag;
 
         public void SetActive(bool value)
         {

@@ -32,12 +32,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => m_InstanceID;
 
-        internal void AssignNewInstanceID()
-        {
-            m_InstanceID = ++s_NextInstanceId;
-            m_Destroyed = false;
-        }
-
         public override int GetHashCode() => m_InstanceID;
 
         public override bool Equals(object other)
@@ -84,11 +78,6 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t)
         {
             Engine.DestroyLater(obj, t);
-        }
-
-        public static void DestroyImmediate(Object obj)
-        {
-            Engine.DestroyNow(obj);
         }
 
         public static void DontDestroyOnLoad(Object target)

@@ -23,19 +23,6 @@ namespace UnityEngine
     {
     }
 
-    public enum FilterMode
-    {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
-    }
-
-    public enum TextureWrapMode
-    {
-        Repeat = 0,
-        Clamp = 1
-    }
-
     public enum TextureFormat
     {
         Alpha8 = 1,
@@ -48,8 +35,6 @@ namespace UnityEngine
     {
         public int width { get; internal set; }
         public int height { get; internal set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
     }
 
     public sealed class Texture2D : Texture
@@ -70,21 +55,6 @@ namespace UnityEngine
             this.width = Math.Max(0, width);
             this.height = Math.Max(0, height);
             m_Pixels = new Color[this.width * this.height];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height)
-            {
-                m_Pixels[y * width + x] = color;
-            }
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, Math.Max(0, width - 1));
-            y = Mathf.Clamp(y, 0, Math.Max(0, height - 1));
-            return m_Pixels.Length > 0 ? m_Pixels[y * width + x] : Color.clear;
         }
 
         public void SetPixels(Color[] colors)

@@ -1,14 +1,6 @@
-// Stand-in for UnityEngine.SceneManagement: the active scene's name and the load events, plain.
-using System;
-
+// Stand-in for UnityEngine.SceneManagement: the active scene's name, plain.
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode
-    {
-        Single = 0,
-        Additive = 1
-    }
-
     public struct Scene
     {
         internal Scene(string name)
@@ -23,25 +15,6 @@ namespace UnityEngine.SceneManagement
     {
         private static Scene s_Active = new Scene("Main");
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-
-        public static event Action<Scene, Scene> activeSceneChanged;
-
         public static Scene GetActiveScene() => s_Active;
-
-        // Loading only renames the active scene and raises the events; no object is unloaded.
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            Scene previous = s_Active;
-            Scene loaded = new Scene(sceneName);
-            if (mode == LoadSceneMode.Single)
-            {
-                s_Active = loaded;
-                activeSceneChanged?.Invoke(previous, loaded);
-            }
-            sceneLoaded?.Invoke(loaded, mode);
-        }
     }
 }

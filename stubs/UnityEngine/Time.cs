@@ -66,11 +66,7 @@ namespace UnityEngine
             s_HeldLastFrame.Clear();
         }
 
-        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
-
         public static bool GetKeyDown(KeyCode key) => s_Held.Contains(key) && !s_HeldLastFrame.Contains(key);
-
-        public static bool GetKeyUp(KeyCode key) => !s_Held.Contains(key) && s_HeldLastFrame.Contains(key);
 
         public static bool GetMouseButtonDown(int button) => false;
     }
@@ -157,12 +153,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue) => s_Values.TryGetValue(key, out int value) ? value : defaultValue;
 
         public static void SetInt(string key, int value) => s_Values[key] = value;
-
-        public static bool HasKey(string key) => s_Values.ContainsKey(key);
-
-        public static void DeleteKey(string key) => s_Values.Remove(key);
-
-        public static void DeleteAll() => s_Values.Clear();
 
         public static void Save()
         {

@@ -18,18 +18,6 @@ namespace UnityEngine
         {
         }
 
-        public Vector3 localPosition
-        {
-            get => m_LocalPosition;
-            set => m_LocalPosition = value;
-        }
-
-        public Quaternion localRotation
-        {
-            get => m_LocalRotation;
-            set => m_LocalRotation = value;
-        }
-
         public Vector3 localScale
         {
             get => m_LocalScale;
@@ -46,12 +34,6 @@ namespace UnityEngine
         {
             get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
             set => m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
-        }
-
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
         }
 
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
@@ -179,8 +161,6 @@ namespace UnityEngine
             siblings.Remove(this);
             siblings.Insert(Math.Max(0, Math.Min(index, siblings.Count)), this);
         }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 

@@ -14,9 +14,6 @@ namespace UnityEngine.UI
         [SerializeField]
         private bool m_RaycastTarget = true;
 
-        [SerializeField]
-        private Material m_Material;
-
         public virtual Color color
         {
             get => m_Color;
@@ -27,12 +24,6 @@ namespace UnityEngine.UI
         {
             get => m_RaycastTarget;
             set => m_RaycastTarget = value;
-        }
-
-        public virtual Material material
-        {
-            get => m_Material;
-            set => m_Material = value;
         }
 
         public RectTransform rectTransform => transform as RectTransform;
