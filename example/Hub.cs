@@ -13,8 +13,7 @@ namespace Example
         public static CoopManager Start(int playerCount)
         {
             PlayerFarming.Location = FollowerLocation.Base;
-            GameObject camera = new GameObject("Main Camera", typeof(Camera), typeof(CameraManager), typeof(CameraFollowTarget));
-            camera.tag = "MainCamera";
+            new GameObject("Main Camera", typeof(Camera), typeof(CameraManager), typeof(CameraFollowTarget));
             new GameObject("GameManager", typeof(GameManager), typeof(BiomeConstants));
             new GameObject("HUD", typeof(HUD_Manager));
             new GameObject("UI", typeof(UIManager), typeof(UINavigatorNew));

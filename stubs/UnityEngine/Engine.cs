@@ -559,7 +559,6 @@ namespace UnityEngine
             GameObject go = new GameObject(source.name, transform);
             go.m_ActiveSelf = source.m_ActiveSelf;
             go.layer = source.layer;
-            go.tag = source.tag;
             map[source] = go;
             map[sourceTransform] = transform;
             foreach (Component component in source.m_Components)

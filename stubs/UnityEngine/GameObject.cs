@@ -11,7 +11,6 @@ namespace UnityEngine
         internal Transform m_Transform;
         internal bool m_ActiveSelf = true;
         internal bool m_DontDestroyOnLoad;
-        private string m_Tag = "Untagged";
 
         public GameObject() : this("New Game Object")
         {
@@ -69,13 +68,6 @@ namespace UnityEngine
         }
 
         public int layer { get; set; }
-
-        public string tag
-        {
-            get => m_Tag;
-            set => m_Tag = value ?? "Untagged";
-        }
-
 
         public void SetActive(bool value)
         {
