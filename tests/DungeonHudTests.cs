@@ -21,19 +21,6 @@ namespace COTLMP.Tests
             return new GameObject(name, typeof(T)).GetComponent<T>();
         }
 
-        /// <summary>
-        /// A session that starts solo (so the plugin's CoopManager.Start hook drops the extra
-        /// slots an earlier session wanted back), then that many players join and settle.
-        /// </summary>
-        private static void Session(int players)
-        {
-            CoopManager.CoopActive = false;
-            StartHub(1);
-            Frames(1);
-            for (int slot = 1; slot < players; slot++) CoopManager.Instance.SpawnCoopPlayer(slot, false);
-            Frames(60);
-        }
-
         /// <summary>The session, then a new run (run flags and podium clones start over).</summary>
         private static void StartRun(int players)
         {

@@ -50,6 +50,19 @@ namespace COTLMP.Tests
             return Example.Hub.Start(players);
         }
 
+        /// <summary>
+        /// A session that starts solo (so the plugin's CoopManager.Start hook drops the extra
+        /// slots an earlier session wanted back), then that many players join and settle.
+        /// </summary>
+        protected static void Session(int players)
+        {
+            CoopManager.CoopActive = false;
+            StartHub(1);
+            Frames(1);
+            for (int slot = 1; slot < players; slot++) CoopManager.Instance.SpawnCoopPlayer(slot, false);
+            Frames(60);
+        }
+
         protected static PlayerFarming Player(int slot)
         {
             return PlayerFarming.players.Find(p => p != null && p.playerID == slot);

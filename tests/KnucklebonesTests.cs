@@ -67,10 +67,10 @@ namespace COTLMP.Tests
         [Fact]
         public void K1_TurnOrderRestartsAfterPlayerLeaves()
         {
-            CoopManager coop = StartHub(4);
+            Session(4);
             KBGameScreen screen = NewMatch();
             for (int column = 0; column < 3; column++) HumanTurn(screen, column);
-            coop.RemoveCoopPlayer(Player(3));
+            CoopManager.Instance.RemoveCoopPlayer(Player(3));
             Frames();
             Assert.Equal("P1  TURN", HumanTurn(screen, 0));
             Assert.Equal("P2  TURN", HumanTurn(screen, 1));

@@ -191,10 +191,13 @@ namespace COTLMultiplayerExpansion
             }
             _timingActivityOwner = null;
             _timingActivityClaimedAt = -100f;
-            // Ending the minigame also frees the kitchen claim, so the player can leave the
-            // kitchen flow in one step.
-            _kitchenMenuOwner = null;
-            _kitchenMenuClaimedAt = -100f;
+            // Ending the minigame also frees the player's own kitchen claim, so the player can
+            // leave the kitchen flow in one step. Another player's claim stays.
+            if (_kitchenMenuOwner == owner)
+            {
+                _kitchenMenuOwner = null;
+                _kitchenMenuClaimedAt = -100f;
+            }
         }
 
         public static void CapturePlayerStates(PlayerFarming owner)
@@ -410,6 +413,7 @@ namespace COTLMultiplayerExpansion
             // Every other session name passes without any claim.
             bool claimAccepted = (sessionName != "cooking menu" && sessionName != "kitchen menu" || TryClaimKitchenMenu(owner)) && ((sessionName != "cooking minigame" && sessionName != "repair minigame") || TryClaimTimingActivity(owner, sessionName));
             CoopMenuOverlaySession session = menu.gameObject.GetComponent<CoopMenuOverlaySession>();
+            bool reattached = session != null;
             if (session == null)
                 session = menu.gameObject.AddComponent<CoopMenuOverlaySession>();
             session._owner = owner;
@@ -419,6 +423,7 @@ namespace COTLMultiplayerExpansion
             session._restoreConversationCamera = restoreConversationCamera;
             session._sessionName = sessionName ?? "context menu";
             session._sessionEnded = false;
+            session._timingCloseRequested = false;
             // A refused claim still configures the component first, so EndSession and the cancel
             // path see the right owner and session name.
             if (!claimAccepted)
@@ -440,7 +445,6 @@ namespace COTLMultiplayerExpansion
             // badge is removed so a fresh one is made for the new owner.
             session._worldReleased = false;
             session._visualApplied = false;
-            session._timingCloseRequested = false;
             session._visualRoots.Clear();
             // The owner's pre-menu state must be recorded before the session is registered, while
             // it still reflects the world and not the menu.
@@ -456,6 +460,10 @@ namespace COTLMultiplayerExpansion
             // Binding to OnHide ends the session when the game closes the menu through its normal
             // path.
             session.BindMenu(menu.GetComponent<UIMenuBase>());
+            // Unity runs Start once per component, so a reused session runs its opening steps
+            // again here.
+            if (reattached && session.gameObject.activeInHierarchy)
+                session.StartCoroutine(session.Start());
         }
 
         private Lamb.UI.UIMenuBase _boundMenu;

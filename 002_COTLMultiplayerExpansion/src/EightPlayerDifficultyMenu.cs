@@ -89,9 +89,7 @@ internal static class EightPlayerDifficultyMenu
 
     public static void Attach(UIPauseMenuController pauseMenu)
     {
-        // The name check stops a second copy when Attach runs again on a pause menu that already
-        // has the row.
-        if (pauseMenu == null || CoopButtonField == null || pauseMenu.transform.Find("COTLMP 8P Difficulty Button") != null)
+        if (pauseMenu == null || CoopButtonField == null)
             return;
 
         MMButton sourceButton = CoopButtonField.GetValue(pauseMenu) as MMButton;
@@ -100,6 +98,11 @@ internal static class EightPlayerDifficultyMenu
             Plugin.Log.LogWarning("[8PDifficulty] Pause menu button template was unavailable");
             return;
         }
+        // The name check stops a second copy when Attach runs again on a pause menu that already
+        // has the row. The row sits beside the coop button, which may be nested in a layout
+        // container, so the check looks under the button's parent.
+        if (sourceButton.transform.parent.Find("COTLMP 8P Difficulty Button") != null)
+            return;
 
         try
         {

@@ -520,18 +520,22 @@ namespace COTLMultiplayerExpansion
                 }
             }
 
-            // The new slot index equals the current player count, so slots fill in order; for
-            // example, with three players the next one uses slot 3.
+            // The new slot index starts at the current player count, so slots fill in order; for
+            // example, with three players the next one uses slot 3. A goat removed from a lower
+            // slot leaves that count on a slot still in use, so used slots are skipped.
             int slotIndex = PlayerFarming.playersCount;
+            while (slotIndex < 8 && FindActivePlayerBySlot(slotIndex) != null) slotIndex++;
             Plugin.Log.LogInfo($"OnControllerConnected: auto-assigning to slot {slotIndex}");
 
             // Assign controller to the new slot
             for (int k = 0; k < 8; k++)
             {
                 Player p = RewiredInputManager.GetPlayer(k);
-                p.controllers.RemoveController(controller);
+                if (p != null) p.controllers.RemoveController(controller);
             }
             Player newP = RewiredInputManager.GetPlayer(slotIndex);
+            // A slot without a Rewired player cannot take the controller, so nothing spawns.
+            if (newP == null) return;
             // The second argument takes the controller away from any other player, as a second
             // safeguard.
             newP.controllers.AddController(controller, true);

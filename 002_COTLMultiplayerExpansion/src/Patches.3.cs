@@ -205,6 +205,9 @@ namespace COTLMultiplayerExpansion
                 nextSlot = 1;
             for (int i = 0; i < options.Length && i < joysticks.Count; i++)
             {
+                // A goat removed from a lower slot leaves the count on a slot still in use, so
+                // used slots are skipped.
+                while (nextSlot < 8 && FindActivePlayerBySlot(nextSlot) != null) nextSlot++;
                 // Slot 7 is the last goat slot, so joysticks beyond that stay unassigned.
                 if (nextSlot >= 8) break;
 

@@ -237,6 +237,12 @@ namespace COTLMultiplayerExpansion
 	            // Reset auto-respawn guard for a new biome/startup
 	            _delayedRespawnAfterReviveQueued = false;
 	            _nextAutoRespawnHeartbeatAt = 0f;
+	            // A new co-op manager replaces the one that hosted the respawn, podium and entrance
+	            // routines. Unity runs no finally block of a coroutine stopped with its host, so
+	            // their running flags are cleared here.
+	            _autoRespawnRoutineRunning = false;
+	            _podiumCloneBuildBusy = false;
+	            _p2EntranceGuardRunning = false;
 	            // Force an immediate room stabilizer check for the current room.
 	            _nextDungeonRoomStabilizeCheckAt = 0f;
 	            // The resets above run even when co-op is off; only the respawn work below needs

@@ -869,10 +869,12 @@ namespace COTLMultiplayerExpansion
                 CodeInstruction ins = source[i];
 
                 // The instance getter consumes the list reference; the static replacement takes it
-                // as its one argument and pushes an int, as the getter did.
+                // as its one argument and pushes an int, as the getter did. Only opcode and
+                // operand change, so a branch to this instruction keeps its label and block.
                 if (getCount != null && replacement != null && ins.Calls(getCount))
                 {
-                    source[i] = new CodeInstruction(OpCodes.Call, replacement);
+                    ins.opcode = OpCodes.Call;
+                    ins.operand = replacement;
                     continue;
                 }
 
@@ -880,7 +882,8 @@ namespace COTLMultiplayerExpansion
                 if (playersCount != null && replacementStatic != null &&
                     ins.opcode == OpCodes.Ldsfld && object.Equals(ins.operand, playersCount))
                 {
-                    source[i] = new CodeInstruction(OpCodes.Call, replacementStatic);
+                    ins.opcode = OpCodes.Call;
+                    ins.operand = replacementStatic;
                 }
             }
 

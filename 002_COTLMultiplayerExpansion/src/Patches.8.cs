@@ -21,7 +21,7 @@ namespace COTLMultiplayerExpansion
         {
             // Never let two builds overlap and clone a second generation.
             while (_podiumCloneBuildBusy) yield return null;
-            // The flag is cleared only in the finally block below, so a build that throws does not
+            // The flag is cleared in the finally block below, so a build that throws does not
             // leave later builds waiting forever.
             _podiumCloneBuildBusy = true;
 
@@ -178,8 +178,9 @@ namespace COTLMultiplayerExpansion
             }
             finally
             {
-                // The finally block also runs when the coroutine is stopped or its host destroyed
-                // mid-loop, so the counters, staging holder and busy flag are always released.
+                // The finally block runs when the loop ends or throws, so the counters, staging
+                // holder and busy flag are released. A coroutine stopped with its host runs no
+                // finally block; CoopManager_Start_Postfix_Inner clears the busy flag then.
                 DataManager.Instance.CurrentRunWeaponLevel = runWeaponLevelBeforeCloning;
                 DataManager.Instance.CurrentRunCurseLevel = runCurseLevelBeforeCloning;
                 // Destroying the holder removes only the holder, because every clone was

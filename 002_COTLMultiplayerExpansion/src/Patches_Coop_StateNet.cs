@@ -728,10 +728,9 @@ public static partial class Patches
                 // controller never pass the same joystick between them in one pass.
                 if (stick == null || reassignedThisTick.Contains(stick.id)) continue;
                 int ownerSlot = FindJoystickOwnerSlot(stick);
-                // A joystick can be taken if nobody owns it or its owner is not expected to keep
-                // one. Slot 0 never counts as expected, so a joystick owned by slot 0 can be taken
-                // at once.
-                if (ownerSlot < 0 || !IsSlotExpectedToKeepJoystick(ownerSlot, activeGoatSlots))
+                // A joystick can be taken if nobody owns it or its goat owner is not expected to
+                // keep one. A joystick owned by slot 0, the Lamb, is only the last resort below.
+                if (ownerSlot < 0 || (ownerSlot > 0 && !IsSlotExpectedToKeepJoystick(ownerSlot, activeGoatSlots)))
                 {
                     picked = stick;
                     pickedFromSlot = ownerSlot;
