@@ -146,6 +146,22 @@ namespace COTLMP.Tests
         }
 
         [Fact]
+        public void M35_PodiumBuildCutByASceneChangeBuildsInTheNextRun()
+        {
+            StartRun(4);
+            EnterDungeonRoom("Assets/Rooms/Weapon Room.prefab");
+            Spawn<Podium>("Weapon Podium").SetWeapon(EquipmentType.Sword, 1);
+            Assert.Empty(Named("WeaponPodium_P4")); // the build waits between its clones
+
+            EngineLoop.ResetScene();
+            StartRun(4);
+            EnterDungeonRoom("Assets/Rooms/Weapon Room.prefab");
+            Spawn<Podium>("Weapon Podium").SetWeapon(EquipmentType.Sword, 1);
+            EngineLoop.RunFor(0.5f);
+            Assert.Single(Named("WeaponPodium_P4"));
+        }
+
+        [Fact]
         public void M35_AffinityRelaxedForThreePlayers()
         {
             Session(3);

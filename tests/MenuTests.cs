@@ -102,6 +102,19 @@ namespace COTLMP.Tests
         }
 
         [Fact]
+        public void M9_ReopenedMenuGetsItsOverlayAgain()
+        {
+            Hub(3);
+            UIFollowerInteractionWheelOverlayController wheel = OpenFollowerWheel(Player(1));
+            EngineLoop.RunFor(0.3f);
+            wheel.Hide();
+
+            wheel.Show(null, Player(2));
+            EngineLoop.RunFor(0.3f);
+            Assert.NotNull(wheel.transform.Find("COTLMP Menu Owner P3"));
+        }
+
+        [Fact]
         public void M9_OverlaysClosedOnTransition()
         {
             Hub(3);
@@ -320,6 +333,14 @@ namespace COTLMP.Tests
             pad.SetAxis(Horizontal, 0f);
             Frames();
             Assert.Equal("8P DIFFICULTY: EXTREME", row.GetComponentInChildren<TextMeshProUGUI>().text);
+        }
+
+        [Fact]
+        public void M20_SecondAttachAddsNoSecondRow()
+        {
+            OpenDifficultyRow(out UIPauseMenuController pause);
+            typeof(UIPauseMenuController).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(pause, null);
+            Assert.Single(pause.GetComponentsInChildren<MMButton>(true), b => b.name == "COTLMP 8P Difficulty Button");
         }
 
         // ---- M21 cult-name menu ----

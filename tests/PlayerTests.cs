@@ -108,6 +108,16 @@ namespace COTLMP.Tests
             Assert.True(Object.FindObjectOfType<UICoopAssignController>().IsShowing);
         }
 
+        [Fact]
+        public void M15_PadPluggedAfterAGoatLeftTakesAFreeSlot()
+        {
+            StartHub(3);
+            CoopManager.Instance.RemoveCoopPlayer(Player(1));
+            Joystick pad = PlugPad();
+            Assert.Single(PlayerFarming.players, p => p.playerID == 2);
+            Assert.True(Slot(3).controllers.ContainsController(pad));
+        }
+
         // ---- M16 ----
 
         [Fact]
@@ -152,6 +162,27 @@ namespace COTLMP.Tests
             Assert.True(Slot(2).controllers.ContainsController(second));
         }
 
+        [Fact]
+        public void M16_PadJoiningAfterADropoutTakesAFreeSlot()
+        {
+            StartHub(1);
+            Joystick first = PlugPad(), second = PlugPad(), third = PlugPad();
+            UI.ShowCoopAssignMenu();
+            PushPads("D-Pad Right", first, second);
+            Press(KeyCode.Return);
+
+            // In one confirm slot 1's pad goes back to the Lamb and a third pad joins.
+            UI.ShowCoopAssignMenu();
+            Frames();
+            PushPads("D-Pad Left", first);
+            PushPads("D-Pad Right", third);
+            Press(KeyCode.Return);
+            Assert.Equal(3, PlayerFarming.playersCount);
+            Assert.Single(PlayerFarming.players, p => p.playerID == 2);
+            Assert.True(Slot(2).controllers.ContainsController(second));
+            Assert.True(Slot(3).controllers.ContainsController(third));
+        }
+
         // ---- M17 ----
 
         [Fact]
@@ -192,6 +223,23 @@ namespace COTLMP.Tests
             EngineLoop.RunFor(2.5f);
             Assert.Null(Player(7));
             Assert.Contains("Remove guard released", Log);
+        }
+
+        [Fact]
+        public void M17_RemoveGuardCutByASceneChangeIsReleased()
+        {
+            StartHub(8);
+            UIPauseMenuController pause = UI.ShowPauseMenu(Player(0));
+            Frames();
+            CoopButton(pause).onClick.Invoke();
+
+            // The scene changes before the guard's 2 s are over.
+            EngineLoop.ResetScene();
+            StartHub(8);
+            pause = UI.ShowPauseMenu(Player(0));
+            Frames();
+            CoopButton(pause).onClick.Invoke();
+            Assert.Equal(7, PlayerFarming.playersCount);
         }
 
         // ---- M18 ----
@@ -246,6 +294,23 @@ namespace COTLMP.Tests
             EngineLoop.RunFor(2f);
             Assert.NotNull(Player(2));
             Assert.Contains("spawning missing slot 2", Log);
+        }
+
+        [Fact]
+        public void M23_RespawnCutByASceneChangeRunsInTheNextScene()
+        {
+            StartHub(2);
+            PlugPad();
+            Frames(30);
+            CoopManager.Instance.RemoveCoopPlayer(Player(2));
+            // The heartbeat has started the respawn, which is still waiting when the scene goes.
+            EngineLoop.RunFor(0.6f);
+            Assert.Null(Player(2));
+
+            EngineLoop.ResetScene();
+            StartHub(2);
+            EngineLoop.RunFor(2f);
+            Assert.NotNull(Player(2));
         }
 
         // ---- M24 ----
@@ -328,6 +393,18 @@ namespace COTLMP.Tests
             Assert.Same(Slot(2), Player(2).rewiredPlayer);
             Assert.False(Player(2).canUseKeyboard);
             Assert.True(Player(0).canUseKeyboard);
+        }
+
+        [Fact]
+        public void M45_LambsPadTakenOnlyAsLastResort()
+        {
+            Joystick lambs = PlugPad();
+            Joystick spare = PlugPad();
+            Slot(0).controllers.AddController(lambs, true);
+            StartHub(2);
+            EngineLoop.RunFor(0.6f);
+            Assert.True(Slot(0).controllers.ContainsController(lambs));
+            Assert.True(Slot(1).controllers.ContainsController(spare));
         }
 
         [Fact]

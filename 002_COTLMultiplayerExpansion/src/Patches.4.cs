@@ -237,12 +237,13 @@ namespace COTLMultiplayerExpansion
 	            // Reset auto-respawn guard for a new biome/startup
 	            _delayedRespawnAfterReviveQueued = false;
 	            _nextAutoRespawnHeartbeatAt = 0f;
-	            // A new co-op manager replaces the one that hosted the respawn, podium and entrance
-	            // routines. Unity runs no finally block of a coroutine stopped with its host, so
-	            // their running flags are cleared here.
+	            // A new scene's co-op and game managers replace the ones that hosted the respawn,
+	            // podium and entrance routines and the remove guard's timer. Unity runs no finally
+	            // block of a coroutine stopped with its host, so their flags are cleared here.
 	            _autoRespawnRoutineRunning = false;
 	            _podiumCloneBuildBusy = false;
 	            _p2EntranceGuardRunning = false;
+	            _removingPlayer = false;
 	            // Force an immediate room stabilizer check for the current room.
 	            _nextDungeonRoomStabilizeCheckAt = 0f;
 	            // The resets above run even when co-op is off; only the respawn work below needs

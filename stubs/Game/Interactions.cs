@@ -176,7 +176,10 @@ public class Interaction_Fishing : Interaction
 
     private void Update()
     {
-        for (int i = 0; i < PlayerFarming.players.Count; i++)
+        // A spot nobody fishes at has nothing to update.
+        if (!playerFishing[0] && !playerFishing[1]) return;
+        int count = PlayerFarming.playersCount;
+        for (int i = 0; i < count; i++)
         {
             if (playerFishing[i] && PlayerFarming.players[i].state.CURRENT_STATE == StateMachine.State.Idle) playerFishing[i] = false;
         }
