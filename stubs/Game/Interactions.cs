@@ -176,10 +176,10 @@ public class Interaction_Fishing : Interaction
 
     private void Update()
     {
-        // A spot nobody fishes at has nothing to update.
+        // Nothing to update while nobody fishes here, or with no players left.
         if (!playerFishing[0] && !playerFishing[1]) return;
-        int count = PlayerFarming.playersCount;
-        for (int i = 0; i < count; i++)
+        if (PlayerFarming.playersCount == 0) return;
+        for (int i = 0; i < PlayerFarming.players.Count; i++)
         {
             if (playerFishing[i] && PlayerFarming.players[i].state.CURRENT_STATE == StateMachine.State.Idle) playerFishing[i] = false;
         }
