@@ -36,11 +36,6 @@ namespace COTLMP.Tests
             return Spawn<RoomLockController>("RoomLock");
         }
 
-        private static object CallGame(object target, string method, params object[] args)
-        {
-            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
-        }
-
         private static T Field<T>(object target, string field)
         {
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);

@@ -63,6 +63,12 @@ namespace COTLMP.Tests
             Frames(60);
         }
 
+        /// <summary>Calls a game method by name, as the game itself would, public or not.</summary>
+        protected static object CallGame(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(target, args);
+        }
+
         protected static PlayerFarming Player(int slot)
         {
             return PlayerFarming.players.Find(p => p != null && p.playerID == slot);

@@ -339,7 +339,7 @@ namespace COTLMP.Tests
         public void M20_SecondAttachAddsNoSecondRow()
         {
             OpenDifficultyRow(out UIPauseMenuController pause);
-            typeof(UIPauseMenuController).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(pause, null);
+            CallGame(pause, "Start");
             Assert.Single(pause.GetComponentsInChildren<MMButton>(true), b => b.name == "COTLMP 8P Difficulty Button");
         }
 
