@@ -131,15 +131,15 @@ namespace COTLMPKnucklebonesCoop
             {
                 // The screen is found from the board's parents because the patched method belongs
                 // to KBPlayer, not KBGameScreen.
-                var board = __instance == null ? null : __instance.GetComponentInParent<KBGameScreen>();
-                if (!CanUseTeamTurns(board)) return true;
-                var human = HumanBoardField.GetValue(board) as KBPlayer;
+                var screen = __instance == null ? null : __instance.GetComponentInParent<KBGameScreen>();
+                if (!CanUseTeamTurns(screen)) return true;
+                var human = HumanBoardField.GetValue(screen) as KBPlayer;
                 MMButton[] buttons;
                 TurnState state;
                 if (__instance != human ||
-                    !States.TryGetValue(board.GetInstanceID(), out state) ||
+                    !States.TryGetValue(screen.GetInstanceID(), out state) ||
                     state.CurrentPlayer == null ||
-                    !((buttons = TubSelectablesField.GetValue(__instance) as MMButton[]) != null) ||
+                    (buttons = TubSelectablesField.GetValue(__instance) as MMButton[]) == null ||
                     buttons.Length == 0 ||
                     FinishTubSelectionMethod == null)
                 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
-using COTLMultiplayerExpansion;
 using DG.Tweening;
 using HarmonyLib;
 using Lamb.UI;
@@ -17,7 +16,6 @@ using Unify.Input;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Player = global::Rewired.Player;
 
 namespace COTLMultiplayerExpansion
 {
@@ -168,7 +166,7 @@ namespace COTLMultiplayerExpansion
         /// The lamb's update drives the shared timed checks for everyone; other players only run
         /// per-slot work for playerID 2 and up.
         /// </summary>
-        public static void PlayerFarming_Update_Camera(PlayerFarming __instance)
+        public static void PlayerFarming_Update_Postfix(PlayerFarming __instance)
         {
             if (__instance.isLamb)
             {
@@ -204,7 +202,7 @@ namespace COTLMultiplayerExpansion
                 return;
             }
 
-            // ── Persistent dungeon room heal/stabilize ──
+            // Lamb-only heartbeats.
             if (__instance.isLamb)
             {
                 if (CoopManager.CoopActive && GameManager.IsDungeon(PlayerFarming.Location))
@@ -286,17 +284,17 @@ namespace COTLMultiplayerExpansion
                 Color col = Plugin.IndicatorColors[playerId];
                 string idStr = (playerId + 1).ToString();
 
-                var indicatorIcon = __instance.hudHearts;
+                var hudHearts = __instance.hudHearts;
                 // A hearts HUD that points at another player is ignored so this slot never
                 // recolours or syncs someone else's icon.
-                if (indicatorIcon != null && indicatorIcon.playerFarming != __instance)
+                if (hudHearts != null && hudHearts.playerFarming != __instance)
                 {
-                    indicatorIcon = null;
+                    hudHearts = null;
                 }
 
-                if (indicatorIcon != null)
+                if (hudHearts != null)
                 {
-                    SyncFaithAmmoForOwner(__instance, indicatorIcon, "PlayerUpdateSync", false);
+                    SyncFaithAmmoForOwner(__instance, hudHearts, "PlayerUpdateSync", false);
                 }
 
                 ForceRefreshExtraHealthHud(__instance);
@@ -314,11 +312,11 @@ namespace COTLMultiplayerExpansion
                     haloSr.color = Color.white;
                 }
 
-                if (indicatorIcon != null && indicatorIcon.coopIndicatorIcon != null)
+                if (hudHearts != null && hudHearts.coopIndicatorIcon != null)
                 {
-                    var comp = indicatorIcon.coopIndicatorIcon;
-                    if (comp.GoatImage != null) comp.GoatImage.color = col;
-                    if (comp.UserName != null) comp.UserName.text = idStr;
+                    var coopIcon = hudHearts.coopIndicatorIcon;
+                    if (coopIcon.GoatImage != null) coopIcon.GoatImage.color = col;
+                    if (coopIcon.UserName != null) coopIcon.UserName.text = idStr;
                 }
 
                 // Force Spine vertex tint per slot.
@@ -351,13 +349,13 @@ namespace COTLMultiplayerExpansion
 
                 // Without faith ammo the tint scan is skipped; all other slot styling has already
                 // run.
-                if (indicatorIcon == null || indicatorIcon.faithAmmo == null)
+                if (hudHearts == null || hudHearts.faithAmmo == null)
                 {
                     return;
                 }
 
                 // Scan FaithAmmo for CoopIndicatorIcon children and tint them
-                foreach (var child in indicatorIcon.faithAmmo.GetComponentsInChildren<Transform>(true))
+                foreach (var child in hudHearts.faithAmmo.GetComponentsInChildren<Transform>(true))
                 {
                     if (child.gameObject.name.StartsWith("CoopIndicatorIcon"))
                     {
@@ -613,7 +611,7 @@ namespace COTLMultiplayerExpansion
 
             AnimateIndicatorDamageSingle(icon);
 
-            // We handled the only icon we own for this farm. Do not let vanilla
+            // We handled the only icon we own for this player. Do not let vanilla
             // touch the whole list.
             return false;
         }
@@ -663,7 +661,6 @@ namespace COTLMultiplayerExpansion
             }
         }
 
-        // ── Safe index>=4 username path ──
         public static bool SetUsername_Prefix(CoopIndicatorIcon __instance, int playernumber)
         {
             if (playernumber < 4)
@@ -684,7 +681,7 @@ namespace COTLMultiplayerExpansion
             return false;
         }
 
-        // ── Apply slot colors after vanilla RefreshPlayersCount ──
+        // Applies slot colours after the game's RefreshPlayersCount.
         public static void RefreshPlayersCount_Postfix()
         {
             // Starts at list index 2 and also skips any entry whose playerID is below 2.
@@ -822,27 +819,27 @@ namespace COTLMultiplayerExpansion
 
             for (int i = 0; i < PlayerFarming.players.Count; i++)
             {
-                PlayerFarming farming = PlayerFarming.players[i];
-                if (farming == null)
+                PlayerFarming player = PlayerFarming.players[i];
+                if (player == null)
                 {
                     continue;
                 }
 
                 try
                 {
-                    if (farming.Spine != null)
+                    if (player.Spine != null)
                     {
-                        farming.Spine.CustomMaterialOverride?.Clear();
-                        var meshRenderer = farming.Spine.GetComponent<MeshRenderer>();
+                        player.Spine.CustomMaterialOverride?.Clear();
+                        var meshRenderer = player.Spine.GetComponent<MeshRenderer>();
                         if (meshRenderer != null)
                         {
                             meshRenderer.enabled = true;
                         }
                     }
 
-                    if (farming.state != null)
+                    if (player.state != null)
                     {
-                        farming.state.LockStateChanges = false;
+                        player.state.LockStateChanges = false;
                     }
                 }
                 catch { }
@@ -861,7 +858,7 @@ namespace COTLMultiplayerExpansion
 
             MethodInfo getCount = AccessTools.PropertyGetter(typeof(List<PlayerFarming>), "Count");
             MethodInfo replacement = AccessTools.Method(typeof(Patches), nameof(GetFishingParticipantCount));
-            FieldInfo playersCount = AccessTools.Field(typeof(PlayerFarming), "playersCount");
+            FieldInfo playersCountField = AccessTools.Field(typeof(PlayerFarming), "playersCount");
             MethodInfo replacementStatic = AccessTools.Method(typeof(Patches), nameof(GetFishingParticipantStaticCount));
 
             for (int i = 0; i < source.Count; i++)
@@ -879,8 +876,8 @@ namespace COTLMultiplayerExpansion
                 }
 
                 // Reads of PlayerFarming.playersCount get the capped count instead.
-                if (playersCount != null && replacementStatic != null &&
-                    ins.opcode == OpCodes.Ldsfld && object.Equals(ins.operand, playersCount))
+                if (playersCountField != null && replacementStatic != null &&
+                    ins.opcode == OpCodes.Ldsfld && object.Equals(ins.operand, playersCountField))
                 {
                     ins.opcode = OpCodes.Call;
                     ins.operand = replacementStatic;
@@ -955,7 +952,6 @@ namespace COTLMultiplayerExpansion
         public static void TempleAltarTwoPlayerScope_Prefix()
         {
             BeginTwoPlayerListScope("temple altar");
-            return;
         }
 
         /// <summary>

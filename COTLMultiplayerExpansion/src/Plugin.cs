@@ -118,7 +118,7 @@ namespace COTLMultiplayerExpansion
             Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "GetBlackSoul"), "PlayerFarming.GetBlackSoul", nameof(Patches.PlayerFarming_GetBlackSoul_Prefix), nameof(Patches.PlayerFarming_GetBlackSoul_Postfix));
             Hook(harmony, AccessTools.Method(typeof(UICultNameMenuController), "OnShowCompleted"), "UICultNameMenuController.OnShowCompleted", postfix: nameof(Patches.CultNameMenu_ShowCompleted_Postfix));
 
-            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "Update"), "PlayerFarming.Update", postfix: nameof(Patches.PlayerFarming_Update_Camera));
+            Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "Update"), "PlayerFarming.Update", postfix: nameof(Patches.PlayerFarming_Update_Postfix));
             Hook(harmony, AccessTools.Method(typeof(CoopIndicatorIcon), "AnimateDamageOnIcons", new[] { typeof(PlayerFarming) }), "CoopIndicatorIcon.AnimateDamageOnIcons", prefix: nameof(Patches.CoopIndicatorIcon_AnimateDamageOnIcons_Prefix));
             Hook(harmony, AccessTools.Method(typeof(CoopIndicatorIcon), "SetUsername", new[] { typeof(int) }), "CoopIndicatorIcon.SetUsername", nameof(Patches.SetUsername_Prefix), nameof(Patches.SetUsername_Postfix));
             Hook(harmony, AccessTools.Method(typeof(PlayerFarming), "RefreshPlayersCount"), "PlayerFarming.RefreshPlayersCount", postfix: nameof(Patches.RefreshPlayersCount_Postfix));
@@ -599,11 +599,9 @@ namespace COTLMultiplayerExpansion
             catch { return false; }
         }
 
-        /// <summary>
-        /// Timers start at -100 so unscaled time is already past them when the game begins and no
-        /// window is open.
-        /// </summary>
         private static readonly Dictionary<int, State> StateSnapshot = new Dictionary<int, State>();
+        // Timers start at -100 so unscaled time is already past them when the game begins and no
+        // window is open.
         private static float _postCloseRecoveryUntil = -100f;
         private static float _townEventRecoveryUntil = -100f;
         private static float _nextPresentationRecoveryAt = -100f;
