@@ -237,9 +237,8 @@ namespace COTLMultiplayerExpansion
 
             if (!_active)
             {
-                float remaining;
                 // A recently denied initiator cannot start a new vote until their cooldown ends.
-                if (TransitionVotePlayerState.IsInitiatorBlocked(player, out remaining))
+                if (TransitionVotePlayerState.IsInitiatorBlocked(player, out _))
                 {
                     MovePlayerInside(building, player, player.transform.position);
                     return true;
@@ -440,14 +439,13 @@ namespace COTLMultiplayerExpansion
                 // The list is filled by OverlapCollider. If the overlap query fails, the door is
                 // skipped without being marked initialized.
                 List<Collider2D> overlappingColliders = new List<Collider2D>();
-                HashSet<int> handledSlots;
                 try
                 {
                     doorCollider.OverlapCollider(new ContactFilter2D().NoFilter(), overlappingColliders);
                 }
                 catch { continue; }
 
-                handledSlots = new HashSet<int>();
+                HashSet<int> handledSlots = new HashSet<int>();
                 for (int i = 0; i < overlappingColliders.Count; i++)
                 {
                     PlayerFarming player = ResolvePlayer(overlappingColliders[i]);

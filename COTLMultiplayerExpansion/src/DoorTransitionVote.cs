@@ -82,9 +82,8 @@ namespace COTLMultiplayerExpansion
 
             if (!_active)
             {
-                float remaining;
                 // A recently denied initiator cannot start a new vote until their cooldown ends.
-                if (TransitionVotePlayerState.IsInitiatorBlocked(player, out remaining))
+                if (TransitionVotePlayerState.IsInitiatorBlocked(player, out _))
                 {
                     Patches.MovePlayerToSafeDungeonTeammate(door, player, "denied door vote cooldown");
                     return true;

@@ -29,12 +29,12 @@ internal sealed class EightPlayerDifficultyButton : MonoBehaviour
     {
         _button = button; _label = label;
         _button.onClick.AddListener(() => ChangeMode(1));
-        // Combine appends to whatever handlers are already on the button instead of replacing
+        // += appends to whatever handlers are already on the button instead of replacing
         // them.
-        _button.OnSelected = (Action)Delegate.Combine(_button.OnSelected, (Action)delegate { _selected = true; });
+        _button.OnSelected += delegate { _selected = true; };
         // Losing focus re-arms the latch, so a push held while leaving the row cannot block the
         // first push after coming back.
-        _button.OnDeselected = (Action)Delegate.Combine(_button.OnDeselected, (Action)delegate { _selected = false; _axisReady = true; });
+        _button.OnDeselected += delegate { _selected = false; _axisReady = true; };
         RefreshLabel();
     }
 

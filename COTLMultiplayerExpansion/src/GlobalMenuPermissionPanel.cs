@@ -200,16 +200,16 @@ internal sealed class GlobalMenuPermissionPanel : MonoBehaviour
 
     private static TextMeshProUGUI CreateLabel(Transform parent, TextMeshProUGUI template, string value, Vector2 anchoredPosition, Vector2 size, float fontSize, TextAlignmentOptions alignment)
     {
-        GameObject obj = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI));
-        obj.transform.SetParent(parent, false);
-        RectTransform rect = obj.GetComponent<RectTransform>();
+        GameObject labelObject = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI));
+        labelObject.transform.SetParent(parent, false);
+        RectTransform rect = labelObject.GetComponent<RectTransform>();
         rect.anchorMin = new Vector2(0.5f, 1f);
         rect.anchorMax = new Vector2(0.5f, 1f);
         rect.pivot = new Vector2(0.5f, 1f);
         rect.anchoredPosition = anchoredPosition;
         rect.sizeDelta = size;
 
-        TextMeshProUGUI label = obj.GetComponent<TextMeshProUGUI>();
+        TextMeshProUGUI label = labelObject.GetComponent<TextMeshProUGUI>();
         if (template != null)
         {
             label.font = template.font;
