@@ -819,7 +819,7 @@ namespace COTLMultiplayerExpansion
                 Structure structure = structureField != null ? structureField.GetValue(interaction) as Structure : null;
                 // Releases the structure reservation so the station is no longer held for this
                 // player.
-                if (structure != null && (object)structure.Brain != null)
+                if (structure != null && structure.Brain != null)
                     structure.Brain.ReservedByPlayer = false;
                 MethodInfo cooking = type.GetMethod("ShowCooking", flags);
                 cooking?.Invoke(interaction, new object[] { false });
@@ -1084,17 +1084,17 @@ namespace COTLMultiplayerExpansion
                     // Rec. 709 luma weights. Pure white gives 1.0, pure red gives 0.2126, so a
                     // graphic coloured (0.2, 0.2, 0.2) scores 0.2 and counts as dark below 0.22.
                     float luminance = color.r * 0.2126f + color.g * 0.7152f + color.b * 0.0722f;
-                    // Rule A targets an oversized left-side block even when the
-                    // asset has no descriptive name. Rule B catches smaller dark or ink graphics.
+                    // oversizedLeftBlock targets an oversized left-side block even when the
+                    // asset has no descriptive name. leftInkBlock catches smaller dark or ink graphics.
                     bool oversizedLeftBlock = graphicCenterX < min.x + width * 0.49f && graphicHeight > height * 0.24f && graphicWidth > width * 0.065f;
                     bool leftInkBlock = graphicCenterX < min.x + width * 0.49f && graphicHeight > height * 0.08f && graphicWidth > width * 0.035f && (namedInk || luminance < 0.22f);
                     if (oversizedLeftBlock || leftInkBlock)
                     {
                         // Only fade and stop raycasts; the graphic itself stays in place.
-                        float mappedInkAlpha = oversizedLeftBlock ? 0.002f : 0.01f;
-                        color.a = Mathf.Min(color.a, mappedInkAlpha);
+                        float fadeAlpha = oversizedLeftBlock ? 0.002f : 0.01f;
+                        color.a = Mathf.Min(color.a, fadeAlpha);
                         graphic.color = color;
-                        graphic.canvasRenderer.SetAlpha(mappedInkAlpha);
+                        graphic.canvasRenderer.SetAlpha(fadeAlpha);
                         graphic.raycastTarget = false;
                         changedCount++;
                     }
@@ -1112,8 +1112,8 @@ namespace COTLMultiplayerExpansion
                     // Only sprites of at least 180x180 source pixels can be faded by darkness
                     // alone. For them luminance must be below 0.18. Sprites named as ink are faded
                     // at any size.
-                    bool broadDarkInk = renderer.sprite.rect.width >= 180f && renderer.sprite.rect.height >= 180f;
-                    if (namedInk || (broadDarkInk && rawLum < 0.18f))
+                    bool largeSprite = renderer.sprite.rect.width >= 180f && renderer.sprite.rect.height >= 180f;
+                    if (namedInk || (largeSprite && rawLum < 0.18f))
                     {
                         rawColor.a = Mathf.Min(rawColor.a, 0.01f);
                         renderer.color = rawColor;
@@ -1368,10 +1368,9 @@ namespace COTLMultiplayerExpansion
                 if (graphic == null || !(graphic is Image || graphic is RawImage))
                     continue;
                 string name = graphic.gameObject.name.ToLowerInvariant();
-                bool namedDirt = name.Contains("background") || name.Contains("backdrop") || name.Contains("vignette") || name.Contains("fade") || name.Contains("overlay") || name.Contains("info card") || name.Contains("infocard") || name.Contains("detail") || name == "bg";
-                RectTransform graphicRect = graphic.rectTransform;
+                bool namedBackdrop = name.Contains("background") || name.Contains("backdrop") || name.Contains("vignette") || name.Contains("fade") || name.Contains("overlay") || name.Contains("info card") || name.Contains("infocard") || name.Contains("detail") || name == "bg";
                 Vector3[] graphicCorners = new Vector3[4];
-                graphicRect.GetWorldCorners(graphicCorners);
+                graphic.rectTransform.GetWorldCorners(graphicCorners);
                 Vector2 min = RectTransformUtility.WorldToScreenPoint(null, graphicCorners[0]);
                 Vector2 max = RectTransformUtility.WorldToScreenPoint(null, graphicCorners[2]);
                 float width = Mathf.Abs(max.x - min.x);
@@ -1383,7 +1382,7 @@ namespace COTLMultiplayerExpansion
                 bool largeAlphaLayer = width > Screen.width * 0.055f && height > Screen.height * 0.055f;
                 // Only the alpha is capped, never raised. With a background alpha of 0.3, a layer
                 // at 1.0 drops to 0.3 and a layer already at 0.1 stays at 0.1.
-                if (namedDirt || largeAlphaLayer)
+                if (namedBackdrop || largeAlphaLayer)
                 {
                     color.a = Mathf.Min(color.a, _backgroundAlpha);
                     graphic.color = color;

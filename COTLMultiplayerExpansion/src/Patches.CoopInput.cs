@@ -477,13 +477,13 @@ namespace COTLMultiplayerExpansion
 
         public static void CoopManager_Awake()
         {
-            var gos = CoopManager.AllPlayerGameObjects;
+            var playerObjects = CoopManager.AllPlayerGameObjects;
             // Existing entries are copied into an array of eight; the slots past the old length
             // stay null until a player spawns there.
-            if (gos.Length < 8)
+            if (playerObjects.Length < 8)
             {
                 var expanded = new GameObject[8];
-                for (int i = 0; i < gos.Length; i++) expanded[i] = gos[i];
+                for (int i = 0; i < playerObjects.Length; i++) expanded[i] = playerObjects[i];
                 typeof(CoopManager).GetField("AllPlayerGameObjects",
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).SetValue(null, expanded);
                 Plugin.Log.LogInfo("AllPlayerGameObjects expanded to " + 8);
@@ -562,10 +562,10 @@ namespace COTLMultiplayerExpansion
             {
                 Plugin.Log.LogInfo($"AddPlayerFromMenu: players={PlayerFarming.playersCount}, opening assign menu");
                 var menuController = MonoSingleton<UIManager>.Instance.ShowCoopAssignMenu();
-                menuController.OnHidden += (System.Action)(() => {
+                menuController.OnHidden += () => {
                     // Once the menu closes, the second user is re-bound if co-op is still active.
                     if (CoopManager.CoopActive) CoopManager.AddtionalUser = Unify.UserHelper.GetPlayer(1);
-                });
+                };
             }
             // Returning false skips the original, which limits the count at its own maximum.
             return false;
@@ -599,17 +599,17 @@ namespace COTLMultiplayerExpansion
         // RefreshCoopText: postfix - update button text to show the player count out of 8
         public static void RefreshCoopText(UIPauseMenuController __instance)
         {
-            FieldInfo _coopButtonTextField = typeof(UIPauseMenuController).GetField("_coopButtonText",
+            FieldInfo coopButtonTextField = typeof(UIPauseMenuController).GetField("_coopButtonText",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            FieldInfo _coopButtonField = typeof(UIPauseMenuController).GetField("_coopButton",
+            FieldInfo coopButtonField = typeof(UIPauseMenuController).GetField("_coopButton",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            FieldInfo DenyCoopField = typeof(UIPauseMenuController).GetField("DenyCoop",
+            FieldInfo denyCoopField = typeof(UIPauseMenuController).GetField("DenyCoop",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            if (_coopButtonTextField == null || _coopButtonField == null) return;
-            TextMeshProUGUI coopText = _coopButtonTextField.GetValue(__instance) as TextMeshProUGUI;
-            MMButton coopButton = _coopButtonField.GetValue(__instance) as MMButton;
+            if (coopButtonTextField == null || coopButtonField == null) return;
+            TextMeshProUGUI coopText = coopButtonTextField.GetValue(__instance) as TextMeshProUGUI;
+            MMButton coopButton = coopButtonField.GetValue(__instance) as MMButton;
             // A missing DenyCoop field counts as not denied.
-            bool denyCoop = DenyCoopField != null && (bool)DenyCoopField.GetValue(__instance);
+            bool denyCoop = denyCoopField != null && (bool)denyCoopField.GetValue(__instance);
             if (coopText == null || coopButton == null || denyCoop) return;
             if (PlayerFarming.playersCount < 8)
                 coopText.text = string.Format("Add Player ({0}/{1})", PlayerFarming.playersCount, 8);
