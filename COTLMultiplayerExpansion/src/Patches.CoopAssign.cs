@@ -9,7 +9,6 @@ using Unify;
 using Unify.Input;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using COTLMultiplayerExpansion;
 using Spine;
 
 namespace COTLMultiplayerExpansion
@@ -18,43 +17,43 @@ namespace COTLMultiplayerExpansion
     {
         public static bool ConfirmSpawnButtonPress(UICoopAssignController __instance)
         {
-            var fgp = typeof(UICoopAssignController).GetField("displayedConnectedGamepads",
+            var gamepadOptionsField = typeof(UICoopAssignController).GetField("displayedConnectedGamepads",
                 BindingFlags.NonPublic | BindingFlags.Instance);
-            var fkb = typeof(UICoopAssignController).GetField("keyboardInputOption",
+            var keyboardOptionField = typeof(UICoopAssignController).GetField("keyboardInputOption",
                 BindingFlags.NonPublic | BindingFlags.Instance);
-            var fpsb = typeof(UICoopAssignController).GetField("preventSpawnBufferTime",
+            var spawnBufferTimeField = typeof(UICoopAssignController).GetField("preventSpawnBufferTime",
                 BindingFlags.NonPublic | BindingFlags.Instance);
-            var flock = typeof(UICoopAssignController).GetField("confirmLock",
+            var confirmLockField = typeof(UICoopAssignController).GetField("confirmLock",
                 BindingFlags.NonPublic | BindingFlags.Instance);
 
             // Without these two fields the original handler runs instead.
-            if (fgp == null || fkb == null)
+            if (gamepadOptionsField == null || keyboardOptionField == null)
             {
                 Plugin.Log.LogError("Reflection failed");
                 return true;
             }
 
-            if (fpsb != null)
+            if (spawnBufferTimeField != null)
             {
-                var lastConfirmTime = (float)fpsb.GetValue(__instance);
+                var spawnBufferStartedAt = (float)spawnBufferTimeField.GetValue(__instance);
                 // Selection changes stamp preventSpawnBufferTime through
                 // SetCoopAssignPreventSpawnBuffer, so a confirm within 0.25 s of moving any option
                 // is swallowed. Returning false here also skips the original, so nothing spawns on
                 // that press.
-                if (Time.realtimeSinceStartup < lastConfirmTime + 0.25f)
+                if (Time.realtimeSinceStartup < spawnBufferStartedAt + 0.25f)
                     return false;
             }
 
-            if (flock != null)
+            if (confirmLockField != null)
             {
                 // The lock is set on the first accepted press and never cleared in this method, so
                 // every later confirm on this controller instance is ignored.
-                if ((bool)flock.GetValue(__instance))
+                if ((bool)confirmLockField.GetValue(__instance))
                     return false;
-                flock.SetValue(__instance, true);
+                confirmLockField.SetValue(__instance, true);
             }
 
-            var options = fgp.GetValue(__instance) as CoopAssignInputOption[];
+            var options = gamepadOptionsField.GetValue(__instance) as CoopAssignInputOption[];
             // The original handler runs when the option array is missing.
             if (options == null) return true;
 
@@ -156,19 +155,19 @@ namespace COTLMultiplayerExpansion
                         var goatPlayer = Unify.Input.RewiredInputManager.GetPlayer(oldId);
                         if (goatPlayer != null)
                         {
-                            foreach (var jnn in new System.Collections.Generic.List<Rewired.Joystick>(
+                            foreach (var goatJoystick in new System.Collections.Generic.List<Rewired.Joystick>(
                                 goatPlayer.controllers.Joysticks))
                             {
-                                goatPlayer.controllers.RemoveController(jnn);
+                                goatPlayer.controllers.RemoveController(goatJoystick);
                             }
                         }
                         EnforceKeyboardOwnership();
                         CoopManager.RefreshCoopPlayerRewired();
                     }
-                    GameManager.GetInstance().WaitForSeconds(2f, new Action(() => {
+                    GameManager.GetInstance().WaitForSeconds(2f, () => {
                         _removingPlayer = false;
                         Plugin.Log.LogInfo("Dropout remove guard released");
-                    }));
+                    });
                     // Only one goat slot is removed per joystick, even if several Rewired players
                     // still hold it.
                     break;
@@ -243,10 +242,10 @@ namespace COTLMultiplayerExpansion
                 for (int pid = 0; pid < 8; pid++)
                     Unify.Input.RewiredInputManager.GetPlayer(pid).controllers.RemoveController(joystick);
 
-                var gp = Unify.Input.RewiredInputManager.GetPlayer(nextSlot);
+                var newGoatPlayer = Unify.Input.RewiredInputManager.GetPlayer(nextSlot);
                 // This gives the joystick a vJoy map for the new slot's player if it needs one.
-                gp.controllers.AddController(joystick, true);
-                EnsureVJoyMapForPlayer(gp, joystick, "ConfirmSpawnButtonPress");
+                newGoatPlayer.controllers.AddController(joystick, true);
+                EnsureVJoyMapForPlayer(newGoatPlayer, joystick, "ConfirmSpawnButtonPress");
 
                 Plugin.Log.LogInfo(string.Format("Joystick [{0}] -> new goat slot {1}", i, nextSlot));
 
@@ -413,11 +412,11 @@ namespace COTLMultiplayerExpansion
                     EnsureVJoyMapForPlayer(ownerSlot >= 0 ? RewiredInputManager.GetPlayer(ownerSlot) : null, joystick, "AssignmentMenu");
 
                     const float StickThreshold = 0.8f;
-                    bool vJoyLeft = IsVJoyJoystick(joystick) && joystick.GetAnyButtonDown();
+                    bool vJoyAnyButtonDown = IsVJoyJoystick(joystick) && joystick.GetAnyButtonDown();
                     bool navigateLeft = joystick.GetAxis(0) < -StickThreshold || (leftNavigateId >= 0 && joystick.GetButtonById(leftNavigateId)) || InputManager.UI.GetPageNavigateLeftDown(joystick);
                     // On a vJoy device any button press counts as moving right, to the goat side.
                     // Left is tested first, so it wins when both directions fire in one frame.
-                    bool navigateRight = vJoyLeft || joystick.GetAxis(0) > StickThreshold || (rightNavigateId >= 0 && joystick.GetButtonById(rightNavigateId)) || InputManager.UI.GetPageNavigateRightDown(joystick);
+                    bool navigateRight = vJoyAnyButtonDown || joystick.GetAxis(0) > StickThreshold || (rightNavigateId >= 0 && joystick.GetButtonById(rightNavigateId)) || InputManager.UI.GetPageNavigateRightDown(joystick);
 
                     if (navigateLeft)
                     {
@@ -501,22 +500,22 @@ namespace COTLMultiplayerExpansion
         {
             if (!CoopManager.CoopActive) return;
 
-            var fgp = typeof(UICoopAssignController).GetField("displayedConnectedGamepads", BindingFlags.NonPublic | BindingFlags.Instance);
-            var fkb = typeof(UICoopAssignController).GetField("keyboardInputOption", BindingFlags.NonPublic | BindingFlags.Instance);
-            if (fgp == null || fkb == null) return;
+            var gamepadOptionsField = typeof(UICoopAssignController).GetField("displayedConnectedGamepads", BindingFlags.NonPublic | BindingFlags.Instance);
+            var keyboardOptionField = typeof(UICoopAssignController).GetField("keyboardInputOption", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (gamepadOptionsField == null || keyboardOptionField == null) return;
 
-            var options = fgp.GetValue(__instance) as CoopAssignInputOption[];
-            var keyboardOpt = fkb.GetValue(__instance) as CoopAssignInputOption;
+            var options = gamepadOptionsField.GetValue(__instance) as CoopAssignInputOption[];
+            var keyboardOpt = keyboardOptionField.GetValue(__instance) as CoopAssignInputOption;
             if (options == null) return;
 
-            var fprev = typeof(UICoopAssignController).GetField("keyboardInputOptionPreviousSelection", BindingFlags.NonPublic | BindingFlags.Static);
+            var keyboardPreviousSelectionField = typeof(UICoopAssignController).GetField("keyboardInputOptionPreviousSelection", BindingFlags.NonPublic | BindingFlags.Static);
 
             if (keyboardOpt != null)
             {
                 // Player 0 without the keyboard means the keyboard belongs to a goat, so it is
                 // shown on the goat side.
                 int sel = !RewiredInputManager.GetPlayer(0).controllers.hasKeyboard ? 1 : -1;
-                fprev?.SetValue(null, sel);
+                keyboardPreviousSelectionField?.SetValue(null, sel);
                 keyboardOpt.SetSelection(sel, true);
             }
 
@@ -673,16 +672,16 @@ namespace COTLMultiplayerExpansion
 
                 if (!manualRequest)
                 {
-                    _autoRemoveSuppressedUntil = Time.unscaledTime + 8f;
-                    Plugin.Log.LogInfo(string.Format("Auto remove cooldown armed for {0:0.0}s", 8f));
+                    _autoRemoveSuppressedUntil = Time.unscaledTime + AutoRemoveSuppressSeconds;
+                    Plugin.Log.LogInfo(string.Format("Auto remove cooldown armed for {0:0.0}s", AutoRemoveSuppressSeconds));
                 }
 
                 // For 2 s after a removal, this method and the same guard set in
                 // ConfirmSpawnButtonPress turn away any further removal.
-                GameManager.GetInstance().WaitForSeconds(2f, new Action(() => {
+                GameManager.GetInstance().WaitForSeconds(2f, () => {
                     _removingPlayer = false;
                     Plugin.Log.LogInfo("Remove guard released");
-                }));
+                });
             }
             // The original is always skipped, whether or not a player was removed.
             return false;

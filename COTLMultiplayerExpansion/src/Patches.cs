@@ -419,21 +419,21 @@ public static partial class Patches
     public static void EnemyHealth_InitHP_Postfix(Health __instance)
     {
         if (__instance == null || __instance.isPlayer || __instance.isPlayerAlly || __instance.InanimateObject
-            || __instance.team != global::Health.Team.Team2)
+            || __instance.team != Health.Team.Team2)
         {
             return;
         }
 
-        bool playableCoop;
+        bool inDungeon;
         try
         {
-            playableCoop = GameManager.IsDungeon(PlayerFarming.Location);
+            inDungeon = GameManager.IsDungeon(PlayerFarming.Location);
         }
         catch
         {
             return;
         }
-        if (!playableCoop)
+        if (!inDungeon)
         {
             return;
         }
@@ -461,7 +461,7 @@ public static partial class Patches
         // The match on "boss" and "leader" is a case-insensitive substring test on the type name
         // plus the object name. It catches units that do not set IsBoss and are not under a
         // MiniBossController.
-        bool isBossOrLamb = unit.IsBoss
+        bool isBossOrLeader = unit.IsBoss
             || unit.GetComponentInParent<MiniBossController>() != null
             || searchableName.IndexOf("boss", StringComparison.OrdinalIgnoreCase) >= 0
             || searchableName.IndexOf("leader", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -470,7 +470,7 @@ public static partial class Patches
         // are 4 extra, so a boss gets 1 + 4 * 0.65 = 3.6x HP and a regular enemy gets 1 + 4 * 0.25
         // = 2.0x. Two players is the baseline and gives 1.0x.
         float extraPlayers = playerCount - 2f;
-        float multiplier = isBossOrLamb
+        float multiplier = isBossOrLeader
             ? 1f + extraPlayers * 0.65f
             : 1f + extraPlayers * 0.25f;
         if (marker == null)
@@ -485,7 +485,7 @@ public static partial class Patches
         __instance.totalHP = Mathf.Max(1f, __instance.totalHP * multiplier);
         __instance.HP = __instance.totalHP;
 
-        if (isBossOrLamb)
+        if (isBossOrLeader)
         {
             // Each log fires only when the player count changes, so spawning many enemies does not
             // flood the log. Boss and regular enemies track their counts separately.
@@ -609,14 +609,14 @@ public static partial class Patches
     //  target group and widen the zoom to the players' spread.
     // --------------------------------------------------------------------
 
-    public static void CameraFollowTarget_LateUpdate_Prefix(CameraFollowTarget __instance, out TownCameraZoomState __state)
+    public static void CameraFollowTarget_LateUpdate_Prefix(CameraFollowTarget __instance, out GroupCameraZoomState __state)
     {
         // The state starts unapplied, so the postfix restores nothing on any path that returns
         // early.
         __state = default;
         TransitionVotePlayerState.KeepHiddenOutOfCamera(__instance);
         int playerCount = GetBalancedCoopPlayerCount();
-        bool townCamera = __instance != null
+        bool dungeonCamera = __instance != null
             && playerCount > 1
             && CoopManager.CoopActive
             && GameManager.IsDungeon(PlayerFarming.Location)
@@ -640,7 +640,7 @@ public static partial class Patches
         bool preserveGroupCamera = CoopConversationSession.Active
             || CoopMenuOverlaySession.BlocksFollowerWheelPresentation
             || conversationCamera
-            || townCamera
+            || dungeonCamera
             || followerInfoCamera;
         if (preserveGroupCamera && __instance.TargetCamera != null)
         {
@@ -790,7 +790,7 @@ public static partial class Patches
         return false;
     }
 
-    public static void CameraFollowTarget_LateUpdate_Postfix(CameraFollowTarget __instance, TownCameraZoomState __state)
+    public static void CameraFollowTarget_LateUpdate_Postfix(CameraFollowTarget __instance, GroupCameraZoomState __state)
     {
         if (__instance == null || !__state.Applied)
         {
@@ -894,7 +894,7 @@ public static partial class Patches
     /// The camera's own zoom limits, carried from the LateUpdate prefix to its postfix so they
     /// can be put back after the frame.
     /// </summary>
-    public struct TownCameraZoomState
+    public struct GroupCameraZoomState
     {
         public bool Applied;
         public float MinZoom;
