@@ -382,7 +382,7 @@ namespace COTLMultiplayerExpansion
         {
             try
             {
-                float until = Time.unscaledTime + 7.0f;
+                float until = Time.unscaledTime + SacrificialReviveWindowSeconds;
                 // Only extends the window; an overlapping call never shortens an already later
                 // deadline.
                 if (until > _sacrificialReviveWindowUntil)

@@ -84,8 +84,7 @@ namespace COTLMultiplayerExpansion
 	                    Rewired.Player rp = Unify.Input.RewiredInputManager.GetPlayer(s);
 	                    // A slot without a joystick is skipped before it is marked pending, so
 	                    // nothing has to be undone.
-	                    if (rp != null && rp.controllers != null && rp.controllers.Joysticks != null && rp.controllers.Joysticks.Count > 0) { }
-	                    else
+	                    if (rp == null || rp.controllers == null || rp.controllers.Joysticks == null || rp.controllers.Joysticks.Count <= 0)
 	                    {
 	                        Plugin.Log.LogWarning($"RespawnExtraSlots: slot {s} has no joystick, skipping");
 	                        continue;
@@ -231,7 +230,7 @@ namespace COTLMultiplayerExpansion
         {
             EnsureRanchFollowingCapacity();
             RefreshDesiredExtraSlotsFromActivePlayers();
-	            // Reset POST-clone flags so they re-run on new biome
+	            // Reset podium spawning flags so they re-run on new biome
 	            _spawnedExtraWeaponPodiums = false;
 	            _spawnedExtraSpellPodiums = false;
 	            // Reset auto-respawn guard for a new biome/startup
@@ -459,8 +458,7 @@ namespace COTLMultiplayerExpansion
 	            {
 	                // Falls back to the active scene name, matched case-insensitively on
 	                // "Dungeon"; any failure counts as not a dungeon.
-	                Scene active = SceneManager.GetActiveScene();
-	                string sceneName = active.name;
+	                string sceneName = SceneManager.GetActiveScene().name;
 	                if (!string.IsNullOrEmpty(sceneName) && sceneName.IndexOf("Dungeon", StringComparison.OrdinalIgnoreCase) >= 0)
 	                    return true;
 	            }
@@ -547,20 +545,20 @@ namespace COTLMultiplayerExpansion
             }
             catch { }
 
-            bool hasHardDownedState = false;
-            StateMachine.State downedState = StateMachine.State.Idle;
+            bool hasState = false;
+            StateMachine.State currentState = StateMachine.State.Idle;
             try
             {
                 if (player.state != null)
                 {
-                    downedState = player.state.CURRENT_STATE;
-                    hasHardDownedState = true;
+                    currentState = player.state.CURRENT_STATE;
+                    hasState = true;
                 }
             }
             catch { }
 
             // Any hard downed or revive state counts as legit without looking at IsKnockedOut.
-            if (hasHardDownedState && IsHardDownedOrReviveState(downedState))
+            if (hasState && IsHardDownedOrReviveState(currentState))
                 return true;
 
             bool knockedOut = false;
@@ -572,7 +570,7 @@ namespace COTLMultiplayerExpansion
             // or zero HP is enough.
             if (hasInteraction)
                 return true;
-            if (hasHardDownedState && downedState == StateMachine.State.KnockedOut)
+            if (hasState && currentState == StateMachine.State.KnockedOut)
                 return true;
 
             try
@@ -685,21 +683,21 @@ namespace COTLMultiplayerExpansion
                 return Mathf.Max(2f, baseHealth);
 
             // Lamb and slots 0 and 1 took the branch above and get at least two hearts.
-            float clamp = Mathf.Max(2f, baseHealth);
+            float targetHealth = Mathf.Max(2f, baseHealth);
             try
             {
                 // Example: base 2 with slot-1 HP 4 gives 4; with slot-1 HP 1 it gives 2.
-                PlayerFarming local = FindActivePlayerBySlot(1);
-                if (local != null && local.health != null)
+                PlayerFarming slotOnePlayer = FindActivePlayerBySlot(1);
+                if (slotOnePlayer != null && slotOnePlayer.health != null)
                 {
-                    float localHp = local.health.CurrentHP;
-                    if (localHp > clamp)
-                        clamp = localHp;
+                    float slotOneHp = slotOnePlayer.health.CurrentHP;
+                    if (slotOneHp > targetHealth)
+                        targetHealth = slotOneHp;
                 }
             }
             catch { }
 
-            return Mathf.Max(2f, clamp);
+            return Mathf.Max(2f, targetHealth);
         }
 
         /// <summary>
@@ -798,7 +796,7 @@ namespace COTLMultiplayerExpansion
             if (slot < 1 || slot >= 8)
                 return;
 
-            float until = Time.unscaledTime + 4f;
+            float until = Time.unscaledTime + PostReviveRaceGuardSeconds;
             float current;
             // Never shortens an existing guard. Example: a guard ending at 10 with now at 7
             // becomes 11; one ending at 15 stays 15. A missing entry leaves current at 0, so the

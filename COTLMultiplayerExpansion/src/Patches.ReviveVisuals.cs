@@ -71,9 +71,9 @@ public static partial class Patches
             bool coolDown = false;
             bool knockedOut = false;
             bool hasReviveInteraction = false;
-            bool rawMarker = false;
+            bool falseKnockedOut = false;
             // Each probe has its own try so an exception in one does not hide the others.
-            try { rawMarker = IsFalseKnockedOutState(player); } catch { }
+            try { falseKnockedOut = IsFalseKnockedOutState(player); } catch { }
             try { knockedOut = player.IsKnockedOut; } catch { }
             try
             {
@@ -94,7 +94,7 @@ public static partial class Patches
 
             // Any one of these five signals triggers the hard path. A failed probe leaves its flag
             // false instead of aborting the pass.
-            bool needsHardReset = rawMarker || knockedOut || hardDowned || coolDown || hasReviveInteraction;
+            bool needsHardReset = falseKnockedOut || knockedOut || hardDowned || coolDown || hasReviveInteraction;
             // The ".soft" suffix matters: ForceReviveVisualState skips SetSkin for ".soft" reasons
             // unless the reason also contains "PostRevive:", "Watchdog" or "WakeKnockedOutPlayer".
             ForceReviveVisualState(player, guardReason + (needsHardReset ? ".hard" : ".soft"));
@@ -288,11 +288,10 @@ public static partial class Patches
         // passes made from that routine.
         bool coopReviveFlowReason = !string.IsNullOrEmpty(reason) && reason.IndexOf("PostRevive:", StringComparison.Ordinal) >= 0;
         bool forceIdleState = false;
-        bool hadHardDownFlag = false;
+        bool wasKnockedOut = false;
         bool hadReviveInteractionComponent = false;
-        bool needsHardDownClear;
         try { if (player.state != null) forceIdleState = ShouldForceIdleForSpawnUnlock(player.state.CURRENT_STATE); } catch { }
-        try { hadHardDownFlag = player.IsKnockedOut; } catch { }
+        try { wasKnockedOut = player.IsKnockedOut; } catch { }
         try
         {
             if (player.health != null)
@@ -339,7 +338,7 @@ public static partial class Patches
                 TrySetIntField(_playerControllerUntouchableTimerFlashField, player.playerController, 0);
                 // Movement animations are reset only when the player showed a downed or
                 // forced-idle sign or the call comes from the revive routine.
-                if (forceIdleState || hadHardDownFlag || hadReviveInteractionComponent || coopReviveFlowReason)
+                if (forceIdleState || wasKnockedOut || hadReviveInteractionComponent || coopReviveFlowReason)
                     player.playerController.ResetSpecificMovementAnimations();
             }
         }
@@ -351,24 +350,23 @@ public static partial class Patches
             {
                 player.state.LockStateChanges = false;
                 StateMachine.State st = player.state.CURRENT_STATE;
-                // Only CustomAction0 and CoolDown count as hard-downed here, and they are forced
-                // to Idle only in the revive-routine flow.
-                bool hardDowned = st == StateMachine.State.CustomAction0 || st == StateMachine.State.CoolDown;
-                if (forceIdleState || (coopReviveFlowReason && hardDowned)) player.state.CURRENT_STATE = StateMachine.State.Idle;
+                // CustomAction0 and CoolDown are forced to Idle only in the revive-routine flow.
+                bool coolDown = st == StateMachine.State.CustomAction0 || st == StateMachine.State.CoolDown;
+                if (forceIdleState || (coopReviveFlowReason && coolDown)) player.state.CURRENT_STATE = StateMachine.State.Idle;
             }
         }
         catch { }
 
         // SetSkin runs unless the reason is a plain ".soft" pass. If SetSkin(false) throws, the
         // parameterless overload is tried.
-        needsHardDownClear = true;
+        bool refreshSkin = true;
         if (!string.IsNullOrEmpty(reason) &&
             reason.IndexOf(".soft", StringComparison.Ordinal) >= 0 &&
             reason.IndexOf("PostRevive:", StringComparison.Ordinal) < 0 &&
             reason.IndexOf("Watchdog", StringComparison.Ordinal) < 0 &&
             reason.IndexOf("WakeKnockedOutPlayer", StringComparison.Ordinal) < 0)
-            needsHardDownClear = false;
-        if (needsHardDownClear)
+            refreshSkin = false;
+        if (refreshSkin)
         {
             try { player.SetSkin(false); }
             catch { try { player.SetSkin(); } catch { } }
@@ -562,24 +560,24 @@ public static partial class Patches
         HUD_Hearts hearts = player.hudHearts;
         // Hearts bound to another player are ignored so this player's colour is not written onto
         // them.
-        if ((UnityEngine.Object)hearts != (UnityEngine.Object)null && hearts.playerFarming != player)
+        if (hearts != null && hearts.playerFarming != player)
         {
             hearts = null;
         }
-        if ((UnityEngine.Object)hearts != (UnityEngine.Object)null && (UnityEngine.Object)hearts.coopIndicatorIcon != (UnityEngine.Object)null)
+        if (hearts != null && hearts.coopIndicatorIcon != null)
         {
             CoopIndicatorIcon coopIndicatorIcon = hearts.coopIndicatorIcon;
-            if ((UnityEngine.Object)coopIndicatorIcon.GoatImage != (UnityEngine.Object)null)
+            if (coopIndicatorIcon.GoatImage != null)
             {
                 coopIndicatorIcon.GoatImage.color = col;
             }
-            if ((UnityEngine.Object)coopIndicatorIcon.UserName != (UnityEngine.Object)null)
+            if (coopIndicatorIcon.UserName != null)
             {
                 coopIndicatorIcon.UserName.text = text;
             }
         }
         // The faith ammo is tinted only for slot 2 and higher.
-        if (slot >= 2 && (UnityEngine.Object)hearts != (UnityEngine.Object)null && (UnityEngine.Object)hearts.faithAmmo != (UnityEngine.Object)null)
+        if (slot >= 2 && hearts != null && hearts.faithAmmo != null)
         {
             // Lerp with 0.05 moves 5% toward white, so pure red (1,0,0) becomes (1,0.05,0.05).
             Color color = UnityEngine.Color.Lerp(col, UnityEngine.Color.white, 0.05f);
@@ -599,14 +597,13 @@ public static partial class Patches
             Transform[] searchChildren = hearts.faithAmmo.GetComponentsInChildren<Transform>(true);
             foreach (Transform candidate in searchChildren)
             {
-                string name = candidate.gameObject.name;
-                if (name == "FaithBarContainer")
+                if (candidate.gameObject.name == "FaithBarContainer")
                 {
                     barContainer = candidate;
                     break;
                 }
             }
-            if ((UnityEngine.Object)barContainer != (UnityEngine.Object)null)
+            if (barContainer != null)
             {
                 UnityEngine.UI.Image[] barImages = barContainer.GetComponentsInChildren<UnityEngine.UI.Image>(true);
                 foreach (UnityEngine.UI.Image barImage in barImages)
@@ -630,7 +627,7 @@ public static partial class Patches
                 if (goatChild.gameObject.name == "Goat")
                 {
                     UnityEngine.UI.Image goatImage = goatChild.GetComponent<UnityEngine.UI.Image>();
-                    if ((UnityEngine.Object)goatImage != (UnityEngine.Object)null)
+                    if (goatImage != null)
                     {
                         goatImage.color = color;
                     }
@@ -638,7 +635,7 @@ public static partial class Patches
             }
         }
         // The goat indicator is recoloured only for slot 2 and higher.
-        if (slot < 2 || (UnityEngine.Object)player.CoopIndicatorGoat == (UnityEngine.Object)null)
+        if (slot < 2 || player.CoopIndicatorGoat == null)
         {
             return;
         }
@@ -664,7 +661,7 @@ public static partial class Patches
         // Keeps one number image per slot. The Unity null comparison also catches a cached image
         // that has been destroyed. The first child whose name contains "Text" and that has an
         // Image is used.
-        if (!_cachedTextImages.TryGetValue(slot, out var cachedTextImage) || (UnityEngine.Object)cachedTextImage == (UnityEngine.Object)null)
+        if (!_cachedTextImages.TryGetValue(slot, out var cachedTextImage) || cachedTextImage == null)
         {
             _cachedTextImages.Remove(slot);
             Transform[] indicatorChildren = player.CoopIndicatorGoat.GetComponentsInChildren<Transform>(true);
@@ -673,25 +670,24 @@ public static partial class Patches
                 if (indicatorChild.gameObject.name.Contains("Text"))
                 {
                     UnityEngine.UI.Image textImage = indicatorChild.GetComponent<UnityEngine.UI.Image>();
-                    if ((UnityEngine.Object)textImage != (UnityEngine.Object)null)
+                    if (textImage != null)
                     {
                         _cachedTextImages[slot] = textImage;
-                        cachedTextImage = textImage;
                         break;
                     }
                 }
             }
         }
-        if (!_cachedTextImages.TryGetValue(slot, out var numberImage) || (UnityEngine.Object)numberImage == (UnityEngine.Object)null)
+        if (!_cachedTextImages.TryGetValue(slot, out var numberImage) || numberImage == null)
         {
             return;
         }
-        if (!_cachedSprites.TryGetValue(slot, out var numberSprite) || (UnityEngine.Object)numberSprite == (UnityEngine.Object)null)
+        if (!_cachedSprites.TryGetValue(slot, out var numberSprite) || numberSprite == null)
         {
             Sprite sprite = numberImage.sprite;
             // Scales pixels per unit by 0.12, so 100 becomes 12. A 32-pixel-wide texture then
             // spans about 2.67 units instead of 0.32.
-            float pixelsPerUnit = (((UnityEngine.Object)sprite != (UnityEngine.Object)null) ? sprite.pixelsPerUnit : 100f) * 0.12f;
+            float pixelsPerUnit = ((sprite != null) ? sprite.pixelsPerUnit : 100f) * 0.12f;
             // Looks for a file named after the displayed number, such as "3.png", next to the
             // plugin assembly.
             string pngPath = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), text + ".png");
@@ -701,7 +697,7 @@ public static partial class Patches
                 try
                 {
                     texture = LoadPNG(pngPath);
-                    if ((UnityEngine.Object)texture != (UnityEngine.Object)null)
+                    if (texture != null)
                     {
                         Plugin.Log.LogInfo("[MP] Loaded PNG sprite: " + pngPath + " " + texture.width + "x" + texture.height);
                     }
@@ -712,21 +708,21 @@ public static partial class Patches
                     texture = null;
                 }
             }
-            if ((UnityEngine.Object)texture == (UnityEngine.Object)null)
+            if (texture == null)
             {
                 // The generated fallback matches the existing sprite's rect, or is 32x32 when
                 // there is no sprite.
-                int width = (((UnityEngine.Object)sprite != (UnityEngine.Object)null) ? ((int)sprite.rect.width) : 32);
-                int height = (((UnityEngine.Object)sprite != (UnityEngine.Object)null) ? ((int)sprite.rect.height) : 32);
+                int width = ((sprite != null) ? ((int)sprite.rect.width) : 32);
+                int height = ((sprite != null) ? ((int)sprite.rect.height) : 32);
                 texture = BuildNumberTexture(text, width, height);
                 Plugin.Log.LogInfo("[MP] Using generated texture " + width + "x" + height + " (no PNG found at " + pngPath + ")");
             }
-            numberSprite = Sprite.Create(texture, new Rect(0f, 0f, (float)texture.width, (float)texture.height), new Vector2(0.5f, 0.5f), pixelsPerUnit);
+            numberSprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), pixelsPerUnit);
             _cachedSprites[slot] = numberSprite;
         }
         // The sprite, colour and enabled flag are assigned only when the sprite differs, so
         // repeated SetSkin calls leave the image alone.
-        if ((UnityEngine.Object)numberImage.sprite != (UnityEngine.Object)numberSprite)
+        if (numberImage.sprite != numberSprite)
         {
             numberImage.sprite = numberSprite;
             numberImage.color = UnityEngine.Color.white;
@@ -798,14 +794,14 @@ public static partial class Patches
     {
         // Only a found renderer is cached. A null result is looked up again on the next call, and
         // only the indicator's root object is searched.
-        if (_cachedHaloSR.TryGetValue(slot, out var cached) && (UnityEngine.Object)cached != (UnityEngine.Object)null)
+        if (_cachedHaloSR.TryGetValue(slot, out var cached) && cached != null)
         {
             return cached;
         }
         if (player.CoopIndicatorGoat == null)
             return null;
         SpriteRenderer sr = player.CoopIndicatorGoat.GetComponent<SpriteRenderer>();
-        if ((UnityEngine.Object)sr != (UnityEngine.Object)null)
+        if (sr != null)
         {
             _cachedHaloSR[slot] = sr;
             Plugin.Log.LogInfo("[MP] Found halo SR on CoopIndicatorGoat root, slot=" + slot);
