@@ -32,8 +32,8 @@ public static partial class Patches
         if (!_haloSpriteNames.TryGetValue(slot, out string fileName))
             return null;
 
-        string meshDir = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-        string filePath = System.IO.Path.Combine(meshDir, fileName);
+        string pluginDir = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
+        string filePath = System.IO.Path.Combine(pluginDir, fileName);
 
         // Failures are not cached, so a missing file is checked again, and warned about, on every
         // call.
@@ -87,11 +87,9 @@ public static partial class Patches
             return;
         }
 
-        object vanillaWidgetObj = playerTwoWidgetField.GetValue(__instance);
-        Image vanillaWidget = vanillaWidgetObj as Image;
+        Image vanillaWidget = playerTwoWidgetField.GetValue(__instance) as Image;
 
-        object vanillaArrowObj = playerTwoArrowField.GetValue(__instance);
-        RectTransform vanillaArrow = vanillaArrowObj as RectTransform;
+        RectTransform vanillaArrow = playerTwoArrowField.GetValue(__instance) as RectTransform;
 
         if (vanillaWidget == null || vanillaArrow == null)
         {
@@ -213,7 +211,7 @@ public static partial class Patches
         foreach (var pf in PlayerFarming.players)
         {
             if (pf == null) continue;
-            if (!((Component)pf).gameObject.activeSelf) continue;
+            if (!pf.gameObject.activeSelf) continue;
 
             // The lamb always uses Rewired player 0, whatever its playerID.
             Rewired.Player player = RewiredInputManager.GetPlayer(pf.isLamb ? 0 : pf.playerID);
@@ -255,7 +253,7 @@ public static partial class Patches
         // This pass only adds slots. The set is emptied here only when co-op is inactive.
         foreach (var pf in PlayerFarming.players)
         {
-            if (pf == null || pf.isLamb || !((Component)pf).gameObject.activeSelf) continue;
+            if (pf == null || pf.isLamb || !pf.gameObject.activeSelf) continue;
             MarkDesiredExtraSlot(pf.playerID, true);
         }
     }
@@ -393,8 +391,8 @@ public static partial class Patches
         IList<ControllerMap> maps = player.controllers.maps.GetMaps(joystick);
         if (maps == null) return false;
 
-        bool hasStart = false;
-        bool hasInteract = false;
+        bool hasAction1 = false;
+        bool hasAction0 = false;
         // Actions 1 and 0 may come from different category-0 maps. Other categories are ignored.
         for (int i = 0; i < maps.Count; i++)
         {
@@ -405,12 +403,12 @@ public static partial class Patches
             foreach (ActionElementMap aem in map.AllMaps)
             {
                 if (aem == null) continue;
-                if (aem.actionId == 1) hasStart = true;
-                if (aem.actionId == 0) hasInteract = true;
+                if (aem.actionId == 1) hasAction1 = true;
+                if (aem.actionId == 0) hasAction0 = true;
             }
         }
 
-        return hasStart && hasInteract;
+        return hasAction1 && hasAction0;
     }
 
     // ---------------------------------------------------------------------------
@@ -699,7 +697,7 @@ public static partial class Patches
         HashSet<int> activeGoatSlots = new HashSet<int>();
         foreach (var pf in PlayerFarming.players)
         {
-            if (pf != null && !pf.isLamb && ((Component)pf).gameObject.activeSelf && pf.playerID >= 1 && pf.playerID < 8)
+            if (pf != null && !pf.isLamb && pf.gameObject.activeSelf && pf.playerID >= 1 && pf.playerID < 8)
                 activeGoatSlots.Add(pf.playerID);
         }
 

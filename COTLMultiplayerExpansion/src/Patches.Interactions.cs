@@ -714,8 +714,7 @@ namespace COTLMultiplayerExpansion
             {
                 // A missing field or a null twin leaves twinPodium null, so only this podium is
                 // changed.
-                object raw = _twinPodiumField?.GetValue(podium);
-                twinPodium = raw as Interaction_WeaponSelectionPodium;
+                twinPodium = _twinPodiumField?.GetValue(podium) as Interaction_WeaponSelectionPodium;
             }
             catch
             {

@@ -18,44 +18,44 @@ namespace COTLMultiplayerExpansion
             // Global pause, time scale and colliders are reset first, so the per-player fixes
             // below run in a live simulation; a failure here is only logged and the per-player
             // pass still runs.
-            try { UnityEngine.Time.timeScale = 1f; SimulationManager.UnPause(); PlayerFarming.SetCollidersActive(true, false); } catch (Exception ex) { Plugin.Log.LogWarning((object)("[MP] Transition recovery global reset failed: " + ex.Message)); }
+            try { UnityEngine.Time.timeScale = 1f; SimulationManager.UnPause(); PlayerFarming.SetCollidersActive(true, false); } catch (Exception ex) { Plugin.Log.LogWarning("[MP] Transition recovery global reset failed: " + ex.Message); }
             PlayerFarming lamb = FindCanonicalLamb();
-            if ((object)PlayerFarming.players != null)
+            if (PlayerFarming.players != null)
             {
                 foreach (PlayerFarming p in PlayerFarming.players)
                 {
-                    if ((UnityEngine.Object)p == (UnityEngine.Object)null || (UnityEngine.Object)p.gameObject == (UnityEngine.Object)null || !p.gameObject.activeInHierarchy) continue;
+                    if (p == null || p.gameObject == null || !p.gameObject.activeInHierarchy) continue;
                     try
                     {
-                        if ((UnityEngine.Object)p.state != (UnityEngine.Object)null)
+                        if (p.state != null)
                         {
                             p.state.LockStateChanges = false;
-                            StateMachine.State s = p.state.CURRENT_STATE;
+                            StateMachine.State currentState = p.state.CURRENT_STATE;
                             // A player whose downed state looks genuine is left alone; only
                             // InActive, Dead or CustomAnimation on a non-legit downed player is
                             // forced back to Idle so input resumes.
-                            if (!IsLikelyLegitDownedState(p) && (s == StateMachine.State.InActive || s == StateMachine.State.Dead || s == StateMachine.State.CustomAnimation)) p.state.CURRENT_STATE = StateMachine.State.Idle;
+                            if (!IsLikelyLegitDownedState(p) && (currentState == StateMachine.State.InActive || currentState == StateMachine.State.Dead || currentState == StateMachine.State.CustomAnimation)) p.state.CURRENT_STATE = StateMachine.State.Idle;
                         }
                         // The lamb is the anchor and is never moved; extra players with playerID 1
                         // or more are placed at the lamb's position plus their slot offset, the
                         // index clamped into 1..Length-1.
-                        if ((UnityEngine.Object)lamb != (UnityEngine.Object)null && (UnityEngine.Object)p != (UnityEngine.Object)lamb && p.playerID >= 1)
+                        if (lamb != null && p != lamb && p.playerID >= 1)
                         {
-                            int so = UnityEngine.Mathf.Clamp(p.playerID, 1, SpawnOffsets.Length - 1);
-                            p.transform.position = lamb.transform.position + SpawnOffsets[so];
+                            int offsetIndex = UnityEngine.Mathf.Clamp(p.playerID, 1, SpawnOffsets.Length - 1);
+                            p.transform.position = lamb.transform.position + SpawnOffsets[offsetIndex];
                         }
                         if (!p.isLamb) EnsureExtraSpawnStateUnlocked(p, "TransitionRecovery:" + reason);
-                        if ((UnityEngine.Object)GameManager.GetInstance() != (UnityEngine.Object)null && !GameManager.GetInstance().CameraContains(p.CameraBone)) GameManager.GetInstance().AddToCamera(p.CameraBone, 0.1f);
+                        if (GameManager.GetInstance() != null && !GameManager.GetInstance().CameraContains(p.CameraBone)) GameManager.GetInstance().AddToCamera(p.CameraBone, 0.1f);
                     }
                     catch (Exception ex)
                     {
-                        Plugin.Log.LogWarning((object)string.Format("[MP] Transition player recovery failed for playerID={0}: {1}", (object)p.playerID, (object)ex.Message));
+                        Plugin.Log.LogWarning(string.Format("[MP] Transition player recovery failed for playerID={0}: {1}", p.playerID, ex.Message));
                     }
                 }
             }
             AggressiveControllerOwnershipHeartbeat("TransitionRecovery:" + reason);
             TryQueueDungeonRoomStabilize("TransitionRecovery:" + reason);
-            Plugin.Log.LogWarning((object)("[MP] Transition watchdog recovered gameplay after: " + reason));
+            Plugin.Log.LogWarning("[MP] Transition watchdog recovered gameplay after: " + reason);
         }
 
         /// <summary>
@@ -71,18 +71,18 @@ namespace COTLMultiplayerExpansion
             TransitionVotePlayerState.RestoreAll();
             try { UnityEngine.Time.timeScale = 1f; SimulationManager.UnPause(); PlayerFarming.SetCollidersActive(true, false); } catch { }
             PlayerFarming lamb = FindCanonicalLamb();
-            if ((object)PlayerFarming.players == null) return;
+            if (PlayerFarming.players == null) return;
             int restored = 0;
             foreach (PlayerFarming p in PlayerFarming.players)
             {
-                if ((UnityEngine.Object)p == (UnityEngine.Object)null || (UnityEngine.Object)p.gameObject == (UnityEngine.Object)null || !p.gameObject.activeInHierarchy) continue;
+                if (p == null || p.gameObject == null || !p.gameObject.activeInHierarchy) continue;
                 try
                 {
                     p.AbortGoTo(false);
                     p.GoToAndStopping = false;
                     var rb = p.GetComponent<UnityEngine.Rigidbody2D>();
-                    if ((UnityEngine.Object)rb != (UnityEngine.Object)null) { rb.velocity = UnityEngine.Vector2.zero; rb.angularVelocity = 0f; }
-                    if ((UnityEngine.Object)p.state != (UnityEngine.Object)null)
+                    if (rb != null) { rb.velocity = UnityEngine.Vector2.zero; rb.angularVelocity = 0f; }
+                    if (p.state != null)
                     {
                         p.state.LockStateChanges = false;
                         // Unlike transition recovery, every state other than a genuine downed one
@@ -91,22 +91,22 @@ namespace COTLMultiplayerExpansion
                     }
                     // Regrouping skips genuinely downed players so a body is not moved away from
                     // where it can be revived.
-                    if (regroup && (UnityEngine.Object)lamb != (UnityEngine.Object)null && (UnityEngine.Object)p != (UnityEngine.Object)lamb && !IsLikelyLegitDownedState(p))
+                    if (regroup && lamb != null && p != lamb && !IsLikelyLegitDownedState(p))
                     {
-                        int so = UnityEngine.Mathf.Clamp(p.playerID, 1, SpawnOffsets.Length - 1);
-                        p.transform.position = lamb.transform.position + SpawnOffsets[so];
+                        int offsetIndex = UnityEngine.Mathf.Clamp(p.playerID, 1, SpawnOffsets.Length - 1);
+                        p.transform.position = lamb.transform.position + SpawnOffsets[offsetIndex];
                     }
                     // The lamb is added with weight 1 and extras with 0.1, so the camera stays
                     // mostly framed on the lamb.
-                    if ((UnityEngine.Object)GameManager.GetInstance() != (UnityEngine.Object)null && (UnityEngine.Object)p.CameraBone != (UnityEngine.Object)null && !GameManager.GetInstance().CameraContains(p.CameraBone)) GameManager.GetInstance().AddToCamera(p.CameraBone, p.isLamb ? 1f : 0.1f);
+                    if (GameManager.GetInstance() != null && p.CameraBone != null && !GameManager.GetInstance().CameraContains(p.CameraBone)) GameManager.GetInstance().AddToCamera(p.CameraBone, p.isLamb ? 1f : 0.1f);
                     FixAlivePlayerVisual(p);
                     EnsureFaithAmmoVisible(p);
                     restored++;
                 }
-                catch (Exception ex) { Plugin.Log.LogWarning((object)string.Format("[Emergency] Could not fully restore P{0}: {1}", (object)(p.playerID + 1), (object)ex.Message)); }
+                catch (Exception ex) { Plugin.Log.LogWarning(string.Format("[Emergency] Could not fully restore P{0}: {1}", p.playerID + 1, ex.Message)); }
             }
             AggressiveControllerOwnershipHeartbeat("Emergency:" + reason);
-            Plugin.Log.LogWarning((object)string.Format("[Emergency] Stabilized {0} active player(s) ({1})", (object)restored, (object)reason));
+            Plugin.Log.LogWarning(string.Format("[Emergency] Stabilized {0} active player(s) ({1})", restored, reason));
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace COTLMultiplayerExpansion
             float waited = 0f;
             while (PlayerFarming.playersCount < expectedTotal && waited < 6f)
             { yield return new WaitForSecondsRealtime(0.05f); waited += 0.05f; }
-            Plugin.Log.LogInfo((object)string.Format("DeferredPositionAllPlayers: proceeding with {0} players after {1:F1}s", (object)PlayerFarming.playersCount, (object)waited));
+            Plugin.Log.LogInfo(string.Format("DeferredPositionAllPlayers: proceeding with {0} players after {1:F1}s", PlayerFarming.playersCount, waited));
             // The deferred flag is cleared before positioning so the positioning call itself is
             // not deferred again.
             _positioningDeferred = false;
@@ -130,8 +130,8 @@ namespace COTLMultiplayerExpansion
             try
             {
                 if (!GameManager.IsDungeon(PlayerFarming.Location)) return;
-                if ((UnityEngine.Object)MMBiomeGeneration.BiomeGenerator.Instance == (UnityEngine.Object)null) return;
-                if ((object)MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return;
+                if (MMBiomeGeneration.BiomeGenerator.Instance == null) return;
+                if (MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return;
                 string path = MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom.GameObjectPath ?? "null";
                 // Logs only when the room path changes, so repeated per-frame calls in the same
                 // room stay silent; a null path is logged as "null".
@@ -142,12 +142,12 @@ namespace COTLMultiplayerExpansion
                     if (path.IndexOf("Reward Room Tarot.prefab", StringComparison.OrdinalIgnoreCase) >= 0) tag = "clauneck_tarot_room";
                     else if (path.IndexOf("Special Free Tarot Cards.prefab", StringComparison.OrdinalIgnoreCase) >= 0) tag = "cards_only_tarot_room";
                     else if (path.IndexOf("Entrance Room Dungeon", StringComparison.OrdinalIgnoreCase) >= 0) tag = "dungeon_entrance_room";
-                    Plugin.Log.LogInfo((object)("[MP] Dungeon room loaded: tag=" + tag + " path='" + path + "'"));
+                    Plugin.Log.LogInfo("[MP] Dungeon room loaded: tag=" + tag + " path='" + path + "'");
                 }
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning((object)("[MP] Failed room-type log: " + ex.Message));
+                Plugin.Log.LogWarning("[MP] Failed room-type log: " + ex.Message);
             }
         }
 
@@ -156,8 +156,8 @@ namespace COTLMultiplayerExpansion
             try
             {
                 if (!GameManager.IsDungeon(PlayerFarming.Location)) return null;
-                if ((UnityEngine.Object)MMBiomeGeneration.BiomeGenerator.Instance == (UnityEngine.Object)null) return null;
-                if ((object)MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return null;
+                if (MMBiomeGeneration.BiomeGenerator.Instance == null) return null;
+                if (MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return null;
                 return MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom.GameObjectPath;
             }
             catch { return null; }
@@ -178,8 +178,8 @@ namespace COTLMultiplayerExpansion
             try
             {
                 if (!GameManager.IsDungeon(PlayerFarming.Location)) return int.MinValue;
-                if ((UnityEngine.Object)MMBiomeGeneration.BiomeGenerator.Instance == (UnityEngine.Object)null) return int.MinValue;
-                if ((object)MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return int.MinValue;
+                if (MMBiomeGeneration.BiomeGenerator.Instance == null) return int.MinValue;
+                if (MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom == null) return int.MinValue;
                 return MMBiomeGeneration.BiomeGenerator.Instance.CurrentRoom.GetHashCode();
             }
             catch { return int.MinValue; }
@@ -189,11 +189,11 @@ namespace COTLMultiplayerExpansion
         {
             // Only one fallback runs at a time, and each room ID is armed at most once, so
             // re-entering the check from the same room does nothing.
-            if (roomId == int.MinValue || (UnityEngine.Object)CoopManager.Instance == (UnityEngine.Object)null || _initialWeaponAutoEquipRunning || _initialWeaponAutoEquipRoomId == roomId) return;
+            if (roomId == int.MinValue || CoopManager.Instance == null || _initialWeaponAutoEquipRunning || _initialWeaponAutoEquipRoomId == roomId) return;
             _initialWeaponAutoEquipRoomId = roomId;
             _initialWeaponAutoEquipRunning = true;
             CoopManager.Instance.StartCoroutine(InitialWeaponAutoEquipRoutine(roomId));
-            Plugin.Log.LogInfo((object)"[MP] Armed initial-room weapon/curse fallback for  8 seconds");
+            Plugin.Log.LogInfo("[MP] Armed initial-room weapon/curse fallback for  8 seconds");
         }
 
         private static IEnumerator InitialWeaponAutoEquipRoutine(int roomId)
@@ -213,14 +213,14 @@ namespace COTLMultiplayerExpansion
                     if (!CoopManager.CoopActive || !IsCurrentDungeonEntranceRoom() || GetCurrentDungeonRoomInstanceIdSafe() != roomId) yield break;
                     autoEquipped += AutoEquipMissingInitialEquipment();
                     bool requiredReady = true;
-                    foreach (int slot in _desiredExtraSlots) if ((UnityEngine.Object)FindActivePlayerBySlot(slot) == (UnityEngine.Object)null) { requiredReady = false; break; }
+                    foreach (int slot in _desiredExtraSlots) if (FindActivePlayerBySlot(slot) == null) { requiredReady = false; break; }
                     if (requiredReady && !HasActivePlayerWithoutInitialEquipment()) break;
                     yield return new WaitForSecondsRealtime(0.5f);
                 }
                 if (autoEquipped > 0)
                 {
                     TryOpenInitialWeaponRoomDoors();
-                    Plugin.Log.LogWarning((object)string.Format("[MP] Initial-room fallback auto-equipped {0} missing weapon/curse item(s)", (object)autoEquipped));
+                    Plugin.Log.LogWarning(string.Format("[MP] Initial-room fallback auto-equipped {0} missing weapon/curse item(s)", autoEquipped));
                 }
             }
             finally { _initialWeaponAutoEquipRunning = false; }
@@ -228,20 +228,20 @@ namespace COTLMultiplayerExpansion
 
         private static bool HasActivePlayerWithoutInitialEquipment()
         {
-            if ((object)PlayerFarming.players == null) return false;
+            if (PlayerFarming.players == null) return false;
             foreach (PlayerFarming p in PlayerFarming.players)
-                if ((UnityEngine.Object)p != (UnityEngine.Object)null && (UnityEngine.Object)p.gameObject != (UnityEngine.Object)null && p.gameObject.activeInHierarchy && ((int)p.currentWeapon == 9999 || (int)p.currentCurse == 9999)) return true;
+                if (p != null && p.gameObject != null && p.gameObject.activeInHierarchy && (p.currentWeapon == EquipmentType.None || p.currentCurse == EquipmentType.None)) return true;
             return false;
         }
 
         private static int AutoEquipMissingInitialEquipment()
         {
-            if ((object)PlayerFarming.players == null) return 0;
+            if (PlayerFarming.players == null) return 0;
             int equipped = 0;
             foreach (PlayerFarming p in PlayerFarming.players)
             {
-                if ((UnityEngine.Object)p == (UnityEngine.Object)null || (UnityEngine.Object)p.gameObject == (UnityEngine.Object)null || !p.gameObject.activeInHierarchy) continue;
-                if ((int)p.currentWeapon == 9999 && (UnityEngine.Object)p.playerWeapon != (UnityEngine.Object)null)
+                if (p == null || p.gameObject == null || !p.gameObject.activeInHierarchy) continue;
+                if (p.currentWeapon == EquipmentType.None && p.playerWeapon != null)
                 {
                     try
                     {
@@ -250,7 +250,7 @@ namespace COTLMultiplayerExpansion
                         // player is never left without a weapon.
                         EquipmentType wanted = default(EquipmentType);
                         int level = GetInitialPodiumEquipmentLevel(podium);
-                        if ((UnityEngine.Object)podium != (UnityEngine.Object)null && (int)podium.TypeOfWeapon != 9999) wanted = podium.TypeOfWeapon;
+                        if (podium != null && podium.TypeOfWeapon != EquipmentType.None) wanted = podium.TypeOfWeapon;
                         p.AbortGoTo(false);
                         p.playerWeapon.SetWeapon(wanted, level);
                         // The podium is released after equipping so it stops highlighting and no
@@ -259,16 +259,16 @@ namespace COTLMultiplayerExpansion
                         equipped++;
                         LogInitialAutoEquip(p, wanted, level, "weapon");
                     }
-                    catch (Exception ex) { Plugin.Log.LogWarning((object)string.Format("[MP] Initial weapon auto-equip failed for playerID={0}: {1}", (object)p.playerID, (object)ex.Message)); }
+                    catch (Exception ex) { Plugin.Log.LogWarning(string.Format("[MP] Initial weapon auto-equip failed for playerID={0}: {1}", p.playerID, ex.Message)); }
                 }
-                if ((int)p.currentCurse == 9999 && (UnityEngine.Object)p.playerSpells != (UnityEngine.Object)null)
+                if (p.currentCurse == EquipmentType.None && p.playerSpells != null)
                 {
                     try
                     {
                         Interaction_WeaponSelectionPodium podium = FindInitialPodiumForPlayer(p, false);
                         // Curses, unlike weapons, are only given when a matching podium with a
                         // real item exists.
-                        if ((UnityEngine.Object)podium != (UnityEngine.Object)null && (int)podium.TypeOfWeapon != 9999)
+                        if (podium != null && podium.TypeOfWeapon != EquipmentType.None)
                         {
                             int level = GetInitialPodiumEquipmentLevel(podium);
                             p.AbortGoTo(false);
@@ -278,11 +278,11 @@ namespace COTLMultiplayerExpansion
                             LogInitialAutoEquip(p, podium.TypeOfWeapon, level, "curse");
                         }
                     }
-                    catch (Exception ex) { Plugin.Log.LogWarning((object)string.Format("[MP] Initial curse auto-equip failed for playerID={0}: {1}", (object)p.playerID, (object)ex.Message)); }
+                    catch (Exception ex) { Plugin.Log.LogWarning(string.Format("[MP] Initial curse auto-equip failed for playerID={0}: {1}", p.playerID, ex.Message)); }
                 }
                 // Every active non-downed player is unlocked and set to Idle on each pass, even
                 // when nothing was equipped.
-                if ((UnityEngine.Object)p.state != (UnityEngine.Object)null && !IsLikelyLegitDownedState(p))
+                if (p.state != null && !IsLikelyLegitDownedState(p))
                 {
                     p.state.LockStateChanges = false;
                     p.state.CURRENT_STATE = StateMachine.State.Idle;
@@ -296,11 +296,11 @@ namespace COTLMultiplayerExpansion
             List<Interaction_WeaponSelectionPodium> clones;
             // Players with ID 2 or more first use their own cloned podiums; everyone else falls
             // through to the shared list.
-            if ((UnityEngine.Object)player != (UnityEngine.Object)null && !player.isLamb && player.playerID >= 2 && _podiumClones.TryGetValue(player.playerID, out clones))
+            if (player != null && !player.isLamb && player.playerID >= 2 && _podiumClones.TryGetValue(player.playerID, out clones))
             {
                 foreach (Interaction_WeaponSelectionPodium podium in clones)
                 {
-                    if ((UnityEngine.Object)podium == (UnityEngine.Object)null) continue;
+                    if (podium == null) continue;
                     bool isWeapon = podium.Type == Interaction_WeaponSelectionPodium.Types.Weapon;
                     if (isWeapon == wantWeapon) return podium;
                 }
@@ -308,12 +308,12 @@ namespace COTLMultiplayerExpansion
             Interaction_WeaponSelectionPodium fallback = null;
             foreach (Interaction_WeaponSelectionPodium podium in Interaction_WeaponSelectionPodium.Podiums)
             {
-                if ((UnityEngine.Object)podium == (UnityEngine.Object)null) continue;
+                if (podium == null) continue;
                 bool isWeapon = podium.Type == Interaction_WeaponSelectionPodium.Types.Weapon;
                 if (isWeapon != wantWeapon) continue;
                 // The first matching podium is remembered so that, if all are taken, one is still
                 // returned.
-                if ((UnityEngine.Object)fallback == (UnityEngine.Object)null) fallback = podium;
+                if (fallback == null) fallback = podium;
                 if (!podium.WeaponTaken) return podium;
             }
             return fallback;
@@ -326,7 +326,7 @@ namespace COTLMultiplayerExpansion
             int level = UnityEngine.Mathf.Max(1, DataManager.StartingEquipmentLevel + 1);
             try
             {
-                object value = ((UnityEngine.Object)podium == (UnityEngine.Object)null) ? null : _podiumWeaponLevelField?.GetValue(podium);
+                object value = (podium == null) ? null : _podiumWeaponLevelField?.GetValue(podium);
                 if (value is int podiumLevel && podiumLevel > 0) level = podiumLevel;
             }
             catch { }
@@ -335,26 +335,26 @@ namespace COTLMultiplayerExpansion
 
         private static void ReleaseInitialPodium(PlayerFarming player, Interaction_WeaponSelectionPodium podium)
         {
-            if ((UnityEngine.Object)podium == (UnityEngine.Object)null) return;
+            if (podium == null) return;
             podium.EndIndicateHighlighted(player);
             podium.SetWeaponInactive();
-            if ((UnityEngine.Object)player.interactor != (UnityEngine.Object)null && (UnityEngine.Object)player.interactor.CurrentInteraction == (UnityEngine.Object)podium) player.interactor.CurrentInteraction = null;
+            if (player.interactor != null && player.interactor.CurrentInteraction == podium) player.interactor.CurrentInteraction = null;
         }
 
         private static void LogInitialAutoEquip(PlayerFarming player, EquipmentType equipment, int level, string kind)
         {
             // The lamb is always shown as P1; extras are shown as playerID + 1.
-            int pn = player.isLamb ? 1 : (player.playerID + 1);
-            Plugin.Log.LogWarning((object)string.Format("[MP] Auto-equipped {0} {1} level {2} for P{3} after initial-room timeout", (object)kind, (object)equipment, (object)level, (object)pn));
+            int playerNumber = player.isLamb ? 1 : (player.playerID + 1);
+            Plugin.Log.LogWarning(string.Format("[MP] Auto-equipped {0} {1} level {2} for P{3} after initial-room timeout", kind, equipment, level, playerNumber));
         }
 
         private static void TryOpenInitialWeaponRoomDoors()
         {
             foreach (Interaction_WeaponSelectionPodium podium in Interaction_WeaponSelectionPodium.Podiums)
             {
-                if ((UnityEngine.Object)podium == (UnityEngine.Object)null) continue;
+                if (podium == null) continue;
                 try { _podiumTryToOpenDoorsMethod?.Invoke(podium, null); }
-                catch (Exception ex) { Plugin.Log.LogWarning((object)("[MP] Initial weapon door refresh failed: " + ex.Message)); }
+                catch (Exception ex) { Plugin.Log.LogWarning("[MP] Initial weapon door refresh failed: " + ex.Message); }
                 // Only the first non-null podium is asked to open the doors; one call is enough
                 // for the room.
                 break;
@@ -363,18 +363,18 @@ namespace COTLMultiplayerExpansion
 
         private static void StabilizeGoatRoomEntryState(string reason)
         {
-            if ((object)PlayerFarming.players == null)
+            if (PlayerFarming.players == null)
             {
                 return;
             }
             PlayerFarming host = PlayerFarming.Instance;
-            if ((UnityEngine.Object)host == (UnityEngine.Object)null || (UnityEngine.Object)host.gameObject == (UnityEngine.Object)null || !host.gameObject.activeInHierarchy)
+            if (host == null || host.gameObject == null || !host.gameObject.activeInHierarchy)
             {
                 return;
             }
             foreach (PlayerFarming player in PlayerFarming.players)
             {
-                if ((UnityEngine.Object)player == (UnityEngine.Object)null || player.isLamb || (UnityEngine.Object)player.gameObject == (UnityEngine.Object)null || !player.gameObject.activeInHierarchy)
+                if (player == null || player.isLamb || player.gameObject == null || !player.gameObject.activeInHierarchy)
                 {
                     continue;
                 }
@@ -392,27 +392,25 @@ namespace COTLMultiplayerExpansion
                 }
                 else
                 {
-                    // Despite the name, this is true once the grace window has ended;
+                    // This is true once the grace window has ended;
                     // distance-based repositioning is held off until then, while stuck or
                     // false-downed players can still be moved during it.
-                    bool roomGraceActive = UnityEngine.Time.unscaledTime >= _roomEntryDistanceRepositionGraceUntil;
-                    bool offOnMessFarming = distance > 6f || UnityEngine.Mathf.Abs(delta.x) > 7.5f || delta.y < -2.25f;
-                    // The first offOnMessFarming value is always overwritten here; only this
-                    // expression counts. Inside the else branch inEntranceRoom is false, so only
+                    bool graceWindowOver = UnityEngine.Time.unscaledTime >= _roomEntryDistanceRepositionGraceUntil;
+                    // Inside the else branch inEntranceRoom is false, so only
                     // the tighter thresholds (7.5 distance, 8.75 horizontal, or more than 4.75
                     // below while over 5.5 away) apply.
-                    offOnMessFarming = roomGraceActive && (!inEntranceRoom
+                    bool tooFarFromHost = graceWindowOver && (!inEntranceRoom
                         ? (distance > 7.5f || UnityEngine.Mathf.Abs(delta.x) > 8.75f || (delta.y < -4.75f && distance > 5.5f))
                         : (distance > 10.5f || UnityEngine.Mathf.Abs(delta.x) > 12f || delta.y < -4.5f));
-                    bool stuckNotLockedInPlace = false;
+                    bool stuck = false;
                     if (!cutsceneFlow)
                     {
                         try
                         {
-                            if ((UnityEngine.Object)player.state != (UnityEngine.Object)null)
+                            if (player.state != null)
                             {
                                 StateMachine.State curState = player.state.CURRENT_STATE;
-                                stuckNotLockedInPlace = player.state.LockStateChanges
+                                stuck = player.state.LockStateChanges
                                     || curState == StateMachine.State.InActive
                                     || curState == StateMachine.State.Dead
                                     || curState == StateMachine.State.CustomAnimation
@@ -425,14 +423,14 @@ namespace COTLMultiplayerExpansion
                         }
                     }
                     bool falseDowned = IsFalseKnockedOutState(player);
-                    bool transitionFalseDowned = distance > 10.5f || UnityEngine.Mathf.Abs(delta.x) > 12f || (delta.y < -6f && distance > 6.5f);
+                    bool veryFarFromHost = distance > 10.5f || UnityEngine.Mathf.Abs(delta.x) > 12f || (delta.y < -6f && distance > 6.5f);
                     // Either the player is within range, or some other signal (stuck state, false
                     // downed, or a far transition-style gap beyond 10.5 distance or 12
                     // horizontally) justifies a move; combined with the next condition, a move
                     // always needs at least one trigger.
-                    bool outsideCameraRepositionAllowed = !offOnMessFarming || stuckNotLockedInPlace || falseDowned || transitionFalseDowned;
+                    bool outsideCameraRepositionAllowed = !tooFarFromHost || stuck || falseDowned || veryFarFromHost;
                     bool shouldReposition = outsideCameraRepositionAllowed
-                        && (offOnMessFarming || stuckNotLockedInPlace || falseDowned);
+                        && (tooFarFromHost || stuck || falseDowned);
                     if (shouldReposition)
                     {
                         int offsetIndex = player.playerID;
@@ -446,12 +444,11 @@ namespace COTLMultiplayerExpansion
                         // the room bounds, is only the fallback.
                         if (!MovePlayerToSafeDungeonTeammate(null, player, "room entry recovery"))
                         {
-                            UnityEngine.Vector3 target = KeepRoomEntryPositionInside(host.transform.position, host.transform.position + SpawnOffsets[offsetIndex]);
-                            player.transform.position = target;
+                            player.transform.position = KeepRoomEntryPositionInside(host.transform.position, host.transform.position + SpawnOffsets[offsetIndex]);
                         }
                         EnsurePlayerAwakeAfterRespawn(player, "RoomEntry:" + reason);
                         EnsureExtraSpawnStateUnlocked(player, "RoomEntry:" + reason);
-                        Plugin.Log.LogWarning((object)string.Format("[MP] Room stabilize repositioned playerID={0} (dist={1:0.00}, stuck={2}, falseDowned={3})", (object)player.playerID, (object)distance, (object)stuckNotLockedInPlace, (object)falseDowned));
+                        Plugin.Log.LogWarning(string.Format("[MP] Room stabilize repositioned playerID={0} (dist={1:0.00}, stuck={2}, falseDowned={3})", player.playerID, distance, stuck, falseDowned));
                     }
                 }
             }
@@ -459,7 +456,7 @@ namespace COTLMultiplayerExpansion
 
         private static void TryQueueDungeonRoomStabilize(string reason)
         {
-            if (!CoopManager.CoopActive || (UnityEngine.Object)CoopManager.Instance == (UnityEngine.Object)null || !GameManager.IsDungeon(PlayerFarming.Location))
+            if (!CoopManager.CoopActive || CoopManager.Instance == null || !GameManager.IsDungeon(PlayerFarming.Location))
             {
                 return;
             }
@@ -509,7 +506,7 @@ namespace COTLMultiplayerExpansion
                 // allowed.
                 for (int i = 0; i < 18; i++)
                 {
-                    if ((UnityEngine.Object)CoopManager.Instance == (UnityEngine.Object)null || !CoopManager.CoopActive || !GameManager.IsDungeon(PlayerFarming.Location))
+                    if (CoopManager.Instance == null || !CoopManager.CoopActive || !GameManager.IsDungeon(PlayerFarming.Location))
                     {
                         yield break;
                     }
@@ -543,13 +540,13 @@ namespace COTLMultiplayerExpansion
 
         private static void ForceRefreshFaithAmmoUI(FaithAmmo faithAmmo, string reason)
         {
-            if ((UnityEngine.Object)faithAmmo == (UnityEngine.Object)null)
+            if (faithAmmo == null)
             {
                 return;
             }
             try
             {
-                if (_faithAmmoUpdateBar != (MethodInfo)null)
+                if (_faithAmmoUpdateBar != null)
                 {
                     _faithAmmoUpdateBar.Invoke(faithAmmo, null);
                 }
@@ -568,14 +565,14 @@ namespace COTLMultiplayerExpansion
                 }
                 catch (Exception ex)
                 {
-                    Plugin.Log.LogWarning((object)("[MP] faithAmmo UI refresh failed (" + reason + "): " + ex.Message));
+                    Plugin.Log.LogWarning("[MP] faithAmmo UI refresh failed (" + reason + "): " + ex.Message);
                 }
             }
         }
 
         private static void SyncFaithAmmoForOwner(PlayerFarming owner, HUD_Hearts hearts, string reason, bool forceReinit)
         {
-            if ((UnityEngine.Object)owner == (UnityEngine.Object)null || (UnityEngine.Object)hearts == (UnityEngine.Object)null || (UnityEngine.Object)hearts.faithAmmo == (UnityEngine.Object)null)
+            if (owner == null || hearts == null || hearts.faithAmmo == null)
             {
                 return;
             }
@@ -583,26 +580,26 @@ namespace COTLMultiplayerExpansion
             bool changed = false;
             // All four links (hearts to owner, owner to hearts, ammo to owner, spells to ammo) are
             // repaired, and any change forces a re-init of the ammo display.
-            if ((UnityEngine.Object)hearts.playerFarming != (UnityEngine.Object)owner)
+            if (hearts.playerFarming != owner)
             {
                 hearts.playerFarming = owner;
                 changed = true;
             }
-            if ((UnityEngine.Object)owner.hudHearts != (UnityEngine.Object)hearts)
+            if (owner.hudHearts != hearts)
             {
                 owner.hudHearts = hearts;
                 changed = true;
             }
-            if ((UnityEngine.Object)faithAmmo.playerFarming != (UnityEngine.Object)owner)
+            if (faithAmmo.playerFarming != owner)
             {
                 faithAmmo.playerFarming = owner;
                 changed = true;
             }
-            if ((UnityEngine.Object)owner.playerSpells != (UnityEngine.Object)null && (UnityEngine.Object)owner.playerSpells.faithAmmo != (UnityEngine.Object)faithAmmo)
+            if (owner.playerSpells != null && owner.playerSpells.faithAmmo != faithAmmo)
             {
                 owner.playerSpells.faithAmmo = faithAmmo;
                 changed = true;
-                Plugin.Log.LogInfo((object)string.Format("[MP] Synced playerSpells.faithAmmo -> HUD faithAmmo for playerID={0} ({1})", (object)owner.playerID, (object)reason));
+                Plugin.Log.LogInfo(string.Format("[MP] Synced playerSpells.faithAmmo -> HUD faithAmmo for playerID={0} ({1})", owner.playerID, reason));
             }
             if (!forceReinit && !changed)
             {
@@ -613,11 +610,11 @@ namespace COTLMultiplayerExpansion
                 faithAmmo.Init(owner);
                 faithAmmo.Ammo = faithAmmo.Ammo;
                 ForceRefreshFaithAmmoUI(faithAmmo, reason);
-                Plugin.Log.LogInfo((object)string.Format("[MP] Rebound faithAmmo for playerID={0} ({1})", (object)owner.playerID, (object)reason));
+                Plugin.Log.LogInfo(string.Format("[MP] Rebound faithAmmo for playerID={0} ({1})", owner.playerID, reason));
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning((object)string.Format("[MP] faithAmmo sync failed playerID={0} ({1}): {2}", (object)owner.playerID, (object)reason, (object)ex.Message));
+                Plugin.Log.LogWarning(string.Format("[MP] faithAmmo sync failed playerID={0} ({1}): {2}", owner.playerID, reason, ex.Message));
             }
         }
 
@@ -626,16 +623,16 @@ namespace COTLMultiplayerExpansion
             // The first frame wait lets other setup code finish assigning the HUD before it is
             // re-bound; the second comes before the ammo re-init.
             yield return null;
-            if ((UnityEngine.Object)p != (UnityEngine.Object)null && (UnityEngine.Object)hearts != (UnityEngine.Object)null)
+            if (p != null && hearts != null)
             {
-                if ((UnityEngine.Object)hearts.playerFarming != (UnityEngine.Object)p)
+                if (hearts.playerFarming != p)
                 {
                     hearts.playerFarming = p;
                 }
-                if ((UnityEngine.Object)p.hudHearts != (UnityEngine.Object)hearts)
+                if (p.hudHearts != hearts)
                 {
                     p.hudHearts = hearts;
-                    Plugin.Log.LogInfo((object)string.Format("[MP] Re-assigned hudHearts for playerID={0} after frame delay", (object)p.playerID));
+                    Plugin.Log.LogInfo(string.Format("[MP] Re-assigned hudHearts for playerID={0} after frame delay", p.playerID));
                 }
             }
             yield return null;
@@ -644,23 +641,23 @@ namespace COTLMultiplayerExpansion
 
         public static bool HUDHearts_SetWeapon_Prefix(HUD_Hearts __instance, EquipmentType weapon, int level, PlayerFarming playerfarming)
         {
-            if ((UnityEngine.Object)playerfarming == (UnityEngine.Object)null)
+            if (playerfarming == null)
             {
                 // Returning false skips the original SetWeapon when there is no player, no HUD, or
                 // the current weapon field is null.
                 return false;
             }
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (__instance == null)
             {
                 return false;
             }
             // A HUD bound to a different player is passed on to the original method unchanged.
-            if ((UnityEngine.Object)__instance.playerFarming != (UnityEngine.Object)null && (UnityEngine.Object)__instance.playerFarming != (UnityEngine.Object)playerfarming)
+            if (__instance.playerFarming != null && __instance.playerFarming != playerfarming)
             {
                 return true;
             }
             FieldInfo field = typeof(HUD_Hearts).GetField("currentWeapon", BindingFlags.Instance | BindingFlags.Public);
-            if (field == (FieldInfo)null)
+            if (field == null)
             {
                 return true;
             }
@@ -674,20 +671,20 @@ namespace COTLMultiplayerExpansion
 
         public static bool HUDHearts_SetCurse_Prefix(HUD_Hearts __instance, EquipmentType curse, int level, PlayerFarming playerfarming)
         {
-            if ((UnityEngine.Object)playerfarming == (UnityEngine.Object)null)
+            if (playerfarming == null)
             {
                 return false;
             }
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (__instance == null)
             {
                 return false;
             }
-            if ((UnityEngine.Object)__instance.playerFarming != (UnityEngine.Object)null && (UnityEngine.Object)__instance.playerFarming != (UnityEngine.Object)playerfarming)
+            if (__instance.playerFarming != null && __instance.playerFarming != playerfarming)
             {
                 return true;
             }
             FieldInfo field = typeof(HUD_Hearts).GetField("currentCurse", BindingFlags.Instance | BindingFlags.Public);
-            if (field == (FieldInfo)null)
+            if (field == null)
             {
                 return true;
             }
@@ -701,26 +698,26 @@ namespace COTLMultiplayerExpansion
 
         private static bool IsCanonicalHudHearts(HUD_Hearts hearts)
         {
-            if ((UnityEngine.Object)hearts == (UnityEngine.Object)null)
+            if (hearts == null)
             {
                 return false;
             }
             PlayerFarming owner = hearts.playerFarming;
-            if ((UnityEngine.Object)owner == (UnityEngine.Object)null || (UnityEngine.Object)owner.gameObject == (UnityEngine.Object)null)
+            if (owner == null || owner.gameObject == null)
             {
                 return false;
             }
             // A HUD whose owner has no hudHearts set yet is still counted as the owner's real HUD.
-            if ((UnityEngine.Object)owner.hudHearts == (UnityEngine.Object)null)
+            if (owner.hudHearts == null)
             {
                 return true;
             }
-            return (UnityEngine.Object)owner.hudHearts == (UnityEngine.Object)hearts;
+            return owner.hudHearts == hearts;
         }
 
         private static bool ShouldSuppressHudHeartEffects(HUD_Heart heart)
         {
-            if ((UnityEngine.Object)heart == (UnityEngine.Object)null)
+            if (heart == null)
             {
                 return false;
             }
@@ -733,7 +730,7 @@ namespace COTLMultiplayerExpansion
             {
                 owner = null;
             }
-            if ((UnityEngine.Object)owner == (UnityEngine.Object)null)
+            if (owner == null)
             {
                 return false;
             }
@@ -745,8 +742,8 @@ namespace COTLMultiplayerExpansion
             // Each heart instance is logged only once; repeated suppressions stay silent.
             if (_suppressedHeartEffectLogs.Add(heartId))
             {
-                int ownerPlayerId = (UnityEngine.Object)owner.playerFarming != (UnityEngine.Object)null ? owner.playerFarming.playerID : -1;
-                Plugin.Log.LogWarning((object)string.Format("[MP] Suppressing stale heart effect for ownerID={0}, heartInstance={1}", (object)ownerPlayerId, (object)heartId));
+                int ownerPlayerId = owner.playerFarming != null ? owner.playerFarming.playerID : -1;
+                Plugin.Log.LogWarning(string.Format("[MP] Suppressing stale heart effect for ownerID={0}, heartInstance={1}", ownerPlayerId, heartId));
             }
             return true;
         }

@@ -270,17 +270,17 @@ namespace COTLMultiplayerExpansion
                         Vector3.Distance(proposedPosition, roomLock.transform.position) > 4.5f)
                         continue;
 
-                    var door = roomLock.BlockingCollider.transform;
+                    var blocker = roomLock.BlockingCollider.transform;
                     // The blocker's negative up axis is taken as pointing into the room.
-                    Vector3 inward = -door.up;
-                    // A point at least 0.15 units inward of the door counts as inside; the first
+                    Vector3 inward = -blocker.up;
+                    // A point at least 0.15 units inward of the blocker counts as inside; the first
                     // nearby blocker the point fails against decides the result.
-                    bool left = Vector3.Dot(inward, proposedPosition - door.position) >= 0.15f;
-                    if (left) continue;
-                    if (Vector3.Dot(inward, entryPosition - door.position) >= 0.15f)
+                    bool proposedInside = Vector3.Dot(inward, proposedPosition - blocker.position) >= 0.15f;
+                    if (proposedInside) continue;
+                    if (Vector3.Dot(inward, entryPosition - blocker.position) >= 0.15f)
                         return entryPosition;
                     // Neither point is inside, so use a spot 1.35 units inward from the blocker.
-                    return door.position - door.up * 1.35f;
+                    return blocker.position - blocker.up * 1.35f;
                 }
             }
             catch { }
